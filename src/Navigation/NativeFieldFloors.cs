@@ -1,0 +1,136 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Numerics;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using EVROTEC.Accessibility.Core;
+
+namespace EVROTEC.Accessibility.Navigation
+{
+	internal sealed class NativeFieldFloors
+	{
+		private static readonly NativeMenuMemory Memory = new NativeMenuMemory("NavFloors", true);
+		private static nuint _add, _remove;
+		private static bool _resolved;
+		private readonly Dictionary<string, Source> _sources = new Dictionary<string, Source>();
+		private nint _container;
+		private (int Epoch, int Control, bool Captured)? _captured;
+		private long _retry;
+		private BridgeWalkway _walkway;
+
+		internal List<Vector3> RefineGuidance(Vector3 origin, System.Collections.Generic.IReadOnlyList<Vector3> points)
+		{
+			// Map 20905: guide along the walkway polygon's edges whenever walkway geometry has been placed.
+			if (CurrentMap.Id == 20905 && _walkway is { } walkway) { return walkway.Refine(origin, points); }
+			return points.ToList();
+		}
+
+		internal (float Distance, float X, float Z)? RaycastEdge(Vector3 origin, Vector2 direction, float range)
+		{
+			return CurrentMap.Id == 20905 ? _walkway?.Raycast(origin, direction, range) : null;
+		}
+
+		/// <summary>Native walkway containment; false while walkway geometry is not yet placed.</summary>
+		internal bool IsOnWalkway(Vector3 point)
+		{
+			return CurrentMap.Id == 20905 && (_walkway?.Contains(point) ?? false);
+		}
+
+		internal List<Vector3> Route(Vector3 origin, NavigationTarget target)
+		{
+			if (CurrentMap.Id != 20905 || !FieldReady.IsReady || IsPreparing) { return null; }
+			// Routing is withheld unless the flag is known to be false, so an unreadable flag
+			// (null) also disables it.
+			if (GameFlagReader.Check("FLAG_MAIN_22_460") != false) { return null; }
+			var walkway = _walkway;
+			return walkway != null && target.HasApproach && walkway.Contains(origin) ? walkway.Route(origin, target) : null;
+		}
+
+		/// <summary>
+		/// Preparation lasts until the captured state matches both the current ready epoch and the
+		/// current control epoch, so a field reload or a change of control forces another capture.
+		/// </summary>
+		internal bool IsPreparing => CurrentMap.Id == 20905 && (_captured is not { } captured || captured.Epoch != FieldReady.ReadyEpoch ||
+			captured.Control != MovementGate.ControlEpoch);
+
+		private static bool Resolve()
+		{
+			// Resolution is attempted once only; a failure stays cached, and registration is
+			// unavailable for the rest of the session.
+			if (_resolved) { return _add != 0 && _remove != 0; }
+			_resolved = true;
+			var characterClass = Resolver.Class(Resolver.Global("CFieldCharacter"));
+			nuint characterVft = characterClass != null ? characterClass.Virtual(6) : 0;
+			// The registration and withdrawal callees are found by the character offsets they
+			// touch, 1304, 1316 and 1320 or 1324. The withdrawal search excludes the registration
+			// function so that both cannot resolve to the same address.
+			nuint register = Resolver.UniqueCallee("character navigation registration", characterVft, delegate(uint function) { return GameImage.FunctionContainsDword(function, 1320) && GameImage.FunctionContainsDword(function, 1316) && GameImage.FunctionContainsDword(function, 1304); });
+			nuint remove = Resolver.UniqueCallee("character navigation withdrawal", characterVft, delegate(uint function) { return GameImage.ToVa(function) != register && GameImage.FunctionContainsDword(function, 1324) && GameImage.FunctionContainsDword(function, 1316) && GameImage.FunctionContainsDword(function, 1304); });
+			_add = Resolver.UniqueCallee("scenery floor source registration", register, delegate(uint function) { return GameImage.FunctionContainsDword(function, 728) && GameImage.FunctionContainsDword(function, 464); });
+			_remove = Resolver.UniqueCallee("scenery floor source withdrawal", remove, delegate(uint function) { return GameImage.FunctionContainsDword(function, 728) && GameImage.FunctionContainsDword(function, 464); });
+			return _add != 0 && _remove != 0;
+		}
+
+		private static bool Registry(nint container, out Dictionary<nint, nint> result)
+		{
+			result = new Dictionary<nint, nint>();
+			if (!Memory.Pointer(container, 728, out var head, "sources.head") || !Memory.Read(container, 736, out ulong count, "sources.count") || count > 4096UL ||
+				!Memory.Read(head, 25, out byte headColor, "sources.sentinel") || headColor != 1 || !Memory.Pointer(head, 8, out var rootNode, "sources.root")) { return false; }
+			var nodes = new HashSet<nint>();
+			var values = result;
+			System.Func<nint, nint, ulong?, ulong?, int, bool> walk = null;
+			walk = delegate(nint node, nint parent, ulong? lower, ulong? upper, int depth)
+			{
+				byte nil; nint left, right, reader;
+				if (node == head) { return true; }
+				// Every node must be non-sentinel, have a parent link matching the node it was
+				// reached from, and have readable geometry with between 8 and 65536 cells. Any
+				// failure rejects the whole registry.
+				if (depth > 64 || !nodes.Add(node) || nodes.Count > (int)count || !Memory.Read(node, 25, out nil, "source.sentinel") || nil != 0 || !Memory.Read(node, 8, out nint itemParent, "source.parent") || itemParent != parent || !Memory.Pointer(node, 0, out left, "source.left") || !Memory.Pointer(node, 16, out right, "source.right") || !Memory.Read(node, 32, out nint itemKey, "source.key") || !Memory.Pointer(node, 40, out reader, "source.geometry") || !SafeMemory.IsReadable(reader, 96) || !Memory.Vector(reader, 64, 8, 65536, out nint cells, out int cellCount, "source.cells")) { return false; }
+				else
+				{
+					// Keys must lie strictly between the bounds inherited from their ancestors, so
+					// the tree is a valid search tree with unique keys.
+					ulong key = (ulong)itemKey; if (lower.HasValue && key <= lower.GetValueOrDefault() || upper.HasValue && key >= upper.GetValueOrDefault()) { return false; } else if (!values.TryAdd(itemKey, reader)) { return false; }
+					return walk(left, node, lower, key, depth + 1) && walk(right, node, key, upper, depth + 1);
+				}
+			};
+		// The stored count must equal the number of nodes reached, which catches subtrees that
+		// could not be reached.
+		if (!walk(rootNode, head, null, null, 0) || nodes.Count != (int)count || !Memory.Read(head, 0, out nint first, "sources.first") || !Memory.Read(head, 16, out nint last, "sources.last")) { return Memory.Fail("sources.invalidTree"); }
+			// An empty tree is valid only when both end links point back to the head.
+			if (count == 0) { return first == head && last == head || Memory.Fail("sources.emptyLinks"); }
+			return nodes.Contains(first) && nodes.Contains(last) || Memory.Fail("sources.endLinks");
+		}
+
+		private sealed class Source : System.IDisposable
+		{
+			internal readonly FieldLiftPlatform Surface;
+			internal nint Key, Registered;
+			public Source(FieldLiftPlatform surface) { Surface = surface; }
+			internal unsafe void Allocate()
+			{
+				var geometry = Surface.CopyGeometry(); var positions = geometry.Item1; var triangles = geometry.Item2;
+				// The layout is a 208-byte header followed by 12 bytes per vertex and 4 bytes per
+				// index. For example, 3 vertices and 3 indices need 208 + 36 + 12 = 256 bytes.
+				byte* memory = (byte*)NativeMemory.AllocZeroed((nuint)(208 + positions.Length * 12 + triangles.Length * 4));
+				Key = (nint)memory; byte* shape = memory + 96, collection = memory + 160, index = memory + 208, vector = index + positions.Length * 12;
+				// Build the native header: row count, row array, and the shape's vertex/triangle block.
+				*(int*)(memory + 8) = 5; *(nint*)(memory + 56) = (nint)shape;
+				*(int*)(shape + 36) = 1; *(nint*)(shape + 48) = (nint)collection;
+				*(int*)collection = triangles.Length / 3; *(nint*)(collection + 8) = (nint)vector;
+				*(int*)(collection + 16) = 12; *(int*)(collection + 20) = positions.Length; *(nint*)(collection + 24) = (nint)index; *(int*)(collection + 32) = 12;
+				// Vertices go at +208 and triangle indices directly after them. Despite their
+				// names, `index` holds positions and `vector` holds indices, matching the header
+				// pointers set above.
+				positions.CopyTo(new Span<Vector3>(index, positions.Length)); triangles.CopyTo(new Span<int>(vector, triangles.Length));
+			}
+			/// <summary>
+			/// Key is the allocation base, so this frees the whole block; zeroing it makes a
+			/// repeated Dispose call free a null pointer.
+			/// </summary>
+			public unsafe void Dispose() { NativeMemory.Free((void*)Key); Key = 0; }
+		}
+	}
+}
