@@ -2,9 +2,7 @@ namespace EVROTEC.Accessibility.Core;
 
 using System.Linq;
 using Generated;
-using FieldIcons = Destructibles.FieldIcons;
-using NativeMenuMemory = Memory.NativeMenuMemory;
-using static Diagnostics.Logger;
+using static Core.Logger;
 
 /// <summary>
 /// Decides whether a field object is a door and which map it leads to. A true result with map 0

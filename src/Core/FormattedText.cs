@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using Reloaded.Hooks.Definitions;
 
 namespace EVROTEC.Accessibility.Core;
 

@@ -1,5 +1,3 @@
-using EVROTEC.Accessibility.Catalogs;
-
 namespace EVROTEC.Accessibility.Core;
 
 /// <summary>

@@ -6,6 +6,12 @@ using EVROTEC.Accessibility.Core;
 
 namespace EVROTEC.Accessibility.Handlers
 {
+    /// <summary>A handler that the DX11 Present hook calls once a frame.</summary>
+    internal interface IFrameHandler
+    {
+        void OnFrame();
+    }
+
     /// <summary>
     /// A UI menu handler driven by hooking the menu class vftable slots.
     /// Slot 2 (Initialize) records the live instance; slot 0 (the destructor)
