@@ -42,7 +42,6 @@ public class Program : IMod
     private CharaSelectHandler _charaSelectHandler;
     private RenameHandler _renameHandler;
     private TextSelectionHandler _textSelectionHandler;
-    private FieldNavigationHandler _fieldNavigationHandler;
     private BattleCommandHandler _battleCommandHandler;
     private BattleSkillHandler _battleSkillHandler;
     private BattleTargetHandler _battleTargetHandler;
@@ -535,7 +534,6 @@ public class Program : IMod
         _battleTargetHandler?.Dispose();
         _battleSkillHandler?.Dispose();
         _battleCommandHandler?.Dispose();
-        _fieldNavigationHandler?.Dispose();
         _spatialAudio?.Dispose();
         _textSelectionHandler?.Dispose();
         _renameHandler?.Dispose();

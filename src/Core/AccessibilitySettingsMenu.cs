@@ -254,6 +254,7 @@ internal sealed class AccessibilitySettingsMenu(ModSettings settings, Accessibil
         Number,
         Toggle,
         Choice,
+        Info,
     }
 
     internal enum Page

@@ -21,17 +21,17 @@ internal static class BattleRuntime {
 
 	internal static nuint ContextFunction() =>
 		Resolver.CallTarget("battle.context", Resolver.CallTarget("battle.actor",
-			Resolver.ByStrings("battle.actor.lua", ["battleGetTurnCharacterDigimonID"])));
+			Resolver.ByStrings("battle.actor.lua", ["battleGetTurnCharacterDigimonID"]), 0), 0);
 	internal static nuint StatFunction() =>
 		Resolver.CallTarget("battle.stat",
 			Resolver.ByStrings("battle.stat.lua", ["battleGetStatus"]), 3);
 	internal static nuint ApplyFunction() =>
 		Resolver.CallTarget("battle.applyEffect",
 			Resolver.CallTarget("battle.damageUnit",
-				Resolver.Class(Resolver.Global("BattleTimetableSlotDamageUi"))?.Virtual(7) ?? 0, 6));
+				Resolver.Class(Resolver.Global("BattleTimetableSlotDamageUi"))?.Virtual(7) ?? 0, 6), 0);
 	internal static nuint HpMaximumFunction() =>
 		Resolver.CallTarget("battle.hpMaximum",
-			Resolver.CallTarget("battle.setHp", ApplyFunction()));
+			Resolver.CallTarget("battle.setHp", ApplyFunction(), 0), 0);
 
 	/// <summary>
 	/// Only the current-actor getter is required. Context, stat and max-HP getters are optional,
@@ -41,7 +41,7 @@ internal static class BattleRuntime {
 		BattleArtworkText.Initialize();
 		nuint function = Resolver.ByStrings("battle.currentActor.lua",
 			["battleGetTurnCharacterDigimonID"]);
-		nuint currentActor = Resolver.CallTarget("battle.currentActor", function);
+		nuint currentActor = Resolver.CallTarget("battle.currentActor", function, 0);
 		if (currentActor == 0) return false;
 		_currentActor = Marshal.GetDelegateForFunctionPointer<CurrentActorDelegate>((nint)currentActor);
 		nuint context = ContextFunction();

@@ -207,8 +207,8 @@ namespace EVROTEC.Accessibility.Core
                     return null;
                 }
 
-                string help = MenuText.Help(WheelHelp[slot]);
-                if (help.Length == 0)
+                string wheelHelp = MenuText.Help(WheelHelp[slot]);
+                if (wheelHelp.Length == 0)
                 {
                     Memory.Fail("wheel.helpText");
                 }
@@ -216,7 +216,7 @@ namespace EVROTEC.Accessibility.Core
                 // A missing help string is logged but still spoken without help; a missing name
                 // stops the reading.
                 return new("wheel", slot.ToString(), "",
-                           Join(name, help, MenuText.Position(slot, 6)));
+                           Join(name, wheelHelp, MenuText.Position(slot, 6)));
             }
 
             if (state is 7 or 9)

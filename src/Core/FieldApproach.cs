@@ -17,6 +17,7 @@ namespace EVROTEC.Accessibility.Core
         private const int NpcBelow = 32;
         private const int NpcAngle = 144;
         private const int CharacterYaw = 1940;
+        private const float TreasureAngle = 180f;
 
         private static readonly NativeMenuMemory Memory = new("FieldApproach", false);
         private static nuint _treasureYaw;
@@ -74,6 +75,25 @@ namespace EVROTEC.Accessibility.Core
             }
 
             return Zone(radius, above, below, angle, yaw);
+        }
+
+        /// <summary>
+        /// A treasure entry shares the NPC entry's radius and heights; its yaw comes from the
+        /// game's own getter, and it opens from the half circle in front of it.
+        /// </summary>
+        internal static unsafe ExaminationZone? Treasure(nint entry, nint record, nint character)
+        {
+            using var scope = Memory.BeginReadScope();
+            if (_treasureYaw == 0 ||
+                !Memory.Read(entry, NpcRadius, out float radius, "treasure.radius") ||
+                !Memory.Read(entry, NpcAbove, out float above, "treasure.above") ||
+                !Memory.Read(entry, NpcBelow, out float below, "treasure.below"))
+            {
+                return null;
+            }
+
+            float yaw = ((delegate* unmanaged<nint, float>)_treasureYaw)(character);
+            return Zone(radius, above, below, TreasureAngle, yaw);
         }
 
         private static ExaminationZone? Zone(

@@ -9,7 +9,7 @@ internal static class FieldDestructibles
 
     internal readonly record struct NamedGimmick(nuint Record, Vector3 Position);
 
-    private static readonly NativeMenuMemory Memory = new("FieldDestructibles", debugLog: false);
+    private static readonly NativeMenuMemory Memory = new("FieldDestructibles");
     private static nuint _gimmickVtable, _locatorVtable, _gameDataSlot, _tableSlot;
     /// <summary>
     /// These caches are thread-static and exist only inside BeginCapture, so reads on different

@@ -29,6 +29,7 @@ namespace EVROTEC.Accessibility.Core
             SubQuest = 5, SubQuestReportable = 7,
             DigimonChat = 8, Shop = 9, Talk = 10, PcCheck = 11, Train = 12, Blimp = 13,
             AreaChange = 14, DigiCoOp = 15, Theater = 16, Treasure = 17, ElevatorUp = 20, ElevatorDown = 21,
+            Vine = 22, RopeBridge = 23,
             FlyingDigimon = 27, Taxi = 28, CardShop = 29, CostumeShop = 30, OuterDungeon = 31,
             OuterDungeonCleared = 32, FarmItemShop = 34, SkillDiscShop = 35, ItemShop = 36,
             ChangeLocations = 40, EquipmentShop = 43, CraftingShop = 44, DownloadShop = 47,
@@ -51,6 +52,7 @@ namespace EVROTEC.Accessibility.Core
                 DownloadShop => "0048", DigiCoOp => "0120", Theater => "0160", OuterDungeon => "0170",
                 Train => "0080", Blimp => "0090", Taxi => "0070", FlyingDigimon => "0110", Door => "0150",
                 Arena => "0230", OuterDungeonCleared => "0175", ChangeLocations => "0190",
+                Vine => "0200", RopeBridge => "0210",
                 _ => null
             };
             // An empty string, not null, lets callers join captions without null checks.

@@ -7,7 +7,7 @@ namespace EVROTEC.Accessibility.Core;
 
 internal static partial class FieldLadders
 {
-    private static readonly NativeMenuMemory Memory = new("FieldLadders", autoRecover: false);
+    private static readonly NativeMenuMemory Memory = new("FieldLadders");
     private static nuint _vtable;
     private static nuint _yaw;
     private static (int Map, int Count) _logged = (-1, -1);
@@ -93,13 +93,13 @@ internal static partial class FieldLadders
                 // facing the other way.
                 into.Add(new TraversalLink(
                     new NavigationTarget(origin, radius, 0, new ExaminationZone(1f, 1f, yaw, 180f, radius)),
-                    top, Identity(source, index, false), NavigationRoute.Ladder,
-                    "NavLadderUp", false, NavigationCategories.Lower));
+                    top, Identity(source, index, false), 11,
+                    "NavLadderUp", false, -2));
                 into.Add(new TraversalLink(
                     new NavigationTarget(top, radius, 0,
                         new ExaminationZone(1f, 1f, yaw + MathF.PI, 180f, radius)),
-                    origin, Identity(source, index, true), NavigationRoute.Ladder,
-                    "NavLadderDown", false, NavigationCategories.Lower));
+                    origin, Identity(source, index, true), 11,
+                    "NavLadderDown", false, -2));
             }
         }
     }
@@ -124,7 +124,7 @@ internal static partial class FieldLadders
 
     internal static string? SelectionIdentity(nint fieldData, long handle)
     {
-        using var _ = Memory.BeginReadScope();
+        using var read = Memory.BeginReadScope();
         var system = fieldData + SystemOffset;
         if (!Available(system)) return null;
         // Handles run from 1 to 16384; anything else is rejected before any index math.

@@ -9,7 +9,7 @@ using System.Collections.Concurrent;
 internal sealed class FieldLiftPlatform
 {
     private static readonly NativeMenuMemory Memory =
-        new("LiftPlatform", routeFailuresToStartup: false);
+        new("LiftPlatform");
     /// <summary>
     /// Keyed on the ready epoch as well as the mesh pointers, counts and transform, so a reused
     /// address after a reload or a moved body never returns a stale copy.

@@ -860,8 +860,7 @@ internal sealed class FieldNavigator
         // Yaw is zeroed in the key so all yaws of a fully open examination share one cache entry.
         if (key.Examination is { } examination && examination.ObjectAngle >= 360f)
         {
-            examination.ObjectYaw = 0f;
-            key.Examination = examination;
+            key = key with { Examination = examination with { ObjectYaw = 0f } };
         }
         // A cached "unreachable" counts only once coverage is complete; before that it is asked
         // again.

@@ -33,14 +33,14 @@ internal static class FieldScriptTraversal
             // name would give a false jump.
             if (FieldEntities.Name(gimmick.Record) is not { } locator ||
                 gimmick.Examination is not { } zone ||
-                FieldIcons.ForObject(gimmick) != Structures.Vine ||
+                FieldIcons.ForObject(gimmick) != FieldIcons.Vine ||
                 !named.TryGetValue(locator, out FieldDestructibles.NamedGimmick? from) ||
                 from?.Record != gimmick.Record ||
                 !named.TryGetValue(ForestJumps[locator], out FieldDestructibles.NamedGimmick? to) ||
                 to is not { } destination) continue;
             into.Add(new(new(
                 new Vector3(gimmick.X, gimmick.Y, gimmick.Z), zone.Radius, gimmick.Character,
-                zone), destination.Position, locator, TraversalKind.Jump, "", false, Structures.Vine));
+                zone), destination.Position, locator, 11, "", false, FieldIcons.Vine));
         }
     }
 
@@ -65,7 +65,7 @@ internal static class FieldScriptTraversal
 
     internal static bool IsTraversal(FieldDestructibles.Destructible item, string locator) =>
         item.Locator && (IsCrawlspace(CurrentMap.Id, locator) ||
-            FieldIcons.ForObject(item) == Structures.RopeBridge);
+            FieldIcons.ForObject(item) == FieldIcons.RopeBridge);
 
     /// <summary>
     /// Objects that act as crawlspace entrances on each map; any other located object only counts
@@ -81,5 +81,5 @@ internal static class FieldScriptTraversal
 
     internal static string Name(string locator) =>
         IsCrawlspace(CurrentMap.Id, locator) ? ModText.Get("NavCrawlspace") :
-        FieldIcons.Caption(Structures.RopeBridge);
+        FieldIcons.Caption(FieldIcons.RopeBridge);
 }

@@ -193,7 +193,7 @@ internal sealed class NativeArrival : IDisposable
 		if (result == 0 || FieldNavigator.Instance?.IsNavigating != true) return result;
 		try
 		{
-			if (IsPlayerQuery(query)) FieldNavigator.Instance?.NativeArrival(0, SafeMemory.ReadCString(result));
+			if (IsPlayerQuery(query)) FieldNavigator.Instance?.NativeArrival(0, SafeMemory.ReadCString(result, 256));
 		}
 		catch (Exception exception) { _memory.Fail($"mapContact.exception: {exception.Message}"); }
 		return result;
@@ -217,6 +217,24 @@ internal sealed class NativeArrival : IDisposable
 	public void Dispose()
 	{
 		_select?.Disable(); _mapContact?.Disable(); _contacts?.Disable();
+	}
+
+	/// <summary>
+	/// Native handle kinds, read as a ushort at handle+0. Gimmick and TreasureCollision are the
+	/// field subsystem's types for gimmick and locator-gimmick entries (4 and 9, as
+	/// DestructibleTracker maps them). Nothing here fixes the other values, so they only differ:
+	/// a handle of another kind fails the system vtable check in ReadCharacter.
+	/// </summary>
+	private enum Kinds : ushort
+	{
+		Npc = 1,
+		EnemyCollision = 2,
+		TreasureInteraction = 3,
+		Gimmick = 4,
+		WallCollision = 5,
+		Lift = 6,
+		Ladder = 7,
+		TreasureCollision = 9,
 	}
 
 	[UnmanagedFunctionPointer(CallingConvention.StdCall)]

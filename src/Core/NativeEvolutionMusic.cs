@@ -208,7 +208,7 @@ internal sealed class NativeEvolutionMusic
         return _memory.Read(direction, 88, out int kind, "evolution.kind") && kind is 0 or 3;
     }
 
-    private void HookPath(IReloadedHooks hooks, nuint address, NativeCategoryList.Build callback)
+    private void HookPath(IReloadedHooks hooks, nuint address, Action<nint, NativeCategoryList.Build> callback)
     {
         IHook<NativeCategoryList.Build> hook = null!;
         // The lambda reads hook after assignment, so the original function is resolved at call

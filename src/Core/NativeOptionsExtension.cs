@@ -25,7 +25,7 @@ internal sealed class NativeOptionsExtension
         if (TextCapture.Instance?.NativeStringsAvailable != true)
             return null;
         var categoryData = NativeOptionsAnchors.ResolveCategory(false);
-        var categoryControl = NativeOptionsAnchors.ResolveCategory();
+        var categoryControl = NativeOptionsAnchors.ResolveCategory(false);
         var drawing = categoryControl is null ? null : NativeOptionsAnchors.ResolveDrawing(categoryControl);
         var items = NativeOptionsAnchors.ResolveItems();
         var menu = items is null ? null : NativeOptionsAnchors.ResolveMenu(gameClass, items);
@@ -87,7 +87,7 @@ internal sealed class NativeOptionsExtension
     private void Install(IReloadedHooks hooks)
     {
         _items.Install(hooks);
-        _categoryFocus.Install(hooks, _itemAnchors.RenderCalls[39], (_anchors.CategoryCalls[5], _categoryAnchors.Component), (_anchors.ItemCalls[12], _categoryAnchors.Component));
+        _categoryFocus.Install(hooks, _itemAnchors.RenderCalls[39], [(_anchors.CategoryCalls[5], _categoryAnchors.Component), (_anchors.ItemCalls[12], _categoryAnchors.Component)]);
         Hook(hooks, _anchors.CategoryState, CategoryState);
         Hook(hooks, _anchors.ItemState, ItemState);
         Hook(hooks, _anchors.DialogState, DialogState);

@@ -38,7 +38,7 @@ namespace EVROTEC.Accessibility.Handlers
             // States 10 and 11 close the screen for this handler.
             if (Memory.Read(menu, 112, out int state, "music.state") &&
                 state is 10 or 11)
-                CloseScreen(menu);
+                CloseScreen(menu, "");
         }
 
         protected override Reading? Capture(nint menu)

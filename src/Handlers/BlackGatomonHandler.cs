@@ -125,7 +125,7 @@ namespace EVROTEC.Accessibility.Handlers
                 return false;
             // The event names are matched only on this map, so the same names elsewhere pass
             // through.
-            if (FieldNavigationHandler.CurrentMapId != OUTER_DUNGEON_MAP_ID)
+            if (CurrentMap.Id != OUTER_DUNGEON_MAP_ID)
                 return false;
 
             string? cb = ReadCString(callbackName, 64);

@@ -50,7 +50,7 @@ internal sealed class DigimonSetupHandler : NativeMenuHandler
         string item = "";
         if (pair != null)
         {
-            item = pair.Summary();
+            item = pair.Summary(false);
             // In party mode the first two stats are added. A value is shown only when its flag bit
             // is set (bit 2 for current, bit 1 for maximum) and is capped at 9999.
             if (mode == 3) for (int i = 0; i < 2; i++)

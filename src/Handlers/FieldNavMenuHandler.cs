@@ -1097,7 +1097,7 @@ internal sealed class FieldNavMenuHandler : IFrameHandler
                 Examination: ladder.Examination, LocatorName: ladder.Identity));
         }
         List<FieldWallTraversal.Endpoint> beams = new();
-        FieldWallTraversal.Read(fieldData, beams, includeCrossings: false);
+        FieldWallTraversal.Read(fieldData, beams, connections: false);
         for (int i = 0; i < beams.Count; i++)
         {
             var beam = beams[i];

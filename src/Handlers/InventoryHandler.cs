@@ -18,7 +18,7 @@ internal sealed class InventoryHandler : NativeMenuHandler
         // States 15 and 16 end the inventory screen.
         bool closed = Memory.Read<int>(menu, 152, out int state, "items.state")
                       && state is 15 or 16;
-        if (closed) CloseScreen(menu);
+        if (closed) CloseScreen(menu, "");
     }
 
     protected override Reading? Capture(nint menu)

@@ -23,7 +23,7 @@ internal sealed class LevelGainMenu : NativeMenuHandler
             !Memory.Read(menu, 0x18E, out byte visible, "level.visible") || visible == 0 ||
             !Memory.Read(menu, 0x188, out int action, "level.result") || action != -1 ||
             !Memory.Pointer(menu, 0x70, out var layout, "level.layout")) return null;
-        string Text(string node) => NativeMenuText.Read(Memory, layout, node, scrolling: false);
+        string Text(string node) => NativeMenuText.Read(Memory, layout, node);
         string before = Text("textLvNumBefore");
         string after = Text("textLvNumAfter");
         if (before.Length == 0 || after.Length == 0) return null;
@@ -44,11 +44,11 @@ internal sealed class LevelGainMenu : NativeMenuHandler
             // selects the matching cell pointer.
             if (skillId <= 0) continue;
             if (!Memory.Pointer(menu, 0xB8 + i * 8, out var cell, "level.skillCell")) return null;
-            string name = NativeMenuText.Part(Memory, cell, "textName", scrolling: false);
+            string name = NativeMenuText.Part(Memory, cell, "textName");
             // "DummyText" is placeholder text in a cell that is not yet filled, treated like an
             // empty name.
             if (name.Length == 0 || name == "DummyText") return null;
-            string cost = NativeMenuText.Part(Memory, cell, "textSPNum", scrolling: false);
+            string cost = NativeMenuText.Part(Memory, cell, "textSPNum");
             // The cost part is left empty when the cell shows no SP number.
             skills.Add(Join(name, cost.Length == 0 ? "" : MenuText.Common(101) + " " + cost));
         }

@@ -128,7 +128,7 @@ internal sealed class BattleConsoleMenu : NativeMenuHandler
 
     protected override Reading? Capture(nint menu)
     {
-        if (IsBackgroundCovered ||
+        if (MenuHandler.IsBackgroundCovered ||
             !AcceptsCommands(menu) ||
             !Memory.Read<byte>(menu, 540, out byte itemsGrey, "console.itemsGrey") ||
             !Memory.Read<byte>(menu, 542, out byte changeGrey, "console.changeGrey") ||
@@ -231,7 +231,7 @@ internal sealed class BattleSkillsMenu : BattleListMenu
 
     protected override Reading? Capture(nint menu)
     {
-        if (IsBackgroundCovered ||
+        if (MenuHandler.IsBackgroundCovered ||
             !Memory.State(menu, StateOffset, out int state) ||
             state != 3 ||
             !Memory.Read<byte>(menu, 120, out byte input, "skills.input") ||

@@ -140,8 +140,7 @@ internal sealed class RenameMenuHandler : MenuHandler
             if (!string.IsNullOrWhiteSpace(label)) AnnounceHeader(label);
 
             var display = name.Length == 0 ? EmptyField : name;
-            // The first announcement claims speech; later ones do not.
-            AnnounceItem(display + ". " + Buttons(), claim: true);
+            AnnounceItem(display + ". " + Buttons());
             return;
         }
 

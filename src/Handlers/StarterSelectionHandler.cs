@@ -32,7 +32,7 @@ internal sealed class StarterSelectionHandler : NativeMenuHandler
     protected override void ObserveScreens(nint menu)
     {
         // States 6 and 7 close the screen.
-        if (Memory.Read<int>(menu, 0x50, out var kind, "starter.state") && kind is 6 or 7) CloseScreen(menu);
+        if (Memory.Read<int>(menu, 0x50, out var kind, "starter.state") && kind is 6 or 7) CloseScreen(menu, "");
     }
 
     protected override Reading? Capture(nint menu)

@@ -25,7 +25,7 @@ internal sealed class TitleScreenHandler : NativeMenuHandler
     protected override Reading Capture(System.IntPtr menu)
     {
         // Announce nothing while the background is covered.
-        if (IsBackgroundCovered) return null;
+        if (MenuHandler.IsBackgroundCovered) return null;
 
         // Only state 6 is the press-anything prompt; any other state falls through to the
         // menu-entry path below.
@@ -45,15 +45,14 @@ internal sealed class TitleScreenHandler : NativeMenuHandler
         }
 
         // The menu entries are read only once the menu is enabled.
-        bool unavailable =
+        if (
             !Memory.Pointer(menu, OffMenuState, out System.IntPtr holder, "title.holder") ||
             !Memory.Read(holder, OffMenuEnabled, out byte enabled, "title.enabled") ||
             enabled == 0 ||
             !Memory.Pointer(holder, OffButtonList, out System.IntPtr list, "title.list") ||
             !Memory.Cursor(list, out int selected, out int count, out System.IntPtr item, "title.cursor") ||
             (count is < 1 or > MaxMenuButtons) ||
-            item == System.IntPtr.Zero;
-        if (unavailable) return null;
+            item == System.IntPtr.Zero) return null;
 
         // The label is read as a key of at most 64 bytes and turned into display text through
         // MenuText.Common, not read as display text itself.

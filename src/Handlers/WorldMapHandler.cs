@@ -61,7 +61,7 @@ internal sealed class WorldMapHandler : NativeMenuHandler
 
     protected override Reading Capture(System.IntPtr menu)
     {
-        if (IsBackgroundCovered ||
+        if (MenuHandler.IsBackgroundCovered ||
             !Memory.State(menu, StateOffset, out int state))
         {
             return null;

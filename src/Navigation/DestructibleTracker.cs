@@ -88,7 +88,7 @@ namespace EVROTEC.Accessibility.Navigation
                 return IntPtr.Zero;
 
             // Gate the deref: globals can be stale outside field.
-            if (!FieldNavigationHandler.IsFieldReadable)
+            if (!FieldReady.IsReady)
                 return IntPtr.Zero;
 
             try

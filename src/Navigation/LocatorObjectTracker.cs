@@ -41,7 +41,7 @@ namespace EVROTEC.Accessibility.Navigation
         {
             if ((nint)_fieldSceneGlobal == IntPtr.Zero) { return IntPtr.Zero; }
             // The locator system lives inside CFieldContainer, dead-reckoned from the CFieldScene global. Wait for the field to be fully readable before walking the chain.
-            if (!FieldNavigationHandler.IsFieldReadable) { return IntPtr.Zero; }
+            if (!FieldReady.IsReady) { return IntPtr.Zero; }
             try
             {
                 nint scene = *(nint*)_fieldSceneGlobal; if (scene == IntPtr.Zero) { return IntPtr.Zero; }

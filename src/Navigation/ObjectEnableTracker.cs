@@ -15,8 +15,9 @@ internal static class ObjectEnableTracker
     {
         // Only locator objects are looked up; every other type counts as enabled.
         if (type != FLD_OBJ_LOCATOR) return false;
-        // A disabled entry stores zero; anything else stays enabled.
-        return WrapperTracker.GetCheckEnableFlag(index0based) == 0;
+        // A disabled entry stores zero; anything else stays enabled. Locator entries are the
+        // field subsystem's type 9, as DestructibleTracker maps them.
+        return !DestructibleTracker.IsCheckable(9, index0based);
     }
 
     public static void Reset() { }

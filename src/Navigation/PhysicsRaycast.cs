@@ -34,10 +34,6 @@ internal sealed partial class PhysicsRaycast
     private const ulong EcodeBase = 0x140001000;
     private const ulong EcodeEnd  = 0x141308000;
 
-    // VirtualQuery constants
-    private const uint PAGE_READABLE_MASK = 0x02 | 0x04 | 0x20 | 0x40; // READONLY|READWRITE|EXECUTE_READ|EXECUTE_READWRITE
-    private const uint MEM_COMMIT = 0x1000;
-
     private readonly UIntPtr _fieldSceneGlobal;
     private IntPtr _capturedVtable = IntPtr.Zero;
     private int _validationFailureLogCount;
@@ -134,7 +130,7 @@ internal sealed partial class PhysicsRaycast
         if (!CheckGameThread("Cast")) return false;
         // Checking readability before any pointer is followed keeps the chain walk off a field
         // that is not in a readable state.
-        if (!FieldNavigationHandler.IsFieldReadable) return false;
+        if (!FieldReady.IsReady) return false;
         var worldWrapper = GetWorldWrapper();
         if (worldWrapper == IntPtr.Zero) return false;
         if (!IsValidPhysicsWorld(worldWrapper)) return false;
@@ -152,7 +148,7 @@ internal sealed partial class PhysicsRaycast
         if (_raycastAddr == UIntPtr.Zero) return null;
         if (!_configEnabled) return null;
         if (!CheckGameThread("CastDetailed")) return null;
-        if (!FieldNavigationHandler.IsFieldReadable) return null;
+        if (!FieldReady.IsReady) return null;
         var worldWrapper = GetWorldWrapper();
         if (worldWrapper == IntPtr.Zero) return null;
         if (!IsValidPhysicsWorld(worldWrapper)) return null;
@@ -350,19 +346,7 @@ internal sealed partial class PhysicsRaycast
         return val >= EcodeBase && val < EcodeEnd;
     }
 
-    private static unsafe bool IsReadableMemory(IntPtr addr, int size)
-    {
-        // VirtualQuery returns zero when the address is outside the process's address space, and
-        // this is treated as unreadable.
-        var result = PhysicsRaycastNative.VirtualQuery(addr, out var mbi, (nuint)sizeof(PhysicsRaycastNative.MEMORY_BASIC_INFORMATION));
-        if (result == UIntPtr.Zero) return false;
-        if (mbi.State != MEM_COMMIT) return false;
-        if ((mbi.Protect & PAGE_READABLE_MASK) == 0) return false;
-        // Only the region that holds addr is checked; a read that runs past the end of that region
-        // fails even if the next region could be read.
-        var offset = (long)addr - (long)mbi.BaseAddress;
-        return (mbi.RegionSize - offset) >= size;
-    }
+    private static bool IsReadableMemory(IntPtr addr, int size) => SafeMemory.IsReadable(addr, size);
 
     private static bool _loggedFirstFailure = false;
 
