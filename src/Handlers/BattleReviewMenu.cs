@@ -101,7 +101,7 @@ internal sealed class BattleReviewMenu : IFrameHandler, IDisposable {
         // L3 stays claimed while open or closing so that releasing it during close does not reach
         // the game.
         InputInjection.ClaimL3(InputInjection.L3Owner.BattleReview, controllerReady || _open || _closing);
-        var l3 = SDLController.IsAvailable && SDLController.IsButtonHeld((int)SDLControllerButton.LeftStick);
+        var l3 = SDLController.IsAvailable && SDLController.IsButtonHeld(SDLController.BTN_LEFT_STICK);
         if (!controllerReady) {
             // Losing readiness mid-review closes it at once, without waiting for the buttons to be
             // released.
@@ -111,7 +111,7 @@ internal sealed class BattleReviewMenu : IFrameHandler, IDisposable {
         // Closing waits until L3 and B are both released, so the release does not reach the game
         // as a press once suppression ends.
         if (_closing) {
-            if (!l3 && !SDLController.IsButtonHeld((int)SDLControllerButton.B)) Close();
+            if (!l3 && !SDLController.IsButtonHeld(SDLController.BTN_EAST)) Close();
             _wasL3 = l3; return;
         }
         if (!_open) {
@@ -119,18 +119,18 @@ internal sealed class BattleReviewMenu : IFrameHandler, IDisposable {
                 _open = true; _section = _allyIndex = _turnIndex = 0;
                 // Opening records which buttons are already held, so a button held while pressing
                 // L3 does not count as a fresh press.
-                _wasB = SDLController.IsButtonHeld((int)SDLControllerButton.B); _wasUp = SDLController.IsButtonHeld((int)SDLControllerButton.Up);
-                _wasDown = SDLController.IsButtonHeld((int)SDLControllerButton.Down); _wasLeft = SDLController.IsButtonHeld((int)SDLControllerButton.Left);
-                _wasRight = SDLController.IsButtonHeld((int)SDLControllerButton.Right); _wasR3 = SDLController.IsButtonHeld((int)SDLControllerButton.RightStick);
+                _wasB = SDLController.IsButtonHeld(SDLController.BTN_EAST); _wasUp = SDLController.IsButtonHeld(SDLController.BTN_DPAD_UP);
+                _wasDown = SDLController.IsButtonHeld(SDLController.BTN_DPAD_DOWN); _wasLeft = SDLController.IsButtonHeld(SDLController.BTN_DPAD_LEFT);
+                _wasRight = SDLController.IsButtonHeld(SDLController.BTN_DPAD_RIGHT); _wasR3 = SDLController.IsButtonHeld(SDLController.BTN_RIGHT_STICK);
                 InputSuppression.Set(true); AnnounceSection(true);
             }
             _wasL3 = l3; return;
         }
         // Suppression is re-asserted every frame while the review is open.
         InputSuppression.Set(true);
-        bool b = SDLController.IsButtonHeld((int)SDLControllerButton.B), up = SDLController.IsButtonHeld((int)SDLControllerButton.Up);
-        bool down = SDLController.IsButtonHeld((int)SDLControllerButton.Down), left = SDLController.IsButtonHeld((int)SDLControllerButton.Left);
-        bool right = SDLController.IsButtonHeld((int)SDLControllerButton.Right), r3 = SDLController.IsButtonHeld((int)SDLControllerButton.RightStick);
+        bool b = SDLController.IsButtonHeld(SDLController.BTN_EAST), up = SDLController.IsButtonHeld(SDLController.BTN_DPAD_UP);
+        bool down = SDLController.IsButtonHeld(SDLController.BTN_DPAD_DOWN), left = SDLController.IsButtonHeld(SDLController.BTN_DPAD_LEFT);
+        bool right = SDLController.IsButtonHeld(SDLController.BTN_DPAD_RIGHT), r3 = SDLController.IsButtonHeld(SDLController.BTN_RIGHT_STICK);
         if ((l3 && !_wasL3) || (b && !_wasB)) _closing = true;
         else if (right && !_wasRight && _section == 0) { _section = 1; AnnounceSection(); }
         else if (left && !_wasLeft && _section == 1) { _section = 0; AnnounceSection(); }

@@ -247,7 +247,7 @@ internal sealed class FieldNavMenuHandler : IFrameHandler
         }
         else if (SDLController.IsAvailable && MovementGate.CanNavigate && InputSuppression.Ready)
         {
-            bool r3 = SDLController.IsButtonHeld(SDLController.BUTTON_R3);
+            bool r3 = SDLController.IsButtonHeld(SDLController.BTN_RIGHT_STICK);
             if (r3 && !_prevR3)
             {
                 Open();
@@ -307,14 +307,14 @@ internal sealed class FieldNavMenuHandler : IFrameHandler
 
     private void ProcessOpenInput()
     {
-        var r3 = SDLController.IsButtonHeld(SDLController.BUTTON_R3);
-        var b = SDLController.IsButtonHeld(SDLController.BUTTON_B);
-        var a = SDLController.IsButtonHeld(SDLController.BUTTON_A);
-        var up = SDLController.IsButtonHeld(SDLController.BUTTON_DPAD_UP);
-        var down = SDLController.IsButtonHeld(SDLController.BUTTON_DPAD_DOWN);
-        var left = SDLController.IsButtonHeld(SDLController.BUTTON_DPAD_LEFT);
-        var right = SDLController.IsButtonHeld(SDLController.BUTTON_DPAD_RIGHT);
-        var stop = SDLController.IsButtonHeld(SDLController.BUTTON_X);
+        var r3 = SDLController.IsButtonHeld(SDLController.BTN_RIGHT_STICK);
+        var b = SDLController.IsButtonHeld(SDLController.BTN_EAST);
+        var a = SDLController.IsButtonHeld(SDLController.BTN_SOUTH);
+        var up = SDLController.IsButtonHeld(SDLController.BTN_DPAD_UP);
+        var down = SDLController.IsButtonHeld(SDLController.BTN_DPAD_DOWN);
+        var left = SDLController.IsButtonHeld(SDLController.BTN_DPAD_LEFT);
+        var right = SDLController.IsButtonHeld(SDLController.BTN_DPAD_RIGHT);
+        var stop = SDLController.IsButtonHeld(SDLController.BTN_WEST);
         var r3Down = r3 && !_prevR3;
         var bDown = b && !_prevB;
         var aDown = a && !_prevA;
@@ -451,14 +451,14 @@ internal sealed class FieldNavMenuHandler : IFrameHandler
     private bool StartNavigationPrepared(Snapshot s)
     {
         // Wait until every overlay control is released before starting.
-        if (SDLController.IsButtonHeld(SDLController.BUTTON_A)
-            || SDLController.IsButtonHeld(SDLController.BUTTON_B)
-            || SDLController.IsButtonHeld(SDLController.BUTTON_X)
-            || SDLController.IsButtonHeld(SDLController.BUTTON_R3)
-            || SDLController.IsButtonHeld(SDLController.BUTTON_DPAD_UP)
-            || SDLController.IsButtonHeld(SDLController.BUTTON_DPAD_DOWN)
-            || SDLController.IsButtonHeld(SDLController.BUTTON_DPAD_LEFT)
-            || SDLController.IsButtonHeld(SDLController.BUTTON_DPAD_RIGHT))
+        if (SDLController.IsButtonHeld(SDLController.BTN_SOUTH)
+            || SDLController.IsButtonHeld(SDLController.BTN_EAST)
+            || SDLController.IsButtonHeld(SDLController.BTN_WEST)
+            || SDLController.IsButtonHeld(SDLController.BTN_RIGHT_STICK)
+            || SDLController.IsButtonHeld(SDLController.BTN_DPAD_UP)
+            || SDLController.IsButtonHeld(SDLController.BTN_DPAD_DOWN)
+            || SDLController.IsButtonHeld(SDLController.BTN_DPAD_LEFT)
+            || SDLController.IsButtonHeld(SDLController.BTN_DPAD_RIGHT))
         {
             return false;
         }

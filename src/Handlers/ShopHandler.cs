@@ -133,7 +133,7 @@ internal sealed class ShopHandler : NativeMenuHandler
     {
         base.OnFrame();
         InputInjection.ClaimL3(InputInjection.L3Owner.Shop, IsOpen);
-        var held = SDLController.IsAvailable && SDLController.IsButtonHeld(SDLController.Button.LeftStick);
+        var held = SDLController.IsAvailable && SDLController.IsButtonHeld(SDLController.BTN_LEFT_STICK);
         // Fires once on the press edge, not while the button is held.
         if (IsOpen && held && !_previousL3)
         {
