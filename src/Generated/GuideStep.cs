@@ -4,4 +4,4 @@
 
 namespace EVROTEC.Accessibility.Generated;
 
-internal readonly record struct GuideStep(int QuestId, int Step, int StepTextId, string? MapId, string? TargetName, string? AreaNameKey);
+internal readonly record struct GuideStep(int Group, int Step, int GuideGroup, string GuideFloorName, string GuideAreaName, string GuideMapName);
