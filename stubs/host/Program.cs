@@ -7,6 +7,9 @@ using EVROTEC.Host;
 string modDirectory = AppContext.BaseDirectory;
 // The process's own executable is no PE image, so the mod reads the stand-in's headers instead.
 GameImage.InitializeAt(BlankGameImage.Create());
+// Windows finds XINPUT1_4.dll among its system libraries when the mod loads it by bare name; here
+// the stand-in sits in this folder, so it is loaded from there first and the bare name finds it.
+System.Runtime.InteropServices.NativeLibrary.Load(Path.Combine(modDirectory, "XINPUT1_4.dll"));
 
 var mod = new EVROTEC.Accessibility.Program();
 mod.StartEx(new StandInLoader(modDirectory), new StandInConfig());
