@@ -148,7 +148,7 @@ internal sealed class BattleReviewMenu : IFrameHandler, IDisposable {
     }
 
     private void AnnounceSection(bool opening = false) {
-        SpeechManager.Instance?.Speak(ModText.Get(_section == 0 ? "BattleReviewAllies" : "BattleReviewTurns"));
+        SpeechManager.Instance?.Speak(ModText.Get(_section == 0 ? "BattleReviewAllies" : "BattleReviewTurns"), interrupt: true);
         AnnounceItem(true);
         if (opening) SpeechManager.Instance?.Speak(ModText.Get("BattleReviewHints"), false);
     }

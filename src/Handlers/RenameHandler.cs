@@ -149,7 +149,7 @@ internal sealed class RenameHandler : IFrameHandler, IDisposable
 
         if (!string.IsNullOrEmpty(heading))
         {
-            sm.Speak(heading);
+            sm.Speak(heading, interrupt: true);
             Logger.Log(HandlerName, "Header: " + heading);
         }
 
@@ -157,8 +157,8 @@ internal sealed class RenameHandler : IFrameHandler, IDisposable
         currentName = StripControlChars(currentName).Trim();
         if (!string.IsNullOrEmpty(currentName))
         {
-            // The name and button help use queue: false, unlike the heading.
-            sm.Speak(currentName, queue: false);
+            // The name and button help are queued behind the heading, which interrupts.
+            sm.Speak(currentName, interrupt: false);
             Logger.Log(HandlerName, "Name: " + currentName);
         }
 
@@ -172,7 +172,7 @@ internal sealed class RenameHandler : IFrameHandler, IDisposable
             $"{TextProcessor.TriangleButton} {restore}, " +
             $"{TextProcessor.ConfirmButton} {confirm}, " +
             $"{TextProcessor.CancelButton} {back}";
-        sm.Speak(buttonLine, queue: false);
+        sm.Speak(buttonLine, interrupt: false);
         Logger.Log(HandlerName, "Buttons: " + buttonLine);
     }
 
@@ -195,23 +195,23 @@ internal sealed class RenameHandler : IFrameHandler, IDisposable
 
         if (current == null)
         {
-            SpeechManager.Instance?.Speak("no text");
+            SpeechManager.Instance?.Speak("no text", interrupt: true);
         }
         else if (last == null)
         {
-            SpeechManager.Instance?.Speak(current);
+            SpeechManager.Instance?.Speak(current, interrupt: true);
         }
         else if (current.Length > last.Length && current.StartsWith(last))
         {
-            SpeechManager.Instance?.Speak(current[last.Length..]);
+            SpeechManager.Instance?.Speak(current[last.Length..], interrupt: true);
         }
         else if (current.Length < last.Length && last.StartsWith(current))
         {
-            SpeechManager.Instance?.Speak(last[current.Length..]);
+            SpeechManager.Instance?.Speak(last[current.Length..], interrupt: true);
         }
         else
         {
-            SpeechManager.Instance?.Speak(current.Length > 0 ? current : "no text");
+            SpeechManager.Instance?.Speak(current.Length > 0 ? current : "no text", interrupt: true);
         }
 
         _lastText = rawText;

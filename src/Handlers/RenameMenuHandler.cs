@@ -215,7 +215,7 @@ internal sealed class RenameMenuHandler : MenuHandler
 
     private void Speak(string text)
     {
-        SpeechManager.Instance?.Speak(text);
+        SpeechManager.Instance?.Speak(text, interrupt: true);
         Logger.Debug(Name, text);
     }
 

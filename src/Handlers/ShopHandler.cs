@@ -138,7 +138,7 @@ internal sealed class ShopHandler : NativeMenuHandler
         if (IsOpen && held && !_previousL3)
         {
             var balance = Volatile.Read(ref _balance); // публикация в Capture, не в опросе
-            if (balance.Length != 0) SpeechManager.Instance?.Speak(balance);
+            if (balance.Length != 0) SpeechManager.Instance?.Speak(balance, interrupt: true);
         }
         _previousL3 = held;
     }
