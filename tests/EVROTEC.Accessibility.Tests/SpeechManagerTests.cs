@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using EVROTEC.Accessibility.Core;
 using Xunit;
 
@@ -11,34 +10,14 @@ namespace EVROTEC.Accessibility.Tests;
 /// </summary>
 public sealed class SpeechManagerTests : IDisposable
 {
-    // The stand-in reads PRISM_OUTPUT through the C runtime, which
-    // Environment.SetEnvironmentVariable does not reach on this platform.
-    [DllImport("libc", EntryPoint = "setenv")]
-    private static extern int SetEnv(string name, string value, int overwrite);
-
-    private readonly string _output = Path.GetTempFileName();
+    private readonly Heard _heard = new();
     private readonly SpeechManager _speech;
 
-    public SpeechManagerTests()
-    {
-        // No window system here, so speech is not gated on focus.
-        Logger.Settings.SpeakOnlyWhenFocused = false;
-        Logger.Settings.SpeechEngineId = 0;
-        Logger.Settings.SpeechVoice = "";
-        Logger.Settings.SpeechRatePercent = 50;
-        Logger.Settings.SpeechVolumePercent = 100;
-        SetEnv("PRISM_OUTPUT", _output, 1);
-        // The test output folder plays the mod folder.
-        _speech = SpeechManager.Initialize(AppContext.BaseDirectory);
-    }
+    public SpeechManagerTests() => _speech = _heard.Speech;
 
-    public void Dispose()
-    {
-        _speech.Dispose();
-        File.Delete(_output);
-    }
+    public void Dispose() => _heard.Dispose();
 
-    private string[] Heard() => File.ReadAllLines(_output);
+    private string[] Heard() => File.ReadAllLines(_heard.Output);
 
     [Fact]
     public void FlushSpeaksInRequestOrderAndAnInterruptCutsWhatIsPlaying()
