@@ -84,7 +84,7 @@ namespace EVROTEC.Accessibility.Core
         internal static unsafe ExaminationZone? Treasure(nint entry, nint record, nint character)
         {
             using var scope = Memory.BeginReadScope();
-            if (_treasureYaw == 0 ||
+            if (_treasureYaw == 0 && !Memory.Fail("treasure.yawGetter") ||
                 !Memory.Read(entry, NpcRadius, out float radius, "treasure.radius") ||
                 !Memory.Read(entry, NpcAbove, out float above, "treasure.above") ||
                 !Memory.Read(entry, NpcBelow, out float below, "treasure.below"))

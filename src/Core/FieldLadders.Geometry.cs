@@ -16,7 +16,7 @@ internal static partial class FieldLadders
         height = 0;
         radius = yaw = 0;
         // The base sits in the wrapper; height and radius come from the ladder's design row.
-        if (_yaw == 0 || !Wrapper(entries, source, index, out nint wrapper, out nint record, out nint definition)
+        if (_yaw == 0 && !Memory.Fail("ladder.yawGetter") || !Wrapper(entries, source, index, out nint wrapper, out nint record, out nint definition)
             || !Memory.Read(wrapper, 0x40, out origin, "ladder.origin")
             || !Memory.Read(definition, 0x10, out radius, "ladder.radius")
             || !Memory.Read(definition, 0x14, out height, "ladder.height")) return false;
