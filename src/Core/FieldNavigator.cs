@@ -698,7 +698,7 @@ internal sealed class FieldNavigator
     {
         if (!_beepActive) { update = default; intervalSeconds = 0; return false; }
         update = new SpatialAudioEngine.SourceUpdate(
-            SpatialAudioEngine.Role.WalkBeacon, _beepX, _beepY, _beepZ);
+            SpatialAudioEngine.SoundBeep, _beepX, _beepY, _beepZ, 1f);
         intervalSeconds = _beepInterval;
         return true;
     }

@@ -123,21 +123,21 @@ internal sealed class ModSettings
         // maps to (false, 0), so a new sound type stays silent until it is given a category here.
         return soundId switch
         {
-            (int)PositionalEnumerator.SoundType.Npc => (AudioNpcsEnabled, AudioNpcsVolume),
-            (int)PositionalEnumerator.SoundType.Item => (AudioItemsEnabled, AudioItemsVolume),
-            (int)PositionalEnumerator.SoundType.LockedExit
-                or (int)PositionalEnumerator.SoundType.SciFi
-                or (int)PositionalEnumerator.SoundType.Unused3
-                or (int)PositionalEnumerator.SoundType.MovementColumn
+            SpatialAudioEngine.SoundPerson => (AudioNpcsEnabled, AudioNpcsVolume),
+            SpatialAudioEngine.SoundItem => (AudioItemsEnabled, AudioItemsVolume),
+            SpatialAudioEngine.SoundWallNorth
+                or SpatialAudioEngine.SoundWallEast
+                or SpatialAudioEngine.SoundWallSouth
+                or SpatialAudioEngine.SoundWallWest
                 => (AudioWallSonarEnabled, AudioWallSonarVolume),
-            (int)PositionalEnumerator.SoundType.PathfinderBeep => (AudioPathfinderBeepEnabled, AudioPathfinderBeepVolume),
-            (int)PositionalEnumerator.SoundType.MainObjective => (AudioMainQuestEnabled, AudioMainQuestVolume),
-            (int)PositionalEnumerator.SoundType.InvisibleItem => (AudioDestructiblesEnabled, AudioDestructiblesVolume),
-            (int)PositionalEnumerator.SoundType.NearestEnemy => (AudioEnemyDigimonEnabled, AudioEnemyDigimonVolume),
-            (int)PositionalEnumerator.SoundType.Elevator => (AudioElevatorsEnabled, AudioElevatorsVolume),
-            (int)PositionalEnumerator.SoundType.Ladders => (AudioLaddersEnabled, AudioLaddersVolume),
-            (int)PositionalEnumerator.SoundType.Transition => (AudioTransitionsEnabled, AudioTransitionsVolume),
-            (int)PositionalEnumerator.SoundType.Door => (AudioDoorsEnabled, AudioDoorsVolume),
+            SpatialAudioEngine.SoundBeep => (AudioPathfinderBeepEnabled, AudioPathfinderBeepVolume),
+            SpatialAudioEngine.SoundMainQuest => (AudioMainQuestEnabled, AudioMainQuestVolume),
+            SpatialAudioEngine.SoundDestructible => (AudioDestructiblesEnabled, AudioDestructiblesVolume),
+            SpatialAudioEngine.SoundEnemyDigimon => (AudioEnemyDigimonEnabled, AudioEnemyDigimonVolume),
+            SpatialAudioEngine.SoundElevator => (AudioElevatorsEnabled, AudioElevatorsVolume),
+            SpatialAudioEngine.SoundLadder => (AudioLaddersEnabled, AudioLaddersVolume),
+            SpatialAudioEngine.SoundTransition => (AudioTransitionsEnabled, AudioTransitionsVolume),
+            SpatialAudioEngine.SoundDoor => (AudioDoorsEnabled, AudioDoorsVolume),
             _ => (false, 0)
         };
     }
