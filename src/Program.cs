@@ -48,7 +48,6 @@ public class Program : IMod
     private BattleTargetHandler _battleTargetHandler;
     private BattleItemHandler _battleItemHandler;
     private BattleTurnHandler _battleTurnHandler;
-    private BattleDamageHandler _battleDamageHandler;
     private BattleAnalyzeHandler _battleAnalyzeHandler;
     private FieldLogHandler _fieldLogHandler;
     private DigifarmScene _digifarmScene;
@@ -168,6 +167,10 @@ public class Program : IMod
             _dx11Hook?.RegisterHandler(_characterSelectHandler);
         else
             Logger.Log("Mod", "WARNING: Character select handler failed — the ADAMAS cards will be silent");
+
+        _blackGatomonHandler = BlackGatomonHandler.Initialize(hooks);
+        if (_blackGatomonHandler == null)
+            Logger.Log("Mod", "WARNING: flee suppression unavailable — the flee setting will have no effect");
 
         // The field frame callbacks below rely on MovementGate.FieldSceneGlobal, so MovementGate
         // must be initialized before them.
@@ -529,7 +532,6 @@ public class Program : IMod
         _digifarmScene?.Dispose();
         _fieldLogHandler?.Dispose();
         _battleAnalyzeHandler?.Dispose();
-        _battleDamageHandler?.Dispose();
         _battleTurnHandler?.Dispose();
         _battleItemHandler?.Dispose();
         _battleTargetHandler?.Dispose();

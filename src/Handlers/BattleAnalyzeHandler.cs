@@ -36,13 +36,13 @@ internal sealed class BattleAnalyzeHandler : IFrameHandler, IDisposable
 {
     private const string Tag = "BattleAnalyze";
 
-    private const string SIG_OPEN =
+    internal const string SIG_OPEN =
         "48 89 5C 24 18 55 56 57 41 54 41 55 41 56 41 57 " +
         "48 8D 6C 24 C0 48 81 EC 40 01 00 00 48 8B 05 D5 " +
         "1E 4E 01 48 33 C4 48 89 45 30 41 0F B6 F8 4C 8B " +
         "FA 48 8B D9";
 
-    private const string SIG_DATA_REFRESH =
+    internal const string SIG_DATA_REFRESH =
         "48 89 5C 24 18 55 56 57 41 54 41 55 41 56 41 57 " +
         "48 8D 6C 24 D9 48 81 EC 00 01 00 00 48 8B 05 25 " +
         "EC 4D 01 48 33 C4 48 89 45 17 45 0F B6 E8 4C 8B " +
