@@ -1,0 +1,100 @@
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text;
+using EVROTEC.Accessibility.Core;
+using EVROTEC.Accessibility.Handlers;
+using Xunit;
+
+namespace EVROTEC.Accessibility.Tests;
+
+public sealed class BattleAnalyzeTests : IDisposable
+{
+    private readonly List<nint> _blocks = [];
+
+    public BattleAnalyzeTests() => Logger.Settings.SpeakOnlyWhenFocused = false;
+
+    public void Dispose()
+    {
+        foreach (nint block in _blocks) Marshal.FreeHGlobal(block);
+    }
+
+    private unsafe nint Block(int size)
+    {
+        nint block = Marshal.AllocHGlobal(size);
+        new Span<byte>((void*)block, size).Clear();
+        _blocks.Add(block);
+        return block;
+    }
+
+    [Fact]
+    public void PanelReadsTheOpenedUnitsScanRateVitalsAndStats()
+    {
+        // The unit: vtable 0 (the battle unit class is unresolved here), name at 482, and the
+        // status block from 232 that the panel's open routine receives.
+        nint unit = Block(1400);
+        Marshal.Copy(Encoding.ASCII.GetBytes("Testmon\0"), 0, unit + 482, 8);
+        nint row = unit + 232;
+        Marshal.WriteInt32(row, 0, 5);
+        Marshal.WriteInt32(row, 24, 120);
+        Marshal.WriteInt32(row, 364, 23);
+        Marshal.WriteInt32(row, 632, 300);
+        for (int stat = 0; stat < 5; stat++) Marshal.WriteInt32(row, 640 + stat * 4, 51 + stat);
+        nint panel = Block(0x200);
+        Marshal.WriteInt32(panel, 0x154, 40);
+        var menu = new BattleAnalyzeMenu();
+
+        Assert.Equal("", menu.Describe(panel));
+        menu.Opened(panel, row);
+        string text = menu.Describe(panel);
+
+        Assert.StartsWith("Testmon", text);
+        foreach (string value in new[] { " 23", " 40%", "120", "300", " 51", " 52", " 53", " 54", " 55" })
+            Assert.Contains(value, text);
+    }
+
+    [Fact]
+    public void FleeTriggerIsSuppressedOnlyWithTheSettingOn()
+    {
+        // Map h0301 (30301) published by two agreeing samples of the game data's map fields.
+        nint mapData = Block(0x200);
+        Marshal.WriteInt32(mapData, 0x1f0, 301);
+        Marshal.WriteByte(mapData, 0x1f4, (byte)'h');
+        nint gameData = Block(0x48);
+        Marshal.WriteIntPtr(gameData, 0x40, mapData);
+        nint slot = Block(8);
+        Marshal.WriteIntPtr(slot, gameData);
+        typeof(CurrentMap).GetField("_singletonSlot", BindingFlags.NonPublic | BindingFlags.Static)!
+            .SetValue(null, (nuint)slot);
+        CurrentMap.Sample();
+        CurrentMap.Sample();
+        Assert.Equal(30301, CurrentMap.Id);
+
+        nint callback = Block(16);
+        Marshal.Copy(Encoding.ASCII.GetBytes("OnTriggerEnter\0"), 0, callback, 15);
+        // One 96-byte argument whose value string (inline, length 8) sits 56 bytes in.
+        nint element = Block(96);
+        Marshal.Copy(Encoding.ASCII.GetBytes("evt_0008"), 0, element + 56, 8);
+        Marshal.WriteInt64(element, 56 + 16, 8);
+        Marshal.WriteInt64(element, 56 + 24, 15);
+        nint args = Block(16);
+        Marshal.WriteIntPtr(args, 0, element);
+        Marshal.WriteIntPtr(args, 8, element + 96);
+        var handler = new BlackGatomonHandler();
+        MethodInfo decide = typeof(BlackGatomonHandler).GetMethod("ShouldSuppress", BindingFlags.NonPublic | BindingFlags.Instance)!;
+
+        try
+        {
+            Logger.Settings.BlackGatomonFleeDisabled = true;
+            Assert.True((bool)decide.Invoke(handler, [callback, args])!);
+            Logger.Settings.BlackGatomonFleeDisabled = false;
+            Assert.False((bool)decide.Invoke(handler, [callback, args])!);
+        }
+        finally
+        {
+            Logger.Settings.BlackGatomonFleeDisabled = false;
+            typeof(CurrentMap).GetField("_singletonSlot", BindingFlags.NonPublic | BindingFlags.Static)!
+                .SetValue(null, (nuint)0);
+            CurrentMap.Sample();
+        }
+    }
+}
