@@ -133,12 +133,12 @@ internal sealed class ShopHandler : NativeMenuHandler
     {
         base.OnFrame();
         InputInjection.ClaimL3(InputInjection.L3Owner.Shop, IsOpen);
-        var held = SDLController.IsAvailable && SDLController.IsButtonHeld(SDLController.Button.LeftStick);
+        var held = SDLController.IsAvailable && SDLController.IsButtonHeld(SDLController.BTN_LEFT_STICK);
         // Fires once on the press edge, not while the button is held.
         if (IsOpen && held && !_previousL3)
         {
             var balance = Volatile.Read(ref _balance); // публикация в Capture, не в опросе
-            if (balance.Length != 0) SpeechManager.Instance?.Speak(balance);
+            if (balance.Length != 0) SpeechManager.Instance?.Speak(balance, interrupt: true);
         }
         _previousL3 = held;
     }
