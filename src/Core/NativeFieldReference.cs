@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Numerics;
 
 namespace EVROTEC.Accessibility.Core;
 
@@ -39,6 +40,39 @@ internal static class NativeFieldReference
         // Only locator and map references are expected here; any other known kind is a failure.
         if (info.Kind is not Kind.Map) return Memory.Fail("static.referenceFamily");
         return Memory.Read(data, 48, out byte active, "static.mapActive") && active is not 0;
+    }
+
+    /// <summary>
+    /// Reads a reference through its own class's getters: slot 1 the position, slot 6 the
+    /// character (0 for a static landmark) and, when asked, slot 28 the map icon, which makes it a
+    /// theater when it is the theater icon. Theater stays null when the kind or its icon cannot be
+    /// decided, and is not decided without theaterCheck.
+    /// </summary>
+    internal static unsafe bool Read(nint reference, bool theaterCheck, out Vector3 position, out nuint character, out bool? theater)
+    {
+        position = default;
+        character = 0;
+        theater = null;
+        if (!Memory.Read(reference, 0, out nuint type, "read.referenceType")) return false;
+        // Only the resolved kinds are called into; any other vftable is not known to have these
+        // slots.
+        if (!Types.ContainsKey(type)) return Memory.Fail("read.referenceFamily");
+        if (theaterCheck)
+        {
+            // The icon getter searches the icon system's tree by the reference's handle, so the
+            // tree is checked before the game walks it.
+            if (!IconOwner(reference, 16, 24) || !Memory.Read((nint)type, 28 * 8, out nuint icon, "read.iconSlot")) return false;
+            theater = ((delegate* unmanaged<nint, int>)icon)(reference) == FieldIcons.Theater;
+        }
+        if (!Memory.Read((nint)type, 1 * 8, out nuint locate, "read.positionSlot") ||
+            !Memory.Read((nint)type, 6 * 8, out nuint owner, "read.characterSlot")) return false;
+        Vector3 point;
+        // The position comes back through the hidden result pointer of a returned vector.
+        if (((delegate* unmanaged<nint, Vector3*, Vector3*>)locate)(reference, &point) == null) return Memory.Fail("read.position");
+        if (!float.IsFinite(point.LengthSquared())) return Memory.Fail("read.positionFinite");
+        position = point;
+        character = ((delegate* unmanaged<nint, nuint>)owner)(reference);
+        return true;
     }
 
     private static unsafe bool IconOwner(nint source, int ownerOffset, int handleOffset)

@@ -1,4 +1,5 @@
 using System.Numerics;
+using System.Text;
 
 namespace EVROTEC.Accessibility.Core;
 
@@ -72,6 +73,118 @@ internal static class NativeQuestRoute
         _resolved = new[] { _axis, _world, _special, _requestTheater, _allowTheater,
             _theater, _formatMap, _nextMap, _exits, _destroyVector, _destroyString }.All(fn => fn > 0);
         return _resolved || Memory.Fail("anchors.incomplete");
+    }
+
+    /// <summary>
+    /// Routes one active guide group. The time axis picks the guide's time row; a row whose
+    /// locator is on this map is the destination itself. Toward another map the guide goes
+    /// through the theater when it requests it here, the map allows it and the target lies on the
+    /// Theater route; otherwise a Special route names this map's exits, and failing that the
+    /// exits toward the next map on the way do.
+    /// </summary>
+    internal static unsafe void Read(nint map, nint gameData, nint guideRow, int guide, List<FieldQuestGuide.Destination> into)
+    {
+        if (!_resolved) { Memory.Fail("anchors.unresolved"); return; }
+        string current = CurrentMap.Name ?? "";
+        // The one guide whose target lives in the map script is answered by the script alone.
+        int start = into.Count;
+        ReadScriptObjective(guide, into);
+        if (into.Count != start || !ValidateGuide(guideRow)) return;
+        int row = ((delegate* unmanaged<nint, nint, int>)_axis)(gameData, guideRow);
+        // Only a change of time row on a map owner is logged.
+        if (Logger.IsDebugEnabled && _lastAxis != (row, map))
+        {
+            _lastAxis = (row, map);
+            Logger.Debug("QuestRoute", $"map={current}, time row={row}");
+        }
+        if (row is < 0 or > 15 || !Memory.Read(guideRow, 8 + row * 8, out nint time, "guide.timeRow") || time == 0)
+        {
+            Report(guide, current, "no time row");
+            return;
+        }
+        if (((delegate* unmanaged<nint, nint, byte>)_world)(gameData, time) == 0)
+        {
+            Report(guide, current, "time row not eligible");
+            return;
+        }
+        // A time row is the locator, an optional map, then the marker kind and radius.
+        if (Name(time, 0) is not { } locator || !Memory.Read(time, 16, out int kind, "guide.kind") ||
+            !Memory.Read(time, 20, out int radius, "guide.radius"))
+        {
+            Report(guide, current, "no locator");
+            return;
+        }
+        string? target = Name(time, 8);
+        if (target is null || target == current)
+        {
+            into.Add(new FieldQuestGuide.Destination(locator, kind, radius, guide, 0));
+            Report(guide, current, "locator " + locator);
+            return;
+        }
+        if (!MapName(target))
+        {
+            Report(guide, current, "unknown map " + target);
+            return;
+        }
+        // The route functions take the game's own map names, so this map is named by its
+        // formatter; a name it does not own is left alone rather than freed.
+        byte* here = stackalloc byte[32];
+        ((delegate* unmanaged<byte*, int, byte*>)_formatMap)(here, CurrentMap.Id);
+        if (!OwnedString((nint)here)) { Memory.Fail("route.mapName"); return; }
+        byte[] text = Encoding.UTF8.GetBytes(target + "\0");
+        fixed (byte* to = text)
+        {
+            if (((delegate* unmanaged<nint, byte*, byte>)_requestTheater)(guideRow, here) != 0 &&
+                ((delegate* unmanaged<nint, byte*, byte>)_allowTheater)(guideRow, here) != 0 &&
+                ((delegate* unmanaged<byte*, byte*, byte>)_theater)(here, to) != 0)
+                Theaters(map, guide, current, into);
+            else
+            {
+                byte* exits = stackalloc byte[24];
+                ((delegate* unmanaged<byte*, byte*, byte*, byte*>)_special)(exits, here, to);
+                // An empty Special route leaves the way to the next map.
+                if (*(nint*)exits == 0)
+                {
+                    byte* next = stackalloc byte[32];
+                    ((delegate* unmanaged<byte*, byte*, byte*, byte*>)_nextMap)(next, here, to);
+                    if (!OwnedString((nint)next)) Memory.Fail("route.nextMap");
+                    else
+                    {
+                        ((delegate* unmanaged<byte*, byte*, byte*, byte*>)_exits)(exits, here, next);
+                        ((delegate* unmanaged<byte*, void>)_destroyString)(next);
+                    }
+                }
+                Exits(exits, guide, current, target, into);
+            }
+        }
+        ((delegate* unmanaged<byte*, void>)_destroyString)(here);
+    }
+
+    /// <summary>Every theater of the map is a destination that is already resolved.</summary>
+    private static void Theaters(nint map, int guide, string current, List<FieldQuestGuide.Destination> into)
+    {
+        var theaters = new List<FieldMapMarkers.Objective>();
+        if (!FieldMapMarkers.ReadTheaterDestinations(map, theaters, out bool exists))
+        {
+            Report(guide, current, "theaters unreadable");
+            return;
+        }
+        for (int i = 0; i < theaters.Count; i++)
+            into.Add(new FieldQuestGuide.Destination(theaters[i].LocatorName, 0, 0, guide, i, theaters[i]));
+        Report(guide, current, exists ? "theater route" : "no theater on this map");
+    }
+
+    /// <summary>Each exit name in the native string vector is a destination; the vector is then freed.</summary>
+    private static unsafe void Exits(byte* exits, int guide, string current, string target, List<FieldQuestGuide.Destination> into)
+    {
+        // A vector that does not look owned is left alone rather than freed.
+        if (!OwnedVector((nint)exits)) { Memory.Fail("route.exits"); return; }
+        int ordinal = 0;
+        for (nint entry = *(nint*)exits; entry < *(nint*)(exits + 8); entry += 32)
+            if (Memory.StdString(entry) is { Length: > 0 } name)
+                into.Add(new FieldQuestGuide.Destination(name, 0, 0, guide, ordinal++));
+        ((delegate* unmanaged<byte*, void>)_destroyVector)(exits);
+        Report(guide, current, ordinal == 0 ? "no exit toward " + target : "exits toward " + target);
     }
     private static bool Has(uint fn, params uint[] fields) => fields.All(f => GameImage.FunctionContainsDword(fn, f));
 
