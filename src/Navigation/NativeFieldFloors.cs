@@ -54,6 +54,69 @@ namespace EVROTEC.Accessibility.Navigation
 		internal bool IsPreparing => CurrentMap.Id == 20905 && (_captured is not { } captured || captured.Epoch != FieldReady.ReadyEpoch ||
 			captured.Control != MovementGate.ControlEpoch);
 
+		/// <summary>
+		/// Registers the map's scenery floors with the navigation container as native floor
+		/// sources and builds the walkway over them, once per field load and control epoch;
+		/// attempts that cannot read the field yet are retried at most once a second.
+		/// </summary>
+		internal unsafe void Update(nint navContainer)
+		{
+			if (CurrentMap.Id != 20905 || !FieldReady.IsReady || navContainer == 0) { return; }
+			if (_captured is { Captured: true } done && done.Epoch == FieldReady.ReadyEpoch &&
+				done.Control == MovementGate.ControlEpoch && _container == navContainer) { return; }
+			long now = Environment.TickCount64;
+			if (now < _retry) { return; }
+			_retry = now + 1000;
+			var epoch = (FieldReady.ReadyEpoch, MovementGate.ControlEpoch);
+			// Without the native registration there is nothing to wait for: preparation ends
+			// with nothing captured.
+			if (!Resolve()) { _captured = (epoch.ReadyEpoch, epoch.ControlEpoch, false); return; }
+			// Sources of an earlier container went with its field; freeing them could still race
+			// a native reader, so those few blocks are left.
+			if (_container != navContainer) { _sources.Clear(); _container = navContainer; }
+			if (!Memory.Pointer((nint)MovementGate.FieldSceneGlobal, 0, out var scene, "floors.scene") ||
+				!Memory.Pointer(scene, 0xD28, out var field, "floors.field") ||
+				FieldDestructibles.ReadNamedGimmicks((nuint)field) is not { } named) { return; }
+			// Scenery floors are the named gimmicks' collision meshes that no character has
+			// registered with navigation itself (navigation mode 0).
+			var surfaces = new Dictionary<string, FieldLiftPlatform>();
+			foreach (var (name, gimmick) in named)
+			{
+				if (gimmick is not { } item || !Memory.Pointer((nint)item.Record, 0x10, out var character, "floors.character") ||
+					!Memory.Read(character, 1320, out int navMode, "floors.navMode") || navMode != 0) { continue; }
+				if (FieldLiftPlatform.ReadScenery((nuint)character) is { } surface) { surfaces[name] = surface; }
+			}
+			var add = (delegate* unmanaged<nint, nint, void>)_add;
+			var remove = (delegate* unmanaged<nint, nint, void>)_remove;
+			// A surface that is gone or changed is withdrawn before its block is freed.
+			foreach (var (name, source) in _sources.ToArray())
+			{
+				if (surfaces.TryGetValue(name, out var surface) && surface == source.Surface) { continue; }
+				remove(navContainer, source.Key);
+				source.Dispose();
+				_sources.Remove(name);
+			}
+			foreach (var (name, surface) in surfaces)
+			{
+				if (_sources.ContainsKey(name)) { continue; }
+				var source = new Source(surface);
+				source.Allocate();
+				add(navContainer, source.Key);
+				_sources.Add(name, source);
+			}
+			// The registry must now hold every source under its key.
+			bool registered = Registry(navContainer, out var registry);
+			foreach (var source in _sources.Values)
+			{
+				source.Registered = registry.GetValueOrDefault(source.Key);
+				registered &= source.Registered != 0;
+			}
+			if (!registered) { Memory.Fail("sources.unregistered"); }
+			_walkway = new BridgeWalkway(_sources.Values.Select(source => source.Surface));
+			_captured = (epoch.ReadyEpoch, epoch.ControlEpoch, registered);
+			Logger.Debug("NavFloors", $"{_sources.Count} scenery floors registered={registered}, walkway empty={_walkway.IsEmpty}");
+		}
+
 		private static bool Resolve()
 		{
 			// Resolution is attempted once only; a failure stays cached, and registration is

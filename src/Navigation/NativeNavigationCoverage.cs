@@ -106,6 +106,182 @@ internal sealed class NativeNavigationCoverage
         return true;
     }
 
+    /// Keeps the game's lazily built tiles complete where coverage was required: records the mesh's
+    /// tile grid and the geometry's bounds, then checks the requested goals' cells before the whole
+    /// geometry in rings around the player, scheduling each cell that has no tile and is not queued.
+    internal unsafe void Update(nint navContainer, nint mesh, Vector3 origin, Func<bool> canContinue)
+    {
+        _origin = origin;
+        if (navContainer == 0 || mesh == 0) { _valid = false; return; }
+        var identity = (navContainer, mesh, FieldReady.ReadyEpoch);
+        if (identity != _identity)
+        {
+            // Another container, mesh or field load drops everything known about the old one.
+            _identity = identity;
+            _checked.Clear(); _pending.Clear(); _goals.Clear(); _approaches.Clear();
+            _builds.Clear(); _buildPriorities.Clear();
+            _bounds = null; _backgroundCells = null; _size = default;
+            _wholeGeometry = _requested = _building = _reportedComplete = false;
+            _submitted = _buildPasses = 0;
+        }
+        _valid = ValidateSources(navContainer) && ValidateBuild(navContainer);
+        if (!_valid) return;
+        if (_bounds == null)
+        {
+            // Cells are the mesh's tiles: its origin at +36, tile width and depth at +48 and +52.
+            // The bounds enclose the merged source vertices, which ValidateSources found readable.
+            if (!Memory.Read(mesh, 36, out _grid, "mesh.origin") ||
+                !Memory.Read(mesh, 48, out float width, "mesh.tileWidth") ||
+                !Memory.Read(mesh, 52, out float depth, "mesh.tileDepth") ||
+                !Memory.Read(navContainer, 352, out int count, "source.vertexCount") ||
+                !Memory.Pointer(navContainer, 360, out nint buffer, "source.vertices")) { _valid = false; return; }
+            var vertices = new ReadOnlySpan<Vector3>((void*)buffer, count);
+            Vector3 minimum = vertices[0], maximum = vertices[0];
+            foreach (var vertex in vertices) { minimum = Vector3.Min(minimum, vertex); maximum = Vector3.Max(maximum, vertex); }
+            _size = new(width, depth);
+            if (!TryBounds(minimum, maximum, _grid, _size, out var bounds))
+            {
+                _valid = Memory.Fail("geometry.bounds");
+                return;
+            }
+            _bounds = bounds;
+        }
+        // Nothing is built until a caller has required coverage.
+        if (_requested) Schedule(_bounds.Value, Cell(origin), canContinue);
+        _building = _builds.Count > 0 || _pending.Count > 0;
+    }
+
+    /// Submits scheduled cells to the native build queue, best priority first, within the budget,
+    /// then runs a native rebuild pass while any submitted cell is still outstanding.
+    internal unsafe void Advance(Func<bool> canContinue, double budgetMs)
+    {
+        if (!_valid) return;
+        long started = System.Diagnostics.Stopwatch.GetTimestamp();
+        int submitted = 0;
+        while (canContinue() && System.Diagnostics.Stopwatch.GetElapsedTime(started).TotalMilliseconds < budgetMs &&
+            _builds.TryDequeue(out var cell, out var priority))
+        {
+            // A cell scheduled again with a better priority leaves a stale entry behind.
+            if (!_buildPriorities.TryGetValue(cell, out var best) || best != priority) continue;
+            _buildPriorities.Remove(cell);
+            if (_checked.Contains(cell) || _pending.Contains(cell)) continue;
+            // Queue keys hold X in the low 32 bits and Z in the high 32 bits.
+            ((delegate* unmanaged<nint, long, void>)_queueCell)(_identity.AllGeometry, (uint)cell.X | (long)cell.Z << 32);
+            _pending.Add(cell);
+            submitted++;
+        }
+        if (submitted > 0)
+        {
+            _submitted += submitted;
+            _lastProgress = Environment.TickCount64;
+            Logger.Debug("NavCoverage", $"{submitted} missing cells queued, {_builds.Count} waiting");
+        }
+        if (_pending.Count > 0)
+        {
+            ((delegate* unmanaged<nint, void>)_rebuild)(_identity.AllGeometry);
+            _buildPasses++;
+            Collect();
+        }
+        _building = _builds.Count > 0 || _pending.Count > 0;
+    }
+
+    private (int X, int Z) Cell(Vector3 point) =>
+        ((int)MathF.Floor((point.X - _grid.X) / _size.X), (int)MathF.Floor((point.Z - _grid.Z) / _size.Y));
+
+    private void Schedule((int MinX, int MinZ, int MaxX, int MaxZ) bounds, (int X, int Z) player, Func<bool> canContinue)
+    {
+        if (!Collect()) return;
+        // Goals rank in request order: a destination's corridor from the player, or a region's
+        // cells in rings around its centre.
+        for (int rank = 0; rank < _approaches.Count; rank++)
+        {
+            var approach = _approaches[rank];
+            if (approach.Expanded) continue;
+            var goal = Cell(approach.Destination);
+            approach.Cells ??= (approach.Region is { } region ? Cells(region, goal.X, goal.Z)
+                : PriorityCells(bounds, player.X, player.Z, goal.X, goal.Z)).GetEnumerator();
+            while (true)
+            {
+                if (!canContinue()) return;
+                if (!approach.Cells.MoveNext()) { approach.Expanded = true; break; }
+                if (!Check(approach.Cells.Current, rank, goal)) return;
+            }
+        }
+        // Finished approaches leave once nothing scheduled is outstanding.
+        if (_builds.Count == 0 && _pending.Count == 0) _approaches.RemoveAll(approach => approach.Expanded);
+        if (_wholeGeometry) return;
+        // The rest of the geometry ranks last, nearest the player first.
+        _backgroundCells ??= Cells(bounds, player.X, player.Z).GetEnumerator();
+        while (true)
+        {
+            if (!canContinue()) return;
+            if (!_backgroundCells.MoveNext()) break;
+            if (!Check(_backgroundCells.Current, int.MaxValue, player)) return;
+        }
+        _wholeGeometry = _builds.Count == 0 && _pending.Count == 0;
+    }
+
+    /// False when the native queue could not be read.
+    private unsafe bool Check((int X, int Z) cell, int rank, (int X, int Z) goal)
+    {
+        if (_checked.Contains(cell) || _pending.Contains(cell)) return true;
+        if (((delegate* unmanaged<nint, int, int, int, nint>)_tileAt)(_identity.MergedMesh, cell.X, cell.Z, 0) != 0)
+        {
+            _checked.Add(cell);
+            return true;
+        }
+        if (!Queued(cell, out bool queued)) return false;
+        // A cell the game queued itself is only waited for.
+        if (queued)
+        {
+            if (_pending.Count == 0) _lastProgress = Environment.TickCount64;
+            _pending.Add(cell);
+            return true;
+        }
+        float dx = cell.X - goal.X, dz = cell.Z - goal.Z;
+        var priority = (rank, MathF.Sqrt(dx * dx + dz * dz), _buildOrder++);
+        // A cell already scheduled keeps the better of its two priorities.
+        if (_buildPriorities.TryGetValue(cell, out var old) && old.CompareTo(priority) <= 0) return true;
+        _buildPriorities[cell] = priority;
+        _builds.Enqueue(cell, priority);
+        return true;
+    }
+
+    /// Whether either native build vector holds the cell; false when one could not be read.
+    private bool Queued((int X, int Z) cell, out bool queued)
+    {
+        queued = false;
+        foreach (int offset in new[] { 416, 480 })
+        {
+            if (!Memory.Vector(_identity.AllGeometry, offset, 8, 1048576, out nint begin, out int count,
+                    $"vector.{offset:X}") || !TryQueued(begin, count, cell, out queued)) return false;
+            if (queued) return true;
+        }
+        return true;
+    }
+
+    /// Moves outstanding cells that have left the native queue, built with or without a tile, to
+    /// the checked set; false when the queue could not be read.
+    private bool Collect()
+    {
+        foreach (var cell in _pending.ToArray())
+        {
+            if (!Queued(cell, out bool queued)) return false;
+            if (queued) continue;
+            _pending.Remove(cell);
+            _checked.Add(cell);
+            _lastProgress = Environment.TickCount64;
+        }
+        // Cells stuck for 10 s are given up, so a required coverage never waits on them forever.
+        if (_pending.Count > 0 && Environment.TickCount64 - _lastProgress > 10000)
+        {
+            Memory.Fail("build.stalled");
+            _checked.UnionWith(_pending);
+            _pending.Clear();
+        }
+        return true;
+    }
+
     /// Validates the vertex, triangle and chunk-tree arrays of a native source container.
     private static bool ValidateSources(nint container)
     {

@@ -43,7 +43,7 @@ internal sealed class NativeReadScope
 	/// </summary>
 	private struct Region { public nuint Start, Allocation; public uint AllocationProtect; public nuint Size; public uint State, Protect, Type; }
 	internal Dictionary<(nuint mesh, nuint filter, bool movement),
-		NativePlayerFilter.Snapshot> PlayerFilters;
+		NativePlayerFilter.Snapshot> PlayerFilters = new();
 	internal HashSet<nuint> PassableWrappers;
 	internal (nint scene, FieldMapMarkers.Objective[] objectives)? MainQuest;
 }
