@@ -49,6 +49,8 @@ internal sealed unsafe class NativePlayerFilter : IDisposable
 		nint context = *(nint*)(filter + 272), container = *(nint*)(filter + 288);
 		if (context == 0) return null;
 		var scope = SafeMemory.CurrentReadScope;
+		// An unreadable mesh only keys the snapshot under zero; the container's own check follows
+		// in the search that uses the filter.
 		Memory.Read(container, 168, out nint mesh, "container.mesh");
 		var key = ((nuint)mesh, (nuint)container, movement);
 		if (scope == null || !scope.PlayerFilters.TryGetValue(key, out var snapshot))
@@ -100,7 +102,9 @@ internal sealed unsafe class NativePlayerFilter : IDisposable
 		internal static Snapshot Read(nint context, bool movement)
 		{
 			var invalid = new Snapshot();
-			// The player context is a collision wrapper whose body names it back.
+			// The player context is a collision wrapper whose body names it back. A body's
+			// broadphase proxy holds the 16-bit filter group and mask at +8 and +10 and its id at
+			// +24.
 			if (!Memory.Pointer(context, 8, out nint player, "context.body") ||
 				!Memory.Read(player, 0x108, out nint owner, "context.owner") || owner != context ||
 				!Memory.Pointer(player, 0xC8, out nint playerProxy, "context.proxy") ||
