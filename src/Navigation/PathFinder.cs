@@ -1483,7 +1483,7 @@ internal sealed partial class PathFinder
             // A transition target reached through a trigger needs only one capsule step from the
             // route end to the zone; that step costs one from the step budget.
             if (target.CanApproach(zoneCentre)) {
-                var zoneApproach = target.ApproachPath(surface, new(zoneCentre));
+                var zoneApproach = target.ApproachPath(surface, [zoneCentre]);
                 var opening = zoneApproach[^1];
                 search.RemainingSteps--;
                 if (step.CanCross(surface, opening)) {
