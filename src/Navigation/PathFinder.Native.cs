@@ -154,10 +154,12 @@ internal sealed partial class PathFinder
         if (recovery != null) {
             // A capture records every polygon the search reached; a landing recovery that fell
             // short sets them all aside, since any start among them ends the same way, and offers
-            // the nearest other polygon as the next start.
+            // the nearest other polygon as the next start. Its own start is set aside too, so
+            // each retry moves on even when the node pool cannot be read.
             if (recovery.CaptureOnly || partial)
                 foreach (var (reached, _) in NativeReachability.Nodes(nodePool))
                     recovery.Excluded.Add(reached);
+            if (!recovery.CaptureOnly && partial) recovery.Excluded.Add(startRef);
             if (!recovery.CaptureOnly && partial && recovery.RemainingIterations > 0
                 && NativeReachableGoal.Nearest([.. recovery.Excluded.Order()], true,
                        _findNearestPolyAddr, query, filter, new Vector3(sx, sy, sz),
@@ -190,7 +192,7 @@ internal sealed partial class PathFinder
             waypoints.Add(new PathWaypoint {
                 X = corner.X, Y = corner.Y, Z = corner.Z,
                 DistanceFromPrevious = Vector3.Distance(previous, corner),
-                Direction = Compass.Direction(corner.X - previous.X, corner.Z - previous.Z)
+                Direction = GetCompassDirection(corner.X - previous.X, corner.Z - previous.Z)
             });
             previous = corner;
         }
