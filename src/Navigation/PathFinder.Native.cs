@@ -101,10 +101,8 @@ internal sealed partial class PathFinder
         byte* filter = (byte*)EnsureSlicedFilterBuffer();
         if (filter == null) return null;
         BuildFilter(filter, playerCtx, container);
-        // Without a player context the search runs without the player's registered collisions.
-        using var playerFilter = playerCtx == nint.Zero
-            ? null
-            : NativePlayerFilter.Open(filter, false, allowDestructibles);
+        // Without a player context there is no view: the search runs without registered collisions.
+        using var playerFilter = NativePlayerFilter.Open(filter, false, allowDestructibles);
         if (playerFilter is { Valid: false }) return null;
 
         ulong startRef;
