@@ -306,21 +306,22 @@ public sealed class SpatialAudioEngine : IDisposable
     /// <summary>
     /// Updates a sound source's position and state.
     /// </summary>
-    public void SetSource(int slot, int soundId, float worldX, float worldY, float worldZ, float volume)
+    public void SetSource(int slot, int soundId, float worldX, float worldY, float worldZ, float volume, ulong voiceId = 0)
     {
         if (slot < 0 || slot >= MaxSources) return;
         if (soundId < 0 || soundId >= SoundCount) return;
 
         lock (_lock)
         {
-            // IntervalSamples and VoiceId are left as they were, so an interval set earlier
-            // persists across position updates.
+            // IntervalSamples is left as it was, so an interval set earlier persists across
+            // position updates.
             _sources[slot].Active = true;
             _sources[slot].SoundId = soundId;
             _sources[slot].WorldX = worldX;
             _sources[slot].WorldY = worldY;
             _sources[slot].WorldZ = worldZ;
             _sources[slot].Volume = volume;
+            _sources[slot].VoiceId = voiceId;
         }
 
         _updatedThisFrame[slot] = true;
@@ -371,6 +372,8 @@ public sealed class SpatialAudioEngine : IDisposable
     {
         lock (_lock)
         {
+            // A completed frame is what keeps the feed fresh for SilenceIfStale.
+            _lastSubmitMs = Environment.TickCount64;
             for (int i = 0; i < MaxSources; i++)
             {
                 // Any slot not refreshed between BeginFrame and EndFrame is turned off and fades

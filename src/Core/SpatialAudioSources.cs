@@ -21,6 +21,46 @@ internal sealed class SpatialAudioSources
     /// </summary>
     internal void Clear() => Array.Clear(_owners);
 
+    /// <summary>
+    /// Gives each candidate a slot and voice id in <paramref name="assigned"/>, index for index. A
+    /// candidate whose entity and sound already own a slot keeps that slot and its voice id; the
+    /// others take the slots left over, each with a new id. A slot no candidate kept is freed.
+    /// At most twenty candidates, one per slot.
+    /// </summary>
+    internal void Assign(ReadOnlySpan<Candidate> candidates, Span<(int Slot, ulong VoiceId)> assigned)
+    {
+        Span<bool> taken = stackalloc bool[_owners.Length];
+        for (int i = 0; i < candidates.Length; i++)
+        {
+            assigned[i] = (-1, 0);
+            for (int slot = 0; slot < _owners.Length; slot++)
+            {
+                Owner owner = _owners[slot];
+                // VoiceId 0 marks a free slot; each owner is matched once, so two candidates of one
+                // entity and sound (for example two landmarks without a character) keep two voices.
+                if (taken[slot] || owner.VoiceId == 0 || owner.Entity != candidates[i].Entity
+                    || owner.Sound != candidates[i].Sound) continue;
+                taken[slot] = true;
+                assigned[i] = (slot, owner.VoiceId);
+                break;
+            }
+        }
+
+        // Freed first, so a new candidate may take a slot whose owner left this frame.
+        for (int slot = 0; slot < _owners.Length; slot++)
+            if (!taken[slot]) _owners[slot] = default;
+
+        int free = 0;
+        for (int i = 0; i < candidates.Length; i++)
+        {
+            if (assigned[i].Slot >= 0) continue;
+            while (taken[free]) free++;
+            taken[free] = true;
+            _owners[free] = new Owner(candidates[i].Entity, candidates[i].Sound, ++_nextVoiceId);
+            assigned[i] = (free, _owners[free].VoiceId);
+        }
+    }
+
     /// <param name="VoiceId">
     /// A key for tracking a voice apart from its index in the table.
     /// </param>

@@ -50,7 +50,8 @@ internal sealed partial class FieldAudioHandler : IFrameHandler
             return null;
         }
         FieldAudioHandler handler = new(audio, fieldGlobal);
-        // The field frame callback is registered with MaxEntities as its limit.
+        // The second argument is the callback order, not a limit: MaxEntities (20) runs this after
+        // the navigator's callback (10), so the beep it reads is this frame's.
         MovementGate.AddFieldFrameCallback(handler.OnFieldFrameGameThread, MaxEntities);
         Logger.Log(Tag, $"installed: fieldGlobal=0x{fieldGlobal:X16}");
 
