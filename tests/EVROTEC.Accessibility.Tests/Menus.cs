@@ -95,7 +95,7 @@ internal static class Menus
     /// </summary>
     public static nint List(this Native native, int index, int count, params nint[] payloads)
     {
-        nint component = native.Block(0xA0), controller = native.Block(0x28), entries = native.Block(16 * payloads.Length);
+        nint component = native.Block(0xA0), controller = native.Block(0x30), entries = native.Block(16 * payloads.Length);
         for (int i = 0; i < payloads.Length; i++) Native.Set(entries, i * 16 + 8, payloads[i]);
         Native.Set(component, 0x18, controller);
         Native.Set(controller, 0x8, entries);
