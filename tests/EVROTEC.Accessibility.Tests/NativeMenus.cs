@@ -1,0 +1,146 @@
+using System.Reflection;
+using EVROTEC.Accessibility.Handlers;
+
+namespace EVROTEC.Accessibility.Tests;
+
+/// <summary>
+/// A <see cref="NativeMenuHandler"/> as the game drives it (its Initialize, Update and destructor
+/// detours, then the frame), and the native pieces its captures read: text layouts, list cursors,
+/// pooled cells, state pairs and std::strings.
+/// </summary>
+internal static class NativeMenus
+{
+    /// <summary>The vftable that Install would take from the menu's resolved class.</summary>
+    public const nuint Vtable = 0x7100;
+
+    private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+
+    /// <summary>Install's resolved state: the class vftable and hooks whose originals return at once.</summary>
+    public static T Installed<T>(T handler) where T : NativeMenuHandler
+    {
+        Native.Member(handler, "_vtable", Vtable);
+        foreach (var (field, method) in new[] { ("_init", nameof(NoInit)), ("_update", nameof(NoUpdate)), ("_destroy", nameof(NoDestroy)) })
+        {
+            FieldInfo hook = typeof(NativeMenuHandler).GetField(field, Private)!;
+            Type function = hook.FieldType.GetGenericArguments()[0];
+            var original = Delegate.CreateDelegate(function, typeof(NativeMenus).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static)!);
+            hook.SetValue(handler, Activator.CreateInstance(typeof(Native.Original<>).MakeGenericType(function), original));
+        }
+        Native.Member(handler, "_installed", true);
+        return handler;
+    }
+
+    private static void NoInit(nint menu) { }
+    private static void NoUpdate(nint menu, float seconds) { }
+    private static nint NoDestroy(nint menu, uint flags) => 0;
+
+    /// <summary>A menu instance of the handler's class: its vftable at 0, not stopped.</summary>
+    public static nint Menu(this Native native, int size)
+    {
+        nint menu = native.Block(size);
+        Native.Set(menu, 0, Vtable);
+        return menu;
+    }
+
+    /// <summary>The game opening the menu (its Initialize detour).</summary>
+    public static void Open(this NativeMenuHandler handler, nint menu) => Call(handler, "Initialize", menu);
+
+    /// <summary>One game update of the menu, then the frame that speaks what it captured.</summary>
+    public static void Frame(this NativeMenuHandler handler, nint menu)
+    {
+        Call(handler, "Update", menu, 0f);
+        handler.OnFrame();
+    }
+
+    /// <summary>The game destroying the menu (its scalar deleting destructor detour).</summary>
+    public static void Destroy(this NativeMenuHandler handler, nint menu) => Call(handler, "Destroy", menu, 0u);
+
+    private static void Call(NativeMenuHandler handler, string method, params object[] arguments) =>
+        typeof(NativeMenuHandler).GetMethod(method, Private)!.Invoke(handler, arguments);
+
+    /// <summary>A settled state: current and requested equal at <paramref name="offset"/>.</summary>
+    public static void State(nint owner, int offset, int state)
+    {
+        Native.Set(owner, offset, state);
+        Native.Set(owner, offset + 4, state);
+    }
+
+    /// <summary>
+    /// A ready text layout of one layer whose nodes (ids: CRC-32 of the node name) hold widgets
+    /// with the texts.
+    /// </summary>
+    public static nint Layout(this Native native, params (string Node, string Text)[] texts)
+    {
+        nint layout = native.Block(208), link = native.Block(8), definition = native.Block(16);
+        nint layer = native.Block(160), nodes = native.Block(Math.Max(16, texts.Length * 16));
+        Native.Set(layout, 68, (byte)1);
+        Native.Set(layout, 200, link);
+        Native.Set(link, 0, definition);
+        Native.Set(definition, 8, 1);
+        native.Vector(layout, 104, layer);
+        for (int i = 0; i < texts.Length; i++)
+        {
+            nint widget = native.Block(176);
+            native.StdString(widget + 144, texts[i].Text);
+            Native.Set(nodes, i * 16, Core.NativeMenuText.NodeId(texts[i].Node));
+            Native.Set(nodes, i * 16 + 8, widget);
+        }
+        Native.Set(layer, 144, nodes);
+        Native.Set(layer, 152, nodes + texts.Length * 16);
+        return layout;
+    }
+
+    /// <summary>A parts object with its text layout at <paramref name="offset"/>.</summary>
+    public static nint Parts(this Native native, int offset, params (string Node, string Text)[] texts)
+    {
+        nint parts = native.Block(Math.Max(offset + 8, 0x200));
+        Native.Set(parts, offset, native.Layout(texts));
+        return parts;
+    }
+
+    /// <summary>
+    /// A list component whose controller's cursor is at <paramref name="index"/> of
+    /// <paramref name="count"/> entries, the entry under it carrying <paramref name="payload"/>.
+    /// </summary>
+    public static nint Cursor(this Native native, int index, int count, nint payload = 0)
+    {
+        nint component = native.Block(0x70), controller = native.Block(0x28);
+        nint entries = native.Block(Math.Max(16, count * 16));
+        Native.Set(component, 0x18, controller);
+        Native.Set(controller, 0x8, entries);
+        Native.Set(controller, 0x10, entries + count * 16);
+        Native.Set(controller, 0x20, index);
+        Native.Set(component, 0x6c, count);
+        if (index >= 0 && index < count) Native.Set(entries, index * 16 + 8, payload);
+        return component;
+    }
+
+    /// <summary>A cursor entry's payload naming row <paramref name="id"/> at offset 8.</summary>
+    public static nint Row(this Native native, int id)
+    {
+        nint row = native.Block(0x40);
+        Native.Set(row, 8, id);
+        return row;
+    }
+
+    /// <summary>A cell pool holding one in-use record with the row id and its cell.</summary>
+    public static nint Pool(this Native native, int id, nint cell)
+    {
+        nint pool = native.Block(24), record = native.Block(16);
+        Native.Set(record, 0, id);
+        Native.Set(record, 4, (byte)1);
+        Native.Set(record, 8, cell);
+        native.Vector(pool, 8, record);
+        return pool;
+    }
+
+    /// <summary>A 32-byte std::string at <paramref name="at"/>: inline up to 15 bytes, else on the heap.</summary>
+    public static void StdString(this Native native, nint at, string text)
+    {
+        byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text);
+        if (bytes.Length > 15) Native.Set(at, 0, native.String(text));
+        else System.Runtime.InteropServices.Marshal.Copy(bytes, 0, at, bytes.Length);
+        Native.Set(at, 0x10, (long)bytes.Length);
+        Native.Set(at, 0x18, (long)Math.Max(15, bytes.Length));
+    }
+}
