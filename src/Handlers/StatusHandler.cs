@@ -80,7 +80,7 @@ internal sealed class StatusHandler : NativeMenuHandler
             + index * 8, out var cell, "status.cell")) return null;
         // An id of 0 is an empty slot: common text 1213 is spoken and the description is left
         // empty.
-        var item = string.Join(", ", [id == 0 ? MenuText.Common(1213) : NativeStatusText.Cell(Memory, cell),
+        var item = Join([id == 0 ? MenuText.Common(1213) : NativeStatusText.Cell(Memory, cell),
             id == 0 ? "" : NativeStatusText.Description(Memory, parts, 328), MenuText.Position(index, total)]);
         var title = Memory.Read(menu, 256, out nint titleParts, "status.titleParts") && titleParts != 0
             ? NativeMenuText.Part(Memory, titleParts, "textTitle", 40, false) : "";
