@@ -66,8 +66,8 @@ internal static class NativeMenus
     }
 
     /// <summary>
-    /// A ready text layout of one layer whose nodes (ids: CRC-32 of the node name) hold widgets
-    /// with the texts.
+    /// A ready text layout of one layer whose nodes (ids: CRC-32 of the node name) hold visible
+    /// widgets with the texts.
     /// </summary>
     public static nint Layout(this Native native, params (string Node, string Text)[] texts)
     {
@@ -81,6 +81,7 @@ internal static class NativeMenus
         for (int i = 0; i < texts.Length; i++)
         {
             nint widget = native.Block(176);
+            Native.Set(widget, 57, (ushort)0x0101);
             native.StdString(widget + 144, texts[i].Text);
             Native.Set(nodes, i * 16, Core.NativeMenuText.NodeId(texts[i].Node));
             Native.Set(nodes, i * 16 + 8, widget);
