@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using EVROTEC.Accessibility.Core;
 using Xunit;
+using static EVROTEC.Accessibility.Tests.Native;
 
 namespace EVROTEC.Accessibility.Tests;
 
@@ -16,7 +17,7 @@ namespace EVROTEC.Accessibility.Tests;
 public sealed unsafe class FieldReadersTests : IDisposable
 {
     private const nuint GameType = 0x4000, MapType = 0x5000;
-    private readonly List<nint> _blocks = [];
+    private readonly Native _native = new();
     private readonly nint _owner, _timeRow, _npcs;
     private readonly nuint _referenceType;
     private static bool _theaterRequested;
@@ -144,7 +145,7 @@ public sealed unsafe class FieldReadersTests : IDisposable
         Static(typeof(CurrentMap), "_id", 0);
         var types = Field(typeof(NativeFieldReference), "Types").GetValue(null)!;
         types.GetType().GetMethod("Clear")!.Invoke(types, null);
-        foreach (nint block in _blocks) Marshal.FreeHGlobal(block);
+        _native.Dispose();
     }
 
     // The guide's current time row and the time eligibility.
@@ -250,25 +251,10 @@ public sealed unsafe class FieldReadersTests : IDisposable
         return head;
     }
 
-    private nint Block(int size)
-    {
-        nint block = Marshal.AllocHGlobal(size);
-        new Span<byte>((void*)block, size).Clear();
-        _blocks.Add(block);
-        return block;
-    }
+    private nint Block(int size) => _native.Block(size);
 
-    private nint String(string text)
-    {
-        byte[] bytes = Encoding.UTF8.GetBytes(text + "\0");
-        nint block = Block(bytes.Length);
-        Marshal.Copy(bytes, 0, block, bytes.Length);
-        return block;
-    }
-
-    private static void Set<T>(nint pointer, int offset, T value) where T : unmanaged => *(T*)(pointer + offset) = value;
+    private nint String(string text) => _native.String(text);
 
     private static FieldInfo Field(Type type, string name) => type.GetField(name, BindingFlags.NonPublic | BindingFlags.Static)!;
 
-    private static void Static(Type type, string name, object value) => Field(type, name).SetValue(null, value);
 }

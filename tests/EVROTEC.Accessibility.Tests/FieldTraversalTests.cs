@@ -1,11 +1,10 @@
 using System.Numerics;
-using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using EVROTEC.Accessibility.Core;
 using EVROTEC.Accessibility.Navigation;
-using Reloaded.Hooks.Definitions;
 using Xunit;
+using static EVROTEC.Accessibility.Tests.Native;
 
 namespace EVROTEC.Accessibility.Tests;
 
@@ -15,7 +14,7 @@ namespace EVROTEC.Accessibility.Tests;
 /// </summary>
 public sealed unsafe class FieldTraversalTests : IDisposable
 {
-    private readonly List<nint> _blocks = [];
+    private readonly Native _native = new();
 
     public FieldTraversalTests()
     {
@@ -39,8 +38,8 @@ public sealed unsafe class FieldTraversalTests : IDisposable
         Set<byte>(system, 0x1C1, 1);
         Set<byte>(system, 0x1C3, 1);
         // A placed ladder counts only while enabled; a map ladder has no such flag.
-        Vector(system, 0x130, Ladder(new(1, 0, 2), 5, enabled: true), Ladder(new(7, 0, 7), 5, enabled: false));
-        Vector(system, 0x158, Ladder(new(4, 1, 4), 3, enabled: false));
+        _native.Vector(system, 0x130, Ladder(new(1, 0, 2), 5, enabled: true), Ladder(new(7, 0, 7), 5, enabled: false));
+        _native.Vector(system, 0x158, Ladder(new(4, 1, 4), 3, enabled: false));
         List<TraversalLink> links = [];
 
         FieldLadders.ReadLinks((nuint)field, links);
@@ -63,7 +62,7 @@ public sealed unsafe class FieldTraversalTests : IDisposable
         Set(gimmicks, 0, (nuint)0x2000);
         Set(field + 0x1B70, 0, (nuint)0x3000);
         // Landings are found by name only; the second take-off has no vine icon.
-        Vector(gimmicks, 0x160, Gimmick("ride_whip_0001", new(1, 2, 3), 18, true),
+        _native.Vector(gimmicks, 0x160, Gimmick("ride_whip_0001", new(1, 2, 3), 18, true),
             Gimmick("ride_whiplanding_0001", new(9, 2, 3), 18, false),
             Gimmick("ride_whip_0002", new(5, 2, 3), 1, true),
             Gimmick("ride_whiplanding_0002", new(5, 2, 9), 1, false));
@@ -96,8 +95,7 @@ public sealed unsafe class FieldTraversalTests : IDisposable
         foreach (var name in (string[])["_gimmickVtable", "_locatorVtable", "_gameDataSlot", "_tableSlot"])
             Static(typeof(FieldDestructibles), name, (nuint)0);
         Static(typeof(CurrentMap), "_id", 0);
-        typeof(TextCapture).GetProperty("Instance")!.SetValue(null, null);
-        foreach (nint block in _blocks) Marshal.FreeHGlobal(block);
+        _native.Dispose();
     }
 
     [UnmanagedCallersOnly]
@@ -128,7 +126,7 @@ public sealed unsafe class FieldTraversalTests : IDisposable
         Set(record, 8, row);
         Set(record, 0x10, character);
         Set(record, 0x20, reference);
-        Set(row, 0x18, String(name));
+        Set(row, 0x18, _native.String(name));
         Set(row, 0xB4, 90f);
         Set(row, 0xC0, staticIcon);
         Set<byte>(character, 0x5C1, 1);
@@ -141,63 +139,7 @@ public sealed unsafe class FieldTraversalTests : IDisposable
         return wrapper;
     }
 
-    private void Vector(nint owner, int offset, params nint[] items)
-    {
-        nint array = Block(items.Length * 8);
-        for (int i = 0; i < items.Length; i++) Set(array, i * 8, items[i]);
-        Set(owner, offset, array);
-        Set(owner, offset + 8, array + items.Length * 8);
-    }
+    private nint Block(int size) => _native.Block(size);
 
-    private nint Block(int size)
-    {
-        nint block = Marshal.AllocHGlobal(size);
-        new Span<byte>((void*)block, size).Clear();
-        _blocks.Add(block);
-        return block;
-    }
-
-    private nint String(string text)
-    {
-        byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text + "\0");
-        nint block = Block(bytes.Length);
-        Marshal.Copy(bytes, 0, block, bytes.Length);
-        return block;
-    }
-
-    private static void Set<T>(nint pointer, int offset, T value) where T : unmanaged => *(T*)(pointer + offset) = value;
-
-    private static void Static(Type type, string name, object value) =>
-        type.GetField(name, BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, value);
-
-    // The game's text lookup, answering the minimap marker names; the text manager is a stand-in.
-    private static readonly Dictionary<string, nint> Texts = [];
-
-    private void Text(string key, string text)
-    {
-        Texts[key] = String(text);
-        if (TextCapture.Instance is not null) return;
-        var capture = new TextCapture();
-        var field = typeof(TextCapture).GetField("_stringHook", BindingFlags.NonPublic | BindingFlags.Instance)!;
-        Type lookup = field.FieldType.GetGenericArguments()[0];
-        var original = Delegate.CreateDelegate(lookup,
-            typeof(FieldTraversalTests).GetMethod(nameof(Lookup), BindingFlags.NonPublic | BindingFlags.Static)!);
-        field.SetValue(capture, Activator.CreateInstance(typeof(Original<>).MakeGenericType(lookup), original));
-        typeof(TextCapture).GetProperty("ManagerPtr")!.SetValue(capture, (nint)1);
-        typeof(TextCapture).GetProperty("Instance")!.SetValue(null, capture);
-    }
-
-    private static nint Lookup(nint manager, nint table, nint key, int flags) =>
-        Marshal.PtrToStringUTF8(table) == "minimap_marker_help_text"
-            && Texts.TryGetValue(Marshal.PtrToStringUTF8(key)!, out nint text) ? text : 0;
-
-    private sealed class Original<T>(T function) : IHook<T>
-    {
-        public T OriginalFunction => function;
-        public bool IsHookEnabled => true;
-        public bool IsHookActivated => true;
-        public IHook<T> Activate() => this;
-        public void Enable() { }
-        public void Disable() { }
-    }
+    private static void Text(string key, string text) => Native.Text("minimap_marker_help_text", key, text);
 }
