@@ -64,7 +64,7 @@ internal static class BattleSkillData
                 int read = 0;
                 while ((line = reader.ReadLine()) is not null)
                 {
-                    var fields = ParseCsvLine(line);
+                    var fields = FieldTextData.ParseCsvLine(line);
                     // Index 4 (TargetType) is the highest column read.
                     if (fields.Count < 5) continue;
                     if (!int.TryParse(fields[0], out int id)) continue;
@@ -88,36 +88,5 @@ internal static class BattleSkillData
                 _byId = map;
             }
         }
-    }
-
-    // Tiny CSV field splitter: handles quoted strings with embedded commas.
-    private static List<string> ParseCsvLine(string line)
-    {
-        var fields = new List<string>();
-        int i = 0;
-        var cur = new StringBuilder();
-        while (i < line.Length)
-        {
-            char c = line[i];
-            if (c == '"')
-            {
-                cur.Append(c); i++;
-                while (i < line.Length)
-                {
-                    char d = line[i]; cur.Append(d); i++;
-                    if (d == '"') break;
-                }
-            }
-            else if (c == ',')
-            {
-                fields.Add(cur.ToString()); cur.Clear(); i++;
-            }
-            else
-            {
-                cur.Append(c); i++;
-            }
-        }
-        fields.Add(cur.ToString());
-        return fields;
     }
 }

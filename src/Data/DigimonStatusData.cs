@@ -81,19 +81,19 @@ internal static class DigimonStatusData
                 int read = 0;
                 while ((line = reader.ReadLine()) is not null)
                 {
-                    var fields = ParseCsvLine(line);
+                    var fields = FieldTextData.ParseCsvLine(line);
                     // Index 6 (SpecialSkillId) is the highest column read.
                     if (fields.Count < 7) continue;
                     if (!int.TryParse(fields[0], out int id)) continue;
-                    var row = new Row { Id = id, CharNameKey = StripQuotes(fields[1]) };
+                    var row = new Row { Id = id, CharNameKey = FieldTextData.StripQuotes(fields[1]) };
                     // A blank or non-numeric index reads as 0, like the item loader's prices.
                     int.TryParse(fields[3], out row.TypeIndex);
                     int.TryParse(fields[4], out row.GenerationIndex);
-                    foreach (var part in StripQuotes(fields[5]).Split('|', StringSplitOptions.RemoveEmptyEntries))
+                    foreach (var part in FieldTextData.StripQuotes(fields[5]).Split('|', StringSplitOptions.RemoveEmptyEntries))
                         if (int.TryParse(part, out int trait)) row.TraitIndices.Add(trait);
                     int.TryParse(fields[6], out row.SpecialSkillId);
                     map[id] = row;
-                    var model = StripQuotes(fields[2]);
+                    var model = FieldTextData.StripQuotes(fields[2]);
                     // Several species can share a model; the first row names it.
                     if (model.Length > 0 && row.CharNameKey.Length > 0) models.TryAdd(model, row.CharNameKey);
                     read++;
@@ -110,43 +110,5 @@ internal static class DigimonStatusData
                 _byId = map;
             }
         }
-    }
-
-    private static string StripQuotes(string s)
-    {
-        if (s.Length >= 2 && s[0] == '"' && s[s.Length - 1] == '"')
-            return s.Substring(1, s.Length - 2);
-        return s;
-    }
-
-    // Tiny CSV field splitter: handles quoted strings with embedded commas.
-    private static List<string> ParseCsvLine(string line)
-    {
-        var fields = new List<string>();
-        int i = 0;
-        var cur = new StringBuilder();
-        while (i < line.Length)
-        {
-            char c = line[i];
-            if (c == '"')
-            {
-                cur.Append(c); i++;
-                while (i < line.Length)
-                {
-                    char d = line[i]; cur.Append(d); i++;
-                    if (d == '"') break;
-                }
-            }
-            else if (c == ',')
-            {
-                fields.Add(cur.ToString()); cur.Clear(); i++;
-            }
-            else
-            {
-                cur.Append(c); i++;
-            }
-        }
-        fields.Add(cur.ToString());
-        return fields;
     }
 }

@@ -91,7 +91,7 @@ internal static class FieldTextData
         }
     }
 
-    private static string StripQuotes(string s)
+    internal static string StripQuotes(string s)
     {
         // Only one pair of outer quotes is removed. Anything inside stays as is, including doubled
         // quotes.
@@ -105,7 +105,7 @@ internal static class FieldTextData
     /// each field. A comma inside quotes does not split the field. For a"b,c"d,e the fields are
     /// a"b,c"d and e.
     /// </summary>
-    private static List<string> ParseCsvLine(string line)
+    internal static List<string> ParseCsvLine(string line)
     {
         var fields = new List<string>();
         int i = 0;
