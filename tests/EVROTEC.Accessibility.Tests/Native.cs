@@ -70,6 +70,32 @@ internal sealed unsafe class Native : IDisposable
         return type.GetField(name, Any) is { } field ? field.GetValue(target) : type.GetProperty(name, Any)!.GetValue(target);
     }
 
+    /// <summary>
+    /// Points a function field of <paramref name="target"/> (a Type for a static field) at
+    /// <paramref name="function"/>: a delegate field (a resolved game function) is set to it, a hook
+    /// field to a stand-in hook whose original function it is, as a detour calling on sees it.
+    /// </summary>
+    public static void Function(object target, string name, Delegate function)
+    {
+        Type type = target as Type ?? target.GetType();
+        while (type.GetField(name, Any) is null && type.BaseType is { } parent) type = parent;
+        FieldInfo field = type.GetField(name, Any)!;
+        bool hook = field.FieldType.IsGenericType && field.FieldType.GetGenericTypeDefinition() == typeof(IHook<>);
+        Type signature = hook ? field.FieldType.GetGenericArguments()[0] : field.FieldType;
+        Delegate typed = Delegate.CreateDelegate(signature, function.Target, function.Method);
+        field.SetValue(target is Type ? null : target,
+            hook ? Activator.CreateInstance(typeof(Original<>).MakeGenericType(signature), typed) : typed);
+    }
+
+    /// <summary>Calls a private method (a detour or capture) of <paramref name="target"/>.</summary>
+    public static object? Call(object target, string name, params object[] arguments)
+    {
+        Type type = target.GetType();
+        while (type.GetMethod(name, Any) is null && type.BaseType is { } parent) type = parent;
+        try { return type.GetMethod(name, Any)!.Invoke(target, arguments); }
+        catch (TargetInvocationException exception) { throw exception.InnerException!; }
+    }
+
     public void Dispose()
     {
         foreach (nint block in _blocks) NativeMemory.Free((void*)block);
