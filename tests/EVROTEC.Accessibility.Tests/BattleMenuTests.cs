@@ -57,7 +57,7 @@ public sealed class BattleMenuTests : IDisposable
     /// <summary>A battle unit: name at 482, species, side and level, HP/SP in its status block at 232.</summary>
     internal static nint Unit(Native n, string name, int side, int level, int hp, int maxHp, int sp, int maxSp)
     {
-        nint unit = n.Block(232 + 1288);
+        nint unit = n.Block(38_560); // through the hit queues at 38504 and 38544
         Native.Set(unit, 0, UnitVtable);
         byte[] bytes = System.Text.Encoding.UTF8.GetBytes(name);
         System.Runtime.InteropServices.Marshal.Copy(bytes, 0, unit + 482, bytes.Length);
