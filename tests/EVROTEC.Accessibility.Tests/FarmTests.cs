@@ -31,9 +31,6 @@ public sealed class FarmTests : IDisposable
         _native.Dispose();
     }
 
-    private static void NoUpdate(nint scene, float seconds) { }
-    private static nint NoDestroy(nint scene, uint flags) => 0;
-
     /// <summary>
     /// The scene's observer of one subscene class as Install binds it: the class vftable and
     /// update and destructor hooks whose originals return at once.
@@ -43,18 +40,10 @@ public sealed class FarmTests : IDisposable
         Type type = typeof(DigifarmScene).GetNestedType("Observer", BindingFlags.NonPublic)!;
         object observer = Activator.CreateInstance(type, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance, null, [mode, mode.ToString()], null)!;
         Member(observer, "_vtable", SceneVtable);
-        foreach (var (field, method) in new[] { ("_update", nameof(NoUpdate)), ("_destroy", nameof(NoDestroy)) })
-        {
-            FieldInfo hook = type.GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!;
-            Type function = hook.FieldType.GetGenericArguments()[0];
-            var original = Delegate.CreateDelegate(function, typeof(FarmTests).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static)!);
-            hook.SetValue(observer, Activator.CreateInstance(typeof(Original<>).MakeGenericType(function), original));
-        }
+        Function(observer, "_update", new Action<nint, float>((_, _) => { }));
+        Function(observer, "_destroy", new Func<nint, uint, nint>((_, _) => 0));
         return observer;
     }
-
-    private static void Call(object observer, string method, params object[] arguments) =>
-        observer.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(observer, arguments);
 
     /// <summary>The editor subscene (state 1, range 2) with its selection on tile 3, grassland.</summary>
     private (nint Scene, nint Selection) Editor()

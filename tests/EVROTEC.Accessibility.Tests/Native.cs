@@ -138,7 +138,7 @@ internal sealed unsafe class Native : IDisposable
         Texts.GetValueOrDefault((Marshal.PtrToStringUTF8(table)!, row.ToString()));
 
     /// <summary>A hook whose original function is the test's own.</summary>
-    internal sealed class Original<T>(T function) : IHook<T>
+    private sealed class Original<T>(T function) : IHook<T>
     {
         public T OriginalFunction => function;
         public bool IsHookEnabled => true;

@@ -1,11 +1,10 @@
-using System.Reflection;
 using EVROTEC.Accessibility.Handlers;
 
 namespace EVROTEC.Accessibility.Tests;
 
 /// <summary>
-/// A <see cref="NativeMenuHandler"/> as the game drives it (its Initialize, Update and destructor
-/// detours, then the frame), and the native pieces its captures read: text layouts, list cursors,
+/// A <see cref="NativeMenuHandler"/> as the game drives it (its Initialize and Update detours, then
+/// the frame), and the native pieces its captures read: text layouts, list cursors,
 /// pooled cells, state pairs and std::strings.
 /// </summary>
 internal static class NativeMenus
@@ -13,26 +12,16 @@ internal static class NativeMenus
     /// <summary>The vftable that Install would take from the menu's resolved class.</summary>
     public const nuint Vtable = 0x7100;
 
-    private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
-
     /// <summary>Install's resolved state: the class vftable and hooks whose originals return at once.</summary>
     public static T Installed<T>(T handler) where T : NativeMenuHandler
     {
         Native.Member(handler, "_vtable", Vtable);
-        foreach (var (field, method) in new[] { ("_init", nameof(NoInit)), ("_update", nameof(NoUpdate)), ("_destroy", nameof(NoDestroy)) })
-        {
-            FieldInfo hook = typeof(NativeMenuHandler).GetField(field, Private)!;
-            Type function = hook.FieldType.GetGenericArguments()[0];
-            var original = Delegate.CreateDelegate(function, typeof(NativeMenus).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static)!);
-            hook.SetValue(handler, Activator.CreateInstance(typeof(Native.Original<>).MakeGenericType(function), original));
-        }
+        Native.Function(handler, "_init", new Action<nint>(_ => { }));
+        Native.Function(handler, "_update", new Action<nint, float>((_, _) => { }));
+        Native.Function(handler, "_destroy", new Func<nint, uint, nint>((_, _) => 0));
         Native.Member(handler, "_installed", true);
         return handler;
     }
-
-    private static void NoInit(nint menu) { }
-    private static void NoUpdate(nint menu, float seconds) { }
-    private static nint NoDestroy(nint menu, uint flags) => 0;
 
     /// <summary>A menu instance of the handler's class: its vftable at 0, not stopped.</summary>
     public static nint Menu(this Native native, int size)
@@ -43,20 +32,14 @@ internal static class NativeMenus
     }
 
     /// <summary>The game opening the menu (its Initialize detour).</summary>
-    public static void Open(this NativeMenuHandler handler, nint menu) => Call(handler, "Initialize", menu);
+    public static void Open(this NativeMenuHandler handler, nint menu) => Native.Call(handler, "Initialize", menu);
 
     /// <summary>One game update of the menu, then the frame that speaks what it captured.</summary>
     public static void Frame(this NativeMenuHandler handler, nint menu)
     {
-        Call(handler, "Update", menu, 0f);
+        Native.Call(handler, "Update", menu, 0f);
         handler.OnFrame();
     }
-
-    /// <summary>The game destroying the menu (its scalar deleting destructor detour).</summary>
-    public static void Destroy(this NativeMenuHandler handler, nint menu) => Call(handler, "Destroy", menu, 0u);
-
-    private static void Call(NativeMenuHandler handler, string method, params object[] arguments) =>
-        typeof(NativeMenuHandler).GetMethod(method, Private)!.Invoke(handler, arguments);
 
     /// <summary>A settled state: current and requested equal at <paramref name="offset"/>.</summary>
     public static void State(nint owner, int offset, int state)
