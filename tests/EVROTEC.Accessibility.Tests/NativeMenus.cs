@@ -88,7 +88,9 @@ internal static class NativeMenus
     /// </summary>
     public static nint Cursor(this Native native, int index, int count, nint payload = 0)
     {
-        nint component = native.Block(0x70), controller = native.Block(0x28);
+        // The component reaches its owner back-pointer at 0x98 and the controller its first
+        // visible row at 0x28, which scrolling lists and option extensions read.
+        nint component = native.Block(0xA0), controller = native.Block(0x30);
         nint entries = native.Block(Math.Max(16, count * 16));
         Native.Set(component, 0x18, controller);
         Native.Set(controller, 0x8, entries);

@@ -27,7 +27,7 @@ public sealed class SettingsMenuTests : IDisposable
     }
 
     /// <summary>The category list component's class, as the extension's anchors give it.</summary>
-    private const nuint CategoryComponent = 0x7100;
+    private const nuint CategoryComponent = 0x7300;
 
     /// <summary>
     /// The options menu in <paramref name="state"/>: its title, a category list of
@@ -36,12 +36,12 @@ public sealed class SettingsMenuTests : IDisposable
     /// </summary>
     private (nint Menu, nint Categories, nint Items) Options(int state, int category, int row, int shown)
     {
-        nint menu = _native.Block(0x290), categories = _native.Block(0x58), items = _native.Block(0x2B8);
-        Menus.State(menu, 224, state);
+        nint menu = _native.Menu(0x290), categories = _native.Block(0x58), items = _native.Block(0x2B8);
+        NativeMenus.State(menu, 224, state);
         Native.Set(menu, 248, _native.Parts(40, ("textTitle", "Options")));
         Native.Set(menu, 264, categories);
         Native.Set(menu, 272, items);
-        nint component = _native.List(row, shown, Enumerable.Repeat(_native.Row((8, category)), shown).ToArray());
+        nint component = _native.Cursor(row, shown, _native.Row(category));
         Native.Set(component, 0, CategoryComponent);
         Native.Set(component, 0x98, categories);
         Native.Set(categories, 80, component);
@@ -54,20 +54,20 @@ public sealed class SettingsMenuTests : IDisposable
     {
         var handler = new OptionsMenuHandler();
         var (menu, categories, items) = Options(6, 6, 6, 7);
-        Menus.Open(handler, menu);
+        NativeMenus.Installed(handler).Open(menu);
         // Seven categories scroll: with the first visible row at 1, row 6 is drawn by cell 5.
         Native.Set(Native.Get<nint>(Native.Get<nint>(categories, 80), 0x18), 40, 1);
         Native.Set(categories, 32 + 5 * 8, _native.Parts(24, ("textName", "Accessibility")));
         Native.Set(items, 24, _native.Layout(("textIndex", "Speech")));
-        Native.Set(items, 376, _native.List(4, 6, [.. Enumerable.Range(0, 6).Select(i => _native.Row((8, 20 + i)))]));
+        Native.Set(items, 376, _native.Cursor(4, 6, _native.Row(24)));
         nint values = _native.Block(24);
         Native.Set(items, 528, values);
         Native.Set(items, 536, values + 24);
         foreach (string value in new[] { "On", "Off" })
         {
             nint cell = _native.Parts(40, ("textName", "Speak only when focused"), ("textOption", value));
-            Native.Set(items, 384, _native.Pool((24, cell)));
-            Menus.Frame(handler, menu);
+            Native.Set(items, 384, _native.Pool(24, cell));
+            handler.Frame(menu);
         }
 
         Assert.Equal(new[] { "Options, Speech", "Speak only when focused, On, 5 of 6", "[stop]", "Off" }, _heard.Lines());
@@ -78,12 +78,12 @@ public sealed class SettingsMenuTests : IDisposable
     {
         var handler = new OptionsMenuHandler();
         var (menu, categories, _) = Options(4, 2, 2, 6);
-        Menus.Open(handler, menu);
+        NativeMenus.Installed(handler).Open(menu);
         Native.Set(categories, 32 + 2 * 8, _native.Parts(24, ("textName", "Sound")));
         foreach (int state in new[] { 4, 20, 4 })
         {
-            Menus.State(menu, 224, state);
-            Menus.Frame(handler, menu);
+            NativeMenus.State(menu, 224, state);
+            handler.Frame(menu);
         }
 
         Assert.Equal(new[] { "Options", "Sound, 3 of 6", "[stop]", "Options", "Sound, 3 of 6" }, _heard.Lines());
@@ -95,36 +95,35 @@ public sealed class SettingsMenuTests : IDisposable
         // Settings without a file: the reset applies but cannot be saved.
         Native.Static(typeof(Logger), "Settings", new ModSettings { SpeakOnlyWhenFocused = false, SpeechRatePercent = 80 });
         var (menu, _, items) = Options(6, 6, 0, 7);
-        Native.Set(menu, 0, Menus.Vtable);
         nint input = _native.Block(440), windows = _native.Block(0x60);
         int pressed = 13, result = 1;
         List<string> calls = [];
         var dialogs = Uninitialized<NativeOptionsDialogs>();
-        Bind(dialogs, "_manager", () => windows);
+        Native.Function(dialogs, "_manager", () => windows);
         string caption = "";
-        Bind(dialogs, "_copy", (nint window, nint answer) =>
+        Native.Function(dialogs, "_copy", (nint window, nint answer) =>
         {
             caption = Marshal.PtrToStringUTF8(Native.Get<nint>(Native.Get<nint>(answer, 8), 0))!;
             return window;
         });
-        Bind(dialogs, "_yesNo", (nint _, nint window) => calls.Add("confirm " + caption));
-        Bind(dialogs, "_result", () => result);
-        Bind(dialogs, "_closeYesNo", () => calls.Add("close confirm"));
-        Bind(dialogs, "_infoConstruct", (nint request) => { });
-        Bind(dialogs, "_info", (nint _, nint request) => calls.Add("info " + Marshal.PtrToStringUTF8(request + 4)));
-        Bind(dialogs, "_infoDestroy", (nint request) => { });
-        Bind(dialogs, "_ready", () => (byte)1);
-        Bind(dialogs, "_closeInfo", () => calls.Add("close info"));
+        Native.Function(dialogs, "_yesNo", (nint _, nint window) => calls.Add("confirm " + caption));
+        Native.Function(dialogs, "_result", () => result);
+        Native.Function(dialogs, "_closeYesNo", () => calls.Add("close confirm"));
+        Native.Function(dialogs, "_infoConstruct", (nint request) => { });
+        Native.Function(dialogs, "_info", (nint _, nint request) => calls.Add("info " + Marshal.PtrToStringUTF8(request + 4)));
+        Native.Function(dialogs, "_infoDestroy", (nint request) => { });
+        Native.Function(dialogs, "_ready", () => (byte)1);
+        Native.Function(dialogs, "_closeInfo", () => calls.Add("close info"));
         var extension = Uninitialized<NativeOptionsExtension>();
-        Native.Member(extension, "_menuType", Menus.Vtable);
+        Native.Member(extension, "_menuType", NativeMenus.Vtable);
         Native.Member(extension, "_inputType", (nuint)0x7200);
         Native.Member(extension, "_categoryAnchors", new NativeOptionsAnchors.Category(CategoryComponent, 0, 0, 0, 0, 0));
         Native.Member(extension, "_dialogs", dialogs);
         Native.Member(extension, "_items", Uninitialized<NativeOptionsItems>());
         Native.Set(input, 0, (nuint)0x7200);
-        Bind(extension, "_input", () => input);
-        Bind(extension, "_pressed", (nint _, int id) => (byte)(id == pressed ? 1 : 0));
-        Bind(extension, "_itemFocus", (nint _, byte active) => calls.Add("focus " + active));
+        Native.Function(extension, "_input", () => input);
+        Native.Function(extension, "_pressed", (nint _, int id) => (byte)(id == pressed ? 1 : 0));
+        Native.Function(extension, "_itemFocus", (nint _, byte active) => calls.Add("focus " + active));
         extension.Initialize(menu);
 
         State(extension, "ItemState", menu);
@@ -184,16 +183,18 @@ public sealed class SettingsMenuTests : IDisposable
     {
         Native.Text("common_message", "ui_title_0133", "Music settings");
         var handler = new BgmHandler();
-        nint menu = _native.Block(168), categories = _native.Block(0x58), songs = _native.Block(0x130);
-        Menus.Open(handler, menu);
+        nint menu = _native.Menu(168), categories = _native.Block(0x58), songs = _native.Block(0x130);
+        NativeMenus.Installed(handler).Open(menu);
         Native.Set(menu, 152, categories);
         Native.Set(menu, 160, songs);
-        nint component = _native.List(6, 7, [.. Enumerable.Repeat(_native.Row((12, 7)), 7)]);
+        nint category = _native.Row(0);
+        Native.Set(category, 12, 7);
+        nint component = _native.Cursor(6, 7, category);
         Native.Set(Native.Get<nint>(component, 0x18), 40, 1);
         Native.Set(categories, 80, component);
         Native.Set(categories, 32 + 5 * 8, _native.Parts(24, ("textName", "Digivolution")));
-        Menus.State(menu, 112, 4);
-        Menus.Frame(handler, menu);
+        NativeMenus.State(menu, 112, 4);
+        handler.Frame(menu);
         Native.Set(songs, 296, 7);
         Native.Set(songs, 300, -1);
         nint data = _native.Block(2 * 280);
@@ -202,14 +203,14 @@ public sealed class SettingsMenuTests : IDisposable
         Native.Set(data, 284, 105);
         Native.Set(songs, 272, data);
         Native.Set(songs, 280, data + 2 * 280);
-        Native.Set(songs, 224, _native.Pool((30, _native.Parts(24, ("textName", "Game default"))),
-            (31, _native.Parts(24, ("textName", "Battle theme")))));
-        nint[] rows = [_native.Row((8, 30), (12, 0)), _native.Row((8, 31), (12, 1))];
-        Menus.State(menu, 112, 5);
-        foreach (int row in new[] { 0, 1 })
+        NativeMenus.State(menu, 112, 5);
+        foreach (var (row, title) in new[] { (0, "Game default"), (1, "Battle theme") })
         {
-            Native.Set(songs, 216, _native.List(row, 2, rows));
-            Menus.Frame(handler, menu);
+            nint song = _native.Row(30 + row);
+            Native.Set(song, 12, row);
+            Native.Set(songs, 216, _native.Cursor(row, 2, song));
+            Native.Set(songs, 224, _native.Pool(30 + row, _native.Parts(24, ("textName", title))));
+            handler.Frame(menu);
         }
 
         Assert.Equal(new[] { "Music settings", "Digivolution, Choose the music that plays during evolution., 7 of 7",
@@ -255,15 +256,7 @@ public sealed class SettingsMenuTests : IDisposable
         return target;
     }
 
-    /// <summary>Binds a native function field to the test's own body, as the game's function.</summary>
-    private static void Bind(object target, string name, Delegate body)
-    {
-        FieldInfo field = target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!;
-        field.SetValue(target, Delegate.CreateDelegate(field.FieldType, body.Target, body.Method));
-    }
-
     /// <summary>One tick of the extension's detour on a menu state; the game's own handler does nothing.</summary>
     private static void State(NativeOptionsExtension extension, string name, nint menu) =>
-        typeof(NativeOptionsExtension).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!
-            .Invoke(extension, [menu, (NativeCategoryList.Build)(_ => { })]);
+        Native.Call(extension, name, menu, (NativeCategoryList.Build)(_ => { }));
 }
