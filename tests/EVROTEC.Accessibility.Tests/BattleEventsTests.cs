@@ -43,7 +43,7 @@ public sealed class BattleEventsTests : IDisposable
     private string[] Show(BattleMessages messages, nint window, int kind, string text, string name = "")
     {
         Native.Set(window, 124, kind);
-        Native.Set(window, 168, BattleMenuTests.Layout(_n, ("textBtlSysMsg", text), ("textBtlName", name)));
+        Native.Set(window, 168, _n.Layout(("textBtlSysMsg", text), ("textBtlName", name)));
         messages.CaptureNotice(window);
         return Said();
     }
@@ -56,7 +56,7 @@ public sealed class BattleEventsTests : IDisposable
         Native.Set(window, 0, WindowVtable);
         Native.Set(window, 96, 4);
         Native.Set(window, 100, 4);
-        BattleMenuTests.StdString(_n, window + 136, "Testmon");
+        _n.StdString(window + 136, "Testmon");
         return (messages, window);
     }
 
@@ -181,7 +181,7 @@ public sealed class BattleEventsTests : IDisposable
         Native.Set(action, 20, 2);
         Native.Set(record, 0, 1);
         Native.Set(record, 44, 1);
-        BattleMenuTests.StdString(_n, record + 8, "Foe");
+        _n.StdString(record + 8, "Foe");
         Native.Set(context, 123800, action);
         Native.Set(context, 123808, action + 1320);
         Native.Set(list, 0, TurnListVtable);

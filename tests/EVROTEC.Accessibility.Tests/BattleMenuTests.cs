@@ -71,44 +71,7 @@ public sealed class BattleMenuTests : IDisposable
         return unit;
     }
 
-    /// <summary>An MSVC std::string at <paramref name="at"/> (inline up to 15 bytes).</summary>
-    internal static void StdString(Native n, nint at, string text)
-    {
-        byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text);
-        if (bytes.Length > 15) Native.Set(at, 0, n.String(text));
-        else System.Runtime.InteropServices.Marshal.Copy(bytes, 0, at, bytes.Length);
-        Native.Set(at, 16, (long)bytes.Length);
-        Native.Set(at, 24, (long)Math.Max(15, bytes.Length));
-    }
-
-    /// <summary>
-    /// A ready text layout as NativeMenuText reads it: one layer whose nodes (ids from the node
-    /// names) point at visible widgets holding each text.
-    /// </summary>
-    internal static nint Layout(Native n, params (string Node, string Text)[] texts)
-    {
-        nint layout = n.Block(208), link = n.Block(8), definition = n.Block(16), layer = n.Block(160);
-        nint nodes = n.Block(Math.Max(16, texts.Length * 16));
-        Native.Set(layout, 68, (byte)1);
-        Native.Set(layout, 200, link);
-        Native.Set(link, 0, definition);
-        Native.Set(definition, 8, 1);
-        n.Vector(layout, 104, layer);
-        for (int i = 0; i < texts.Length; i++)
-        {
-            nint widget = n.Block(176);
-            Native.Set(widget, 57, (byte)1);
-            Native.Set(widget, 58, (byte)1);
-            StdString(n, widget + 144, texts[i].Text);
-            Native.Set(nodes, i * 16, NativeMenuText.NodeId(texts[i].Node));
-            Native.Set(nodes, i * 16 + 8, widget);
-        }
-        Native.Set(layer, 144, nodes);
-        Native.Set(layer, 152, nodes + texts.Length * 16);
-        return layout;
-    }
-
-    private nint Layout(params (string, string)[] texts) => Layout(_n, texts);
+    private nint Layout(params (string, string)[] texts) => _n.Layout(texts);
 
     /// <summary>A parts structure holding its layout at <paramref name="offset"/>.</summary>
     private nint Parts(int offset, params (string, string)[] texts)
@@ -339,7 +302,7 @@ public sealed class BattleMenuTests : IDisposable
             Native.Set(cell, 0xd8, 2 - i);
             if (i == 0) continue; // slot 2 stays empty
             Native.Set(cell, 0x8c, 9 + i);
-            StdString(_n, cell + 0x90, i == 1 ? "Testmon" : "Othermon");
+            _n.StdString(cell + 0x90, i == 1 ? "Testmon" : "Othermon");
             foreach (var (offset, value) in new[] { (0xb0, 20), (0xc0, 50), (0xc4, 60), (0xcc, 5), (0xd0, 9) })
                 Native.Set(cell, offset, value * i);
         }
