@@ -150,8 +150,8 @@ public sealed class FieldAnnouncementTests : IDisposable
         nint cell = _native.Block(0xC0);
         Set<byte>(cell, 0x8D, 1);
         Set(cell, 0xB8, mask);
-        Set(cell, 0x40, _native.Layout(texts));
-        Hook(log, "_dispatch", (Func<nint, byte>)(_ =>
+        Set(cell, 0x40, BattleMenuTests.Layout(_native, texts));
+        Function(log, "_dispatch", (Func<nint, byte>)(_ =>
         {
             for (int i = 0; i < added; i++) Set(rows, i * 8, cell);
             Set(panel, 0xE0, rows + added * 8);
@@ -211,8 +211,8 @@ public sealed class FieldAnnouncementTests : IDisposable
     private static LadderClimbing Climbing(Func<ulong> started, Action update)
     {
         var climbing = new LadderClimbing();
-        Hook(climbing, "_start", (Func<nint, nint, ulong>)((system, selection) => started()));
-        Hook(climbing, "_update", (Action<nint, float>)((system, dt) => update()));
+        Function(climbing, "_start", (Func<nint, nint, ulong>)((system, selection) => started()));
+        Function(climbing, "_update", (Action<nint, float>)((system, dt) => update()));
         return climbing;
     }
 
@@ -283,9 +283,9 @@ public sealed class FieldAnnouncementTests : IDisposable
         Set(system, 0x1B8, 2);
         var beam = new BeamCrossing();
         Member(beam, "_installed", true);
-        Hook(beam, "_start", (Action<nint, int>)((s, index) => { }));
-        Hook(beam, "_input", (Action<nint, nint>)((s, direction) => { }));
-        Hook(beam, "_update", (Action<nint, float>)((s, dt) => Set(s, 0x178, phaseAfterUpdate())));
+        Function(beam, "_start", (Action<nint, int>)((s, index) => { }));
+        Function(beam, "_input", (Action<nint, nint>)((s, direction) => { }));
+        Function(beam, "_update", (Action<nint, float>)((s, dt) => Set(s, 0x178, phaseAfterUpdate())));
         return (beam, system);
     }
 
@@ -339,7 +339,7 @@ public sealed class FieldAnnouncementTests : IDisposable
     private FieldSprintHandler Sprint(Func<byte> native)
     {
         var sprint = (FieldSprintHandler)Activator.CreateInstance(typeof(FieldSprintHandler), true)!;
-        Hook(sprint, "_actionHook", (Func<nint, int, byte>)((controller, action) => native()));
+        Function(sprint, "_actionHook", (Func<nint, int, byte>)((controller, action) => native()));
         return sprint;
     }
 

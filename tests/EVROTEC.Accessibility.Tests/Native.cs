@@ -43,42 +43,6 @@ internal sealed unsafe class Native : IDisposable
 
     public static T Get<T>(nint pointer, int offset) where T : unmanaged => *(T*)(pointer + offset);
 
-    /// <summary>A std::string at <paramref name="offset"/>, its characters on the heap.</summary>
-    public void StdString(nint owner, int offset, string text)
-    {
-        int length = System.Text.Encoding.UTF8.GetByteCount(text);
-        Set(owner, offset, String(text));
-        Set(owner, offset + 0x10, (long)length);
-        Set(owner, offset + 0x18, (long)Math.Max(length, 16));
-    }
-
-    /// <summary>
-    /// A ready text layout of one layer whose nodes (found by name) hold the texts, in visible
-    /// widgets, as <see cref="NativeMenuText"/> reads them.
-    /// </summary>
-    public nint Layout(params (string Node, string Text)[] texts)
-    {
-        nint layout = Block(216), link = Block(8), definition = Block(16), layer = Block(160);
-        nint nodes = Block(Math.Max(16, texts.Length * 16));
-        Set<byte>(layout, 68, 1);
-        Set(layout, 200, link);
-        Set(link, 0, definition);
-        Set(definition, 8, 1);
-        Vector(layout, 104, layer);
-        Set(layer, 144, nodes);
-        Set(layer, 152, nodes + texts.Length * 16);
-        for (int i = 0; i < texts.Length; i++)
-        {
-            nint widget = Block(176);
-            Set<byte>(widget, 57, 1);
-            Set<byte>(widget, 58, 1);
-            StdString(widget, 144, texts[i].Text);
-            Set(nodes, i * 16, NativeMenuText.NodeId(texts[i].Node));
-            Set(nodes, i * 16 + 8, widget);
-        }
-        return layout;
-    }
-
     private const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
 
     /// <summary>Sets a static field or property (the resolved address, class or state) by name.</summary>
@@ -96,27 +60,6 @@ internal sealed unsafe class Native : IDisposable
             type = parent;
         if (type.GetField(name, Any) is { } field) field.SetValue(target, value);
         else type.GetProperty(name, Any)!.SetValue(target, value);
-    }
-
-    /// <summary>
-    /// Sets a hook field (static when <paramref name="target"/> is a Type) to a hook whose
-    /// original function is the test's <paramref name="original"/>, playing the game's function.
-    /// </summary>
-    public static void Hook(object target, string field, Delegate original)
-    {
-        Type type = target as Type ?? target.GetType();
-        while (type.GetField(field, Any) is null && type.BaseType is { } parent) type = parent;
-        FieldInfo hook = type.GetField(field, Any)!;
-        Type function = hook.FieldType.GetGenericArguments()[0];
-        var typed = Delegate.CreateDelegate(function, original.Target, original.Method);
-        hook.SetValue(target is Type ? null : target, Activator.CreateInstance(typeof(Original<>).MakeGenericType(function), typed));
-    }
-
-    /// <summary>Calls a method by name (static when <paramref name="target"/> is a Type): a detour as the game calls it.</summary>
-    public static object? Call(object target, string method, params object[] arguments)
-    {
-        Type type = target as Type ?? target.GetType();
-        return type.GetMethod(method, Any)!.Invoke(target is Type ? null : target, arguments);
     }
 
     public static object? Read(object target, string name)
@@ -144,12 +87,12 @@ internal sealed unsafe class Native : IDisposable
             hook ? Activator.CreateInstance(typeof(Original<>).MakeGenericType(signature), typed) : typed);
     }
 
-    /// <summary>Calls a private method (a detour or capture) of <paramref name="target"/>.</summary>
+    /// <summary>Calls a private method (a detour or capture) of <paramref name="target"/> (a Type for a static one).</summary>
     public static object? Call(object target, string name, params object[] arguments)
     {
-        Type type = target.GetType();
+        Type type = target as Type ?? target.GetType();
         while (type.GetMethod(name, Any) is null && type.BaseType is { } parent) type = parent;
-        try { return type.GetMethod(name, Any)!.Invoke(target, arguments); }
+        try { return type.GetMethod(name, Any)!.Invoke(target is Type ? null : target, arguments); }
         catch (TargetInvocationException exception) { throw exception.InnerException!; }
     }
 
