@@ -87,12 +87,12 @@ internal sealed unsafe class Native : IDisposable
             hook ? Activator.CreateInstance(typeof(Original<>).MakeGenericType(signature), typed) : typed);
     }
 
-    /// <summary>Calls a private method (a detour or capture) of <paramref name="target"/>.</summary>
+    /// <summary>Calls a private method (a detour or capture) of <paramref name="target"/> (a Type for a static one).</summary>
     public static object? Call(object target, string name, params object[] arguments)
     {
-        Type type = target.GetType();
+        Type type = target as Type ?? target.GetType();
         while (type.GetMethod(name, Any) is null && type.BaseType is { } parent) type = parent;
-        try { return type.GetMethod(name, Any)!.Invoke(target, arguments); }
+        try { return type.GetMethod(name, Any)!.Invoke(target is Type ? null : target, arguments); }
         catch (TargetInvocationException exception) { throw exception.InnerException!; }
     }
 
