@@ -80,7 +80,7 @@ public sealed class DialogueTests : IDisposable
         nint talk = _native.Block(0x160);
         Set(talk, 0, TalkType);
         Set<byte>(talk, 0xB4, (byte)(voiced ? 1 : 0));
-        if (ownSpeaker.Length != 0) BattleMenuTests.StdString(_native, talk + 0x108, ownSpeaker);
+        if (ownSpeaker.Length != 0) _native.StdString(talk + 0x108, ownSpeaker);
         Set<byte>(talk, 0x14E, (byte)(namePlate ? 1 : 0));
         return talk;
     }
@@ -160,8 +160,8 @@ public sealed class DialogueTests : IDisposable
         Set(entry, 72, current);
         Set(entry, 76, next);
         Set(entry, 230, shown);
-        Set(entry, 168, BattleMenuTests.Layout(_native, ("textName00", name)));
-        Set(entry, 184, BattleMenuTests.Layout(_native, ("textName01", ability)));
+        Set(entry, 168, _native.Layout(("textName00", name)));
+        Set(entry, 184, _native.Layout(("textName01", ability)));
         return entry;
     }
 
@@ -251,7 +251,7 @@ public sealed class DialogueTests : IDisposable
         for (int i = 0; i < columns.Length; i++)
         {
             Set(source, 8 + i * 8, _native.String(columns[i]));
-            Set(row, 48 + i * 8, BattleMenuTests.Layout(_native, ("text", columns[i])));
+            Set(row, 48 + i * 8, _native.Layout(("text", columns[i])));
         }
         return row;
     }
@@ -285,11 +285,11 @@ public sealed class DialogueTests : IDisposable
         Set<byte>(lyrics, 212, 1);
         Set<byte>(lyrics, 213, 1);
         Set<byte>(lyrics, 214, 1);
-        Set(lyrics, 104, BattleMenuTests.Layout(_native, ("textLyric", "La la la")));
+        Set(lyrics, 104, _native.Layout(("textLyric", "La la la")));
         _native.Vector(lyrics, 112, 0, 0, 0, 0);
         Set(lyrics, 136, 2);
         Set(credits, 104, skip);
-        Set(skip, 0, BattleMenuTests.Layout(_native, ("textEventSkip", "Skip"), ("textEventSkipIcon", "Menu button")));
+        Set(skip, 0, _native.Layout(("textEventSkip", "Skip"), ("textEventSkipIcon", "Menu button")));
         Set<byte>(skip, 56, 1);
         Set<byte>(skip, 58, 1);
 
@@ -316,7 +316,7 @@ public sealed class DialogueTests : IDisposable
     {
         var source = new MessageTextSource("Test");
         nint window = _native.Block(0x50);
-        Set(window, 0x20, BattleMenuTests.Layout(_native, ("textMsg", "Save the game?"), ("textItem01", "Yes"), ("textItem02", "No"), ("textItem03", "")));
+        Set(window, 0x20, _native.Layout(("textMsg", "Save the game?"), ("textItem01", "Yes"), ("textItem02", "No"), ("textItem03", "")));
         Set(window, 0x4C, 2);
 
         source.CaptureBuilt(window, MessageTextSource.Layout.Selection, true);

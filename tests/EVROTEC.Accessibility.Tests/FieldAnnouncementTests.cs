@@ -150,7 +150,7 @@ public sealed class FieldAnnouncementTests : IDisposable
         nint cell = _native.Block(0xC0);
         Set<byte>(cell, 0x8D, 1);
         Set(cell, 0xB8, mask);
-        Set(cell, 0x40, BattleMenuTests.Layout(_native, texts));
+        Set(cell, 0x40, _native.Layout(texts));
         Function(log, "_dispatch", (Func<nint, byte>)(_ =>
         {
             for (int i = 0; i < added; i++) Set(rows, i * 8, cell);
