@@ -70,6 +70,61 @@ internal sealed unsafe class Native : IDisposable
         return type.GetField(name, Any) is { } field ? field.GetValue(target) : type.GetProperty(name, Any)!.GetValue(target);
     }
 
+    /// <summary>An MSVC std::string at <paramref name="at"/> (heap buffer, size, capacity).</summary>
+    public void StdString(nint at, string text)
+    {
+        Set(at, 0, String(text));
+        Set(at, 0x10, (long)System.Text.Encoding.UTF8.GetByteCount(text));
+        Set(at, 0x18, Math.Max(16L, System.Text.Encoding.UTF8.GetByteCount(text)));
+    }
+
+    /// <summary>
+    /// A ready UI text layout of one layer whose nodes, named as the layout names them, show the
+    /// texts (the structure <see cref="NativeMenuText.Read"/> walks).
+    /// </summary>
+    public nint Layout(params (string Node, string Text)[] nodes)
+    {
+        nint layout = Block(208), link = Block(8), definition = Block(12), layer = Block(160);
+        nint entries = Block(Math.Max(16, nodes.Length * 16));
+        Set<byte>(layout, 68, 1);
+        Set(layout, 200, link);
+        Set(link, 0, definition);
+        Set(definition, 8, 1);
+        Vector(layout, 104, layer);
+        for (int i = 0; i < nodes.Length; i++)
+        {
+            nint widget = Block(176);
+            StdString(widget + 144, nodes[i].Text);
+            Set(entries, i * 16, NativeMenuText.NodeId(nodes[i].Node));
+            Set(entries, i * 16 + 8, widget);
+        }
+        Set(layer, 144, entries);
+        Set(layer, 152, entries + nodes.Length * 16);
+        return layout;
+    }
+
+    /// <summary>
+    /// Puts in the hook field <paramref name="field"/> a hook whose original function (the game's,
+    /// which the detour calls through to) is <paramref name="original"/>.
+    /// </summary>
+    public static void Hook(object target, string field, Delegate original)
+    {
+        Type type = target.GetType();
+        while (type.GetField(field, Any) is null && type.BaseType is { } parent) type = parent;
+        FieldInfo hook = type.GetField(field, Any)!;
+        Type function = hook.FieldType.GetGenericArguments()[0];
+        hook.SetValue(target, Activator.CreateInstance(typeof(Original<>).MakeGenericType(function),
+            Delegate.CreateDelegate(function, original.Target, original.Method)));
+    }
+
+    /// <summary>Calls a method by name, as the game calls a detour.</summary>
+    public static object? Call(object target, string method, params object[] args)
+    {
+        Type type = target.GetType();
+        while (type.GetMethod(method, Any) is null && type.BaseType is { } parent) type = parent;
+        return type.GetMethod(method, Any)!.Invoke(target, args);
+    }
+
     public void Dispose()
     {
         foreach (nint block in _blocks) NativeMemory.Free((void*)block);
