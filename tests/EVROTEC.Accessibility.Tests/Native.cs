@@ -70,59 +70,30 @@ internal sealed unsafe class Native : IDisposable
         return type.GetField(name, Any) is { } field ? field.GetValue(target) : type.GetProperty(name, Any)!.GetValue(target);
     }
 
-    /// <summary>An MSVC std::string at <paramref name="at"/> (heap buffer, size, capacity).</summary>
-    public void StdString(nint at, string text)
-    {
-        Set(at, 0, String(text));
-        Set(at, 0x10, (long)System.Text.Encoding.UTF8.GetByteCount(text));
-        Set(at, 0x18, Math.Max(16L, System.Text.Encoding.UTF8.GetByteCount(text)));
-    }
-
     /// <summary>
-    /// A ready UI text layout of one layer whose nodes, named as the layout names them, show the
-    /// texts (the structure <see cref="NativeMenuText.Read"/> walks).
+    /// Points a function field of <paramref name="target"/> (a Type for a static field) at
+    /// <paramref name="function"/>: a delegate field (a resolved game function) is set to it, a hook
+    /// field to a stand-in hook whose original function it is, as a detour calling on sees it.
     /// </summary>
-    public nint Layout(params (string Node, string Text)[] nodes)
+    public static void Function(object target, string name, Delegate function)
     {
-        nint layout = Block(208), link = Block(8), definition = Block(12), layer = Block(160);
-        nint entries = Block(Math.Max(16, nodes.Length * 16));
-        Set<byte>(layout, 68, 1);
-        Set(layout, 200, link);
-        Set(link, 0, definition);
-        Set(definition, 8, 1);
-        Vector(layout, 104, layer);
-        for (int i = 0; i < nodes.Length; i++)
-        {
-            nint widget = Block(176);
-            StdString(widget + 144, nodes[i].Text);
-            Set(entries, i * 16, NativeMenuText.NodeId(nodes[i].Node));
-            Set(entries, i * 16 + 8, widget);
-        }
-        Set(layer, 144, entries);
-        Set(layer, 152, entries + nodes.Length * 16);
-        return layout;
+        Type type = target as Type ?? target.GetType();
+        while (type.GetField(name, Any) is null && type.BaseType is { } parent) type = parent;
+        FieldInfo field = type.GetField(name, Any)!;
+        bool hook = field.FieldType.IsGenericType && field.FieldType.GetGenericTypeDefinition() == typeof(IHook<>);
+        Type signature = hook ? field.FieldType.GetGenericArguments()[0] : field.FieldType;
+        Delegate typed = Delegate.CreateDelegate(signature, function.Target, function.Method);
+        field.SetValue(target is Type ? null : target,
+            hook ? Activator.CreateInstance(typeof(Original<>).MakeGenericType(signature), typed) : typed);
     }
 
-    /// <summary>
-    /// Puts in the hook field <paramref name="field"/> a hook whose original function (the game's,
-    /// which the detour calls through to) is <paramref name="original"/>.
-    /// </summary>
-    public static void Hook(object target, string field, Delegate original)
+    /// <summary>Calls a private method (a detour or capture) of <paramref name="target"/> (a Type for a static one).</summary>
+    public static object? Call(object target, string name, params object[] arguments)
     {
-        Type type = target.GetType();
-        while (type.GetField(field, Any) is null && type.BaseType is { } parent) type = parent;
-        FieldInfo hook = type.GetField(field, Any)!;
-        Type function = hook.FieldType.GetGenericArguments()[0];
-        hook.SetValue(target, Activator.CreateInstance(typeof(Original<>).MakeGenericType(function),
-            Delegate.CreateDelegate(function, original.Target, original.Method)));
-    }
-
-    /// <summary>Calls a method by name, as the game calls a detour.</summary>
-    public static object? Call(object target, string method, params object[] args)
-    {
-        Type type = target.GetType();
-        while (type.GetMethod(method, Any) is null && type.BaseType is { } parent) type = parent;
-        return type.GetMethod(method, Any)!.Invoke(target, args);
+        Type type = target as Type ?? target.GetType();
+        while (type.GetMethod(name, Any) is null && type.BaseType is { } parent) type = parent;
+        try { return type.GetMethod(name, Any)!.Invoke(target is Type ? null : target, arguments); }
+        catch (TargetInvocationException exception) { throw exception.InnerException!; }
     }
 
     public void Dispose()
