@@ -13,7 +13,6 @@ namespace EVROTEC.Accessibility.Tests;
 /// </summary>
 public sealed class MenuWindowTests : IDisposable
 {
-    private static readonly nint Vtable = unchecked((nint)0x7FF6_1234_0000);
     private readonly Heard _heard = new();
     private readonly Native _native = new();
     private readonly List<MenuHandler> _handlers = [];
@@ -40,11 +39,10 @@ public sealed class MenuWindowTests : IDisposable
     /// </summary>
     private nint Open(MenuHandler handler, int size)
     {
-        nint menu = _native.Block(size);
-        Native.Set(menu, 0, Vtable);
-        Native.Member(handler, "_expectedVftable", (nuint)Vtable);
+        nint menu = _native.Menu(size);
+        Native.Member(handler, "_expectedVftable", NativeMenus.Vtable);
         Native.Member(handler, "_installed", true);
-        Native.Hook(handler, "_initHook", (Action<nint>)(_ => { }));
+        Native.Function(handler, "_initHook", (Action<nint>)(_ => { }));
         Native.Call(handler, "InitDetour", menu);
         _handlers.Add(handler);
         return menu;
@@ -129,10 +127,10 @@ public sealed class MenuWindowTests : IDisposable
         nint menu = Difficulty(handler);
         handler.OnFrame();
 
-        Native.Set(menu, 0, Vtable + 0x100); // freed and reused by another class
+        Native.Set(menu, 0, NativeMenus.Vtable + 0x100); // freed and reused by another class
         handler.OnFrame();
         Assert.False(handler.IsOpen);
-        Native.Set(menu, 0, Vtable);
+        Native.Set(menu, 0, NativeMenus.Vtable);
         handler.OnFrame();
         Assert.False(handler.IsOpen);
         Native.Call(handler, "InitDetour", menu);
@@ -150,7 +148,7 @@ public sealed class MenuWindowTests : IDisposable
         Native.Text("char_name", "char_MALE_AGENT", "Kai");
         Native.Text("char_name", "char_FEMALE_AGENT", "Mia");
         var handler = new CharacterSelectHandler();
-        Native.Hook(handler, "_setupHook", (Action<nint>)(_ => { }));
+        Native.Function(handler, "_setupHook", (Action<nint>)(_ => { }));
         nint cards = _native.Block(0x88);
         Native.Set(cards, 0x48, 3);
         Native.Set<byte>(cards, 0x80, 1);
@@ -180,7 +178,7 @@ public sealed class MenuWindowTests : IDisposable
         var handler = new RenameMenuHandler();
         nint manager = _native.Block(0xB0);
         _native.StdString(manager + 0x90, "Ka");
-        Native.Hook(handler, "_managerCtorHook", (Func<nint>)(() => manager));
+        Native.Function(handler, "_managerCtorHook", (Func<nint>)(() => manager));
         Native.Call(handler, "GetManagerDetour");
         nint menu = Open(handler, 0x200);
         Native.Set(menu, 0x58, 3);
