@@ -58,7 +58,10 @@ internal sealed class BattleAnalyzeMenu : NativeMenuHandler
 
     internal void Opened(nint panel, nint row)
     {
-        if (row != 0) _rows[panel] = row;
+        if (row == 0) return;
+        // Another unit's discovery record is not this one's.
+        if (_rows.TryGetValue(panel, out nint previous) && previous != row) _discovery.Remove(panel);
+        _rows[panel] = row;
     }
 
     /// <summary>
@@ -83,11 +86,13 @@ internal sealed class BattleAnalyzeMenu : NativeMenuHandler
     {
         for (int i = 0; i < into.Length; i++)
         {
-            if (!Memory.Read(data, known + i, out byte shown, "analyze.known")
-                || !Memory.Read(data, values + i * 4, out int state, "analyze.resistance")) return false;
-            // An undiscovered entry is -1, spoken as unknown; a state outside 0..4 drops the record.
+            if (!Memory.Read(data, known + i, out byte shown, "analyze.known")) return false;
+            // An undiscovered entry is -1, spoken as unknown, and its state is not read; a known
+            // entry's state outside 0..4 drops the record.
+            if (shown == 0) { into[i] = -1; continue; }
+            if (!Memory.Read(data, values + i * 4, out int state, "analyze.resistance")) return false;
             if (state is < 0 or > 4) return Memory.Fail("analyze.resistanceState");
-            into[i] = shown == 0 ? -1 : state;
+            into[i] = state;
         }
         return true;
     }

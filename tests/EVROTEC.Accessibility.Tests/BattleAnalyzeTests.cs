@@ -26,30 +26,50 @@ public sealed class BattleAnalyzeTests : IDisposable
         return block;
     }
 
-    [Fact]
-    public void PanelReadsTheOpenedUnitsScanRateVitalsAndStats()
+    /// <summary>A unit (vtable 0: the battle unit class is unresolved here) with its name at 482; returns its status block at 232.</summary>
+    private nint Row(string name, int level)
     {
-        // The unit: vtable 0 (the battle unit class is unresolved here), name at 482, and the
-        // status block from 232 that the panel's open routine receives.
         nint unit = Block(1400);
-        Marshal.Copy(Encoding.ASCII.GetBytes("Testmon\0"), 0, unit + 482, 8);
+        Marshal.Copy(Encoding.ASCII.GetBytes(name + "\0"), 0, unit + 482, name.Length + 1);
         nint row = unit + 232;
         Marshal.WriteInt32(row, 0, 5);
         Marshal.WriteInt32(row, 24, 120);
-        Marshal.WriteInt32(row, 364, 23);
+        Marshal.WriteInt32(row, 364, level);
         Marshal.WriteInt32(row, 632, 300);
         for (int stat = 0; stat < 5; stat++) Marshal.WriteInt32(row, 640 + stat * 4, 51 + stat);
+        return row;
+    }
+
+    [Fact]
+    public void PanelSpeaksTheOpenedUnitWithOnlyItsOwnDiscoveredResistances()
+    {
+        foreach (var (table, id, caption) in new[] { ("digimon_type", "0", "Virus"), ("digimon_type", "1", "Vaccine"),
+            ("common_message", "150000", "Weak"), ("common_message", "126", "Unknown") })
+            Native.Text(table, id, caption);
         nint panel = Block(0x200);
         Marshal.WriteInt32(panel, 0x154, 40);
         var menu = new BattleAnalyzeMenu();
+        Native.Function(menu, "_open", new Action<nint, nint, byte>((_, _, _) => { }));
+        Native.Function(menu, "_refresh", new Action<nint, nint, byte>((_, _, _) => { }));
+        // The discovery record: the first attribute undiscovered with its state holding -1, the
+        // second discovered as weak.
+        nint record = Block(0xB0);
+        Marshal.WriteInt32(record, 0x44, -1);
+        Marshal.WriteInt32(record, 0x48, 1);
+        Marshal.WriteByte(record, 0x61, 1);
 
         Assert.Equal("", menu.Describe(panel));
-        menu.Opened(panel, row);
+        Native.Call(menu, "Open", panel, Row("Testmon", 23), (byte)0);
+        Native.Call(menu, "Refresh", panel, record, (byte)0);
         string text = menu.Describe(panel);
+        Native.Call(menu, "Open", panel, Row("Othermon", 30), (byte)0);
+        string next = menu.Describe(panel);
 
         Assert.StartsWith("Testmon", text);
-        foreach (string value in new[] { " 23", " 40%", "120", "300", " 51", " 52", " 53", " 54", " 55" })
+        foreach (string value in new[] { " 23", " 40%", "120", "300", " 51", " 52", " 53", " 54", " 55", "Virus, Unknown", "Vaccine, Weak" })
             Assert.Contains(value, text);
+        Assert.StartsWith("Othermon", next);
+        Assert.DoesNotContain("Weak", next);
     }
 
     [Fact]
