@@ -1,5 +1,4 @@
 using System.Numerics;
-using System.Text;
 
 namespace EVROTEC.Accessibility.Core;
 
@@ -131,8 +130,12 @@ internal static class NativeQuestRoute
         byte* here = stackalloc byte[32];
         ((delegate* unmanaged<byte*, int, byte*>)_formatMap)(here, CurrentMap.Id);
         if (!OwnedString((nint)here)) { Memory.Fail("route.mapName"); return; }
-        byte[] text = Encoding.UTF8.GetBytes(target + "\0");
-        fixed (byte* to = text)
+        // The target is named in the same layout, in the inline buffer (its five characters fit),
+        // and nothing of the game's owns it.
+        byte* to = stackalloc byte[32];
+        for (int i = 0; i < target.Length; i++) to[i] = (byte)target[i];
+        *(long*)(to + 0x10) = target.Length;
+        *(long*)(to + 0x18) = 15;
         {
             if (((delegate* unmanaged<nint, byte*, byte>)_requestTheater)(guideRow, here) != 0 &&
                 ((delegate* unmanaged<nint, byte*, byte>)_allowTheater)(guideRow, here) != 0 &&

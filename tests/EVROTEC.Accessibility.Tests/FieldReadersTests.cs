@@ -152,7 +152,7 @@ public sealed unsafe class FieldReadersTests : IDisposable
     [UnmanagedCallersOnly] private static int Axis(nint game, nint guide) => 0;
     [UnmanagedCallersOnly] private static byte Eligible(nint game, nint row) => 1;
     [UnmanagedCallersOnly] private static byte TheaterWanted(nint guide, byte* map) => (byte)(_theaterRequested ? 1 : 0);
-    [UnmanagedCallersOnly] private static byte TheaterRoute(byte* map, byte* target) => 1;
+    [UnmanagedCallersOnly] private static byte TheaterRoute(byte* map, byte* target) => (byte)(Name(map).Length == 5 && Name(target).Length == 5 ? 1 : 0);
 
     [UnmanagedCallersOnly]
     private static byte* FormatMap(byte* result, int map)
@@ -173,7 +173,7 @@ public sealed unsafe class FieldReadersTests : IDisposable
     [UnmanagedCallersOnly]
     private static byte* NextMap(byte* result, byte* map, byte* target)
     {
-        Inline(result, Marshal.PtrToStringUTF8((nint)target)!);
+        Inline(result, Name(target));
         return result;
     }
 
@@ -183,7 +183,8 @@ public sealed unsafe class FieldReadersTests : IDisposable
         byte* names = (byte*)NativeMemory.AllocZeroed(32);
         Inline(names, "change_0002");
         *(nint*)result = (nint)names;
-        *(nint*)(result + 8) = *(nint*)(result + 16) = (nint)names + 32;
+        // A route between two names it cannot read has no exit.
+        *(nint*)(result + 8) = *(nint*)(result + 16) = (nint)names + (Name(map).Length == 5 && Name(next).Length == 5 ? 32 : 0);
         return result;
     }
 
@@ -200,6 +201,10 @@ public sealed unsafe class FieldReadersTests : IDisposable
     [UnmanagedCallersOnly] private static Vector3* Position(nint reference, Vector3* result) { *result = *(Vector3*)(reference + 32); return result; }
     [UnmanagedCallersOnly] private static nuint Character(nint reference) => *(nuint*)(reference + 48);
     [UnmanagedCallersOnly] private static int Icon(nint reference) => *(int*)(reference + 56);
+
+    /// <summary>A map name as the route functions read it: the game's standard string, inline (length at 0x10, capacity 15 at 0x18).</summary>
+    private static string Name(byte* text) =>
+        *(long*)(text + 0x18) == 15 && *(ulong*)(text + 0x10) <= 15 ? Encoding.UTF8.GetString(text, (int)*(long*)(text + 0x10)) : "";
 
     private static void Inline(byte* text, string value)
     {
