@@ -29,6 +29,8 @@ namespace EVROTEC.Accessibility.Core
             SubQuest = 5, SubQuestReportable = 7,
             DigimonChat = 8, Shop = 9, Talk = 10, PcCheck = 11, Train = 12, Blimp = 13,
             AreaChange = 14, DigiCoOp = 15, Theater = 16, Treasure = 17, ElevatorUp = 20, ElevatorDown = 21,
+            // Nothing in the code fixes Vine and RopeBridge, nor their captions below: they take the
+            // unused values beside the elevators and the unused marker names 0200 and 0210.
             Vine = 22, RopeBridge = 23,
             FlyingDigimon = 27, Taxi = 28, CardShop = 29, CostumeShop = 30, OuterDungeon = 31,
             OuterDungeonCleared = 32, FarmItemShop = 34, SkillDiscShop = 35, ItemShop = 36,

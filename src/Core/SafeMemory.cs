@@ -54,7 +54,7 @@ namespace EVROTEC.Accessibility.Core
 
         // MEMORY_BASIC_INFORMATION for the single kernel binding's out parameter.
         [StructLayout(LayoutKind.Sequential)]
-        private struct MEMORY_BASIC_INFORMATION
+        internal struct MEMORY_BASIC_INFORMATION
         {
             public nint BaseAddress;
             public nint AllocationBase;
@@ -66,7 +66,7 @@ namespace EVROTEC.Accessibility.Core
         }
 
         [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern nuint VirtualQuery(nint lpAddress,
+        internal static extern nuint VirtualQuery(nint lpAddress,
             out MEMORY_BASIC_INFORMATION lpBuffer, nuint dwLength);
 
         // A region is readable when it is committed, not a guard page, and its

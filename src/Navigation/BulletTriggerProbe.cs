@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using EVROTEC.Accessibility.Core;
 using EVROTEC.Accessibility.Handlers;
+using BulletProbeNative = EVROTEC.Accessibility.Core.SafeMemory;
 
 namespace EVROTEC.Accessibility.Navigation;
 
@@ -172,7 +173,23 @@ internal static class BulletTriggerProbe
         return a >= HeapMin && a < HeapMax;
     }
 
-    private static bool IsReadable(nint p, int size) => SafeMemory.IsReadable(p, size);
+    /// <summary>
+    /// Any of these page protection bits counts as readable.
+    /// </summary>
+    private const uint PAGE_READABLE_MASK = 0x02 | 0x20 | 0x40 | 0x04;
+    private const uint MEM_COMMIT = 0x00001000;
+
+    private static bool IsReadable(nint p, int size)
+    {
+        if (p == IntPtr.Zero) return false;
+        if (BulletProbeNative.VirtualQuery(p, out var info, (nuint)Marshal.SizeOf<BulletProbeNative.MEMORY_BASIC_INFORMATION>()) == UIntPtr.Zero) return false;
+        if (info.State != MEM_COMMIT) return false;
+        if ((info.Protect & PAGE_READABLE_MASK) == 0) return false;
+        long regionEnd = info.BaseAddress.ToInt64() + info.RegionSize.ToInt64();
+        // The whole span [p, p + size) must end inside the region VirtualQuery found for p; a read
+        // that runs into the next region is refused even if that region is readable.
+        return p.ToInt64() + size <= regionEnd;
+    }
 
     private static unsafe string ReadCString(nint addr, int maxLen)
     {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using EVROTEC.Accessibility.Core;
 using EVROTEC.Accessibility.Handlers;
+using BulletProbeNative = EVROTEC.Accessibility.Core.SafeMemory;
 
 namespace EVROTEC.Accessibility.Navigation
 {
@@ -130,6 +131,28 @@ namespace EVROTEC.Accessibility.Navigation
             try { return IsReadable(p, 8) ? *(nint*)p : IntPtr.Zero; } catch { return IntPtr.Zero; }
         }
 
-        private static bool IsReadable(nint p, int size) => SafeMemory.IsReadable(p, size);
+        private static bool IsReadable(nint p, int size)
+        {
+            if (p == IntPtr.Zero) { return false; }
+            try
+            {
+                BulletProbeNative.MEMORY_BASIC_INFORMATION mbi;
+                uint len = (uint)Marshal.SizeOf<BulletProbeNative.MEMORY_BASIC_INFORMATION>();
+                if (BulletProbeNative.VirtualQuery(p, out mbi, len) == UIntPtr.Zero) { return false; }
+                // 0x1000 is MEM_COMMIT; reserved or free pages fault when read.
+                if (mbi.State != 0x1000) { return false; }
+                uint prot = mbi.Protect & 0xFF;
+                // Accepts the read-capable base protections READONLY, READWRITE, EXECUTE_READ,
+                // EXECUTE_READWRITE and EXECUTE_WRITECOPY. The low byte is masked so that modifier
+                // bits such as PAGE_GUARD are not part of the test.
+                bool readable = prot == 0x02 || prot == 0x04 || prot == 0x20 || prot == 0x40 || prot == 0x80;
+                if (!readable) { return false; }
+                ulong regionEnd = (ulong)mbi.BaseAddress + (ulong)mbi.RegionSize;
+                // The whole span must end inside this one region, because the next region may not
+                // be committed. For example, an 8-byte read at regionEnd - 4 is rejected.
+                return (ulong)p + (ulong)(uint)size <= regionEnd;
+            }
+            catch { return false; }
+        }
     }
 }

@@ -3,6 +3,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using EVROTEC.Accessibility.Core;
 using EVROTEC.Accessibility.Handlers;
+using PhysicsRaycastNative = EVROTEC.Accessibility.Core.SafeMemory;
 
 namespace EVROTEC.Accessibility.Navigation;
 
@@ -33,6 +34,10 @@ internal sealed partial class PhysicsRaycast
     /// <summary>Executable address range of the game module.</summary>
     private const ulong EcodeBase = 0x140001000;
     private const ulong EcodeEnd  = 0x141308000;
+
+    // VirtualQuery constants
+    private const uint PAGE_READABLE_MASK = 0x02 | 0x04 | 0x20 | 0x40; // READONLY|READWRITE|EXECUTE_READ|EXECUTE_READWRITE
+    private const uint MEM_COMMIT = 0x1000;
 
     private readonly UIntPtr _fieldSceneGlobal;
     private IntPtr _capturedVtable = IntPtr.Zero;
@@ -346,7 +351,19 @@ internal sealed partial class PhysicsRaycast
         return val >= EcodeBase && val < EcodeEnd;
     }
 
-    private static bool IsReadableMemory(IntPtr addr, int size) => SafeMemory.IsReadable(addr, size);
+    private static unsafe bool IsReadableMemory(IntPtr addr, int size)
+    {
+        // VirtualQuery returns zero when the address is outside the process's address space, and
+        // this is treated as unreadable.
+        var result = PhysicsRaycastNative.VirtualQuery(addr, out var mbi, (nuint)sizeof(PhysicsRaycastNative.MEMORY_BASIC_INFORMATION));
+        if (result == UIntPtr.Zero) return false;
+        if (mbi.State != MEM_COMMIT) return false;
+        if ((mbi.Protect & PAGE_READABLE_MASK) == 0) return false;
+        // Only the region that holds addr is checked; a read that runs past the end of that region
+        // fails even if the next region could be read.
+        var offset = (long)addr - (long)mbi.BaseAddress;
+        return (mbi.RegionSize - offset) >= size;
+    }
 
     private static bool _loggedFirstFailure = false;
 
