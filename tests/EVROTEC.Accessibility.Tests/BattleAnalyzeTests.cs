@@ -99,15 +99,19 @@ public sealed class BattleAnalyzeTests : IDisposable
         nint args = Block(16);
         Marshal.WriteIntPtr(args, 0, element);
         Marshal.WriteIntPtr(args, 8, element + 96);
+        // The game's dispatcher, as the hook's original function: it counts its calls.
+        int dispatched = 0;
         var handler = new BlackGatomonHandler();
-        MethodInfo decide = typeof(BlackGatomonHandler).GetMethod("ShouldSuppress", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        Native.Function(handler, "_dispatchHook", new Func<nint, nint, nint, byte>((_, _, _) => { dispatched++; return 7; }));
 
         try
         {
             Logger.Settings.BlackGatomonFleeDisabled = true;
-            Assert.True((bool)decide.Invoke(handler, [callback, args])!);
+            Assert.Equal((byte)1, Native.Call(handler, "DispatchDetour", (nint)0, callback, args));
+            Assert.Equal(0, dispatched);
             Logger.Settings.BlackGatomonFleeDisabled = false;
-            Assert.False((bool)decide.Invoke(handler, [callback, args])!);
+            Assert.Equal((byte)7, Native.Call(handler, "DispatchDetour", (nint)0, callback, args));
+            Assert.Equal(1, dispatched);
         }
         finally
         {
