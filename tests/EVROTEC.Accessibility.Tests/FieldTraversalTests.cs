@@ -38,8 +38,8 @@ public sealed unsafe class FieldTraversalTests : IDisposable
         Set<byte>(system, 0x1C1, 1);
         Set<byte>(system, 0x1C3, 1);
         // A placed ladder counts only while enabled; a map ladder has no such flag.
-        _native.Vector(system, 0x130, Ladder(new(1, 0, 2), 5, enabled: true), Ladder(new(7, 0, 7), 5, enabled: false));
-        _native.Vector(system, 0x158, Ladder(new(4, 1, 4), 3, enabled: false));
+        _native.Vector(system, 0x130, Ladder(Block, new(1, 0, 2), 5, enabled: true), Ladder(Block, new(7, 0, 7), 5, enabled: false));
+        _native.Vector(system, 0x158, Ladder(Block, new(4, 1, 4), 3, enabled: false));
         List<TraversalLink> links = [];
 
         FieldLadders.ReadLinks((nuint)field, links);
@@ -98,12 +98,14 @@ public sealed unsafe class FieldTraversalTests : IDisposable
         _native.Dispose();
     }
 
+    /// <summary>The game's ladder yaw getter.</summary>
     [UnmanagedCallersOnly]
-    private static float Yaw(nint record) => 0.25f;
+    internal static float Yaw(nint record) => 0.25f;
 
-    private nint Ladder(Vector3 origin, int height, bool enabled)
+    /// <summary>A ladder wrapper: its base, and a design 0.8 wide and <paramref name="height"/> high.</summary>
+    internal static nint Ladder(Func<int, nint> block, Vector3 origin, int height, bool enabled)
     {
-        nint wrapper = Block(0x70), reference = Block(8), design = Block(0x20), record = Block(0x20);
+        nint wrapper = block(0x70), reference = block(8), design = block(0x20), record = block(0x20);
         Set(wrapper, 0, reference);
         Set(reference, 0, design);
         Set(wrapper, 8, record);

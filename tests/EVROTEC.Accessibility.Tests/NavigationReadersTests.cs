@@ -65,11 +65,11 @@ public sealed unsafe class NavigationReadersTests : IDisposable
         Set(field, 0x88, wrapper);
         Set(wrapper, 0, (nuint)0x5000);
         Set(wrapper, 8, world);
-        var (player, _) = Body(1, -1, 10, 0);
-        var (wall, _) = Body(1, -1, 30, 0);
-        var (crate, crateBody) = Body(1, -1, 20, 0);
-        var (trigger, _) = Body(1, -1, 40, 4);
-        var (ghost, _) = Body(1, 8, 50, 0);
+        var (player, _) = Body(Block, 1, -1, 10, 0);
+        var (wall, _) = Body(Block, 1, -1, 30, 0);
+        var (crate, crateBody) = Body(Block, 1, -1, 20, 0);
+        var (trigger, _) = Body(Block, 1, -1, 40, 4);
+        var (ghost, _) = Body(Block, 1, 8, 50, 0);
         nint objects = Block(40);
         int count = 0;
         // A trigger answers no contacts and the ghost's mask leaves out the player's group.
@@ -198,9 +198,9 @@ public sealed unsafe class NavigationReadersTests : IDisposable
     }
 
     /// <summary>A collision wrapper and its body, with broadphase group, mask and id.</summary>
-    private (nint Wrapper, nint Body) Body(short group, short mask, int id, uint flags)
+    internal static (nint Wrapper, nint Body) Body(Func<int, nint> block, short group, short mask, int id, uint flags)
     {
-        nint wrapper = Block(0x24), body = Block(0x110), proxy = Block(32);
+        nint wrapper = block(0x24), body = block(0x110), proxy = block(32);
         Set(wrapper, 8, body);
         Set(body, 0xC8, proxy);
         Set(body, 0xE8, flags);

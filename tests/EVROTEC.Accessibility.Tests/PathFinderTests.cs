@@ -15,13 +15,13 @@ namespace EVROTEC.Accessibility.Tests;
 /// </summary>
 public sealed unsafe class PathFinderTests : IDisposable
 {
-    const uint Success = 0x40000000u, Failure = 0x80000000u, InProgress = 0x20000000u, Partial = 0x40u;
+    internal const uint Success = 0x40000000u, Failure = 0x80000000u, InProgress = 0x20000000u, Partial = 0x40u;
 
     // Polygons the nearest-polygon search can find, and the one the game's own filter refuses.
     static (ulong Reference, Vector3 Position)[] _polygons = [];
     static ulong _refused;
     // Per start polygon: the finalize status, the corridor and the nodes (reference, 1-based parent).
-    static Dictionary<ulong, (uint Status, ulong[] Path, (ulong, uint)[] Nodes)> _searches = new();
+    internal static Dictionary<ulong, (uint Status, ulong[] Path, (ulong, uint)[] Nodes)> _searches = new();
     static uint _updateStatus;
     static readonly List<(ulong Start, ulong End, int PoolCapacity)> Inits = new();
     static readonly List<int> Updates = new();
@@ -38,6 +38,19 @@ public sealed unsafe class PathFinderTests : IDisposable
     public PathFinderTests()
     {
         Logger.Settings.SpeakOnlyWhenFocused = false;
+        nint global = Block(8), scene = Block(0xD30), field = Block(0xB0);
+        *(nint*)global = scene;
+        *(nint*)(scene + 0xD28) = field;
+        _stockPool = *(nint*)(Navmesh(field, Block) + 0x60);
+        _finder = Finder((nuint)global);
+    }
+
+    /// <summary>
+    /// The nav container under <paramref name="field"/> (+0xA8), its navmesh and this thread's
+    /// query, with the path finder pointed at the functions below and their script reset.
+    /// </summary>
+    internal static nint Navmesh(nint field, Func<int, nint> block)
+    {
         _polygons = [(0x101, Vector3.Zero), (0x150, new(1, 0, 0)), (0x404, new(3, 0, 0)), (0x202, new(10, 0, 0))];
         _refused = 0;
         _searches = new();
@@ -48,23 +61,19 @@ public sealed unsafe class PathFinderTests : IDisposable
         _creatorWorks = false;
         _creatorCalls = 0;
 
-        nint global = Block(8), scene = Block(0xD30), field = Block(0xB0), container = Block(0xB0);
-        nint mesh = Block(0x50), tiles = Block(8);
-        _query = Block(112);
-        _stockPool = Block(40);
-        *(nint*)global = scene;
-        *(nint*)(scene + 0xD28) = field;
+        nint container = block(0x300), mesh = block(0x50), tiles = block(8), pool = block(40);
+        _query = block(112);
         *(nint*)(field + 0xA8) = container;
         *(nint*)(container + 0xA8) = mesh;
         // Tile-table mask 0: a one-slot table.
         *(nint*)(mesh + 0x48) = tiles;
         *(nint*)_query = mesh;
-        *(nint*)(_query + 0x60) = _stockPool;
-        *(nint*)(_query + 0x68) = Block(16);
-        *(int*)(_stockPool + 0x18) = 2048;
+        *(nint*)(_query + 0x60) = pool;
+        *(nint*)(_query + 0x68) = block(16);
+        *(int*)(pool + 0x18) = 2048;
 
         // The filter's table: type descriptor, destructor, passFilter.
-        nint table = Block(17 * 8) + 8;
+        nint table = block(17 * 8) + 8;
         ((nint*)table)[1] = (nint)(delegate* unmanaged<nint, ulong, nint, nint, byte>)&PassFilter;
         Set("_overrideFilterVtable", (nuint)table);
         Set("_queryGetterAddr", (nuint)(delegate* unmanaged<nint, nint>)&QueryGetter);
@@ -75,9 +84,16 @@ public sealed unsafe class PathFinderTests : IDisposable
         Set("_finalizeSlicedAddr", (nuint)(delegate* unmanaged<nint, ulong*, int*, int, uint>)&FinalizeSliced);
         Set("_findStraightPathAddr", (nuint)(delegate* unmanaged<nint, float*, float*, ulong*, int, float*, byte*, ulong*, int*, int, int, uint>)&FindStraightPath);
         Set("_raycastAddr", (nuint)(delegate* unmanaged<nint, ulong, float*, float*, byte*, uint, byte*, ulong, uint>)&Raycast);
-        _finder = (PathFinder)Activator.CreateInstance(typeof(PathFinder),
-            BindingFlags.NonPublic | BindingFlags.Instance, null, [(nuint)global], null)!;
-        _finder.ResetCache();
+        return _query;
+    }
+
+    /// <summary>A path finder over the field scene global, as its Initialize would give it.</summary>
+    internal static PathFinder Finder(nuint global)
+    {
+        var finder = (PathFinder)Activator.CreateInstance(typeof(PathFinder),
+            BindingFlags.NonPublic | BindingFlags.Instance, null, [global], null)!;
+        finder.ResetCache();
+        return finder;
     }
 
     public void Dispose()
