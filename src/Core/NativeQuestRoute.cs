@@ -136,29 +136,27 @@ internal static class NativeQuestRoute
         for (int i = 0; i < target.Length; i++) to[i] = (byte)target[i];
         *(long*)(to + 0x10) = target.Length;
         *(long*)(to + 0x18) = 15;
+        if (((delegate* unmanaged<nint, byte*, byte>)_requestTheater)(guideRow, here) != 0 &&
+            ((delegate* unmanaged<nint, byte*, byte>)_allowTheater)(guideRow, here) != 0 &&
+            ((delegate* unmanaged<byte*, byte*, byte>)_theater)(here, to) != 0)
+            Theaters(map, guide, current, into);
+        else
         {
-            if (((delegate* unmanaged<nint, byte*, byte>)_requestTheater)(guideRow, here) != 0 &&
-                ((delegate* unmanaged<nint, byte*, byte>)_allowTheater)(guideRow, here) != 0 &&
-                ((delegate* unmanaged<byte*, byte*, byte>)_theater)(here, to) != 0)
-                Theaters(map, guide, current, into);
-            else
+            byte* exits = stackalloc byte[24];
+            ((delegate* unmanaged<byte*, byte*, byte*, byte*>)_special)(exits, here, to);
+            // An empty Special route leaves the way to the next map.
+            if (*(nint*)exits == 0)
             {
-                byte* exits = stackalloc byte[24];
-                ((delegate* unmanaged<byte*, byte*, byte*, byte*>)_special)(exits, here, to);
-                // An empty Special route leaves the way to the next map.
-                if (*(nint*)exits == 0)
+                byte* next = stackalloc byte[32];
+                ((delegate* unmanaged<byte*, byte*, byte*, byte*>)_nextMap)(next, here, to);
+                if (!OwnedString((nint)next)) Memory.Fail("route.nextMap");
+                else
                 {
-                    byte* next = stackalloc byte[32];
-                    ((delegate* unmanaged<byte*, byte*, byte*, byte*>)_nextMap)(next, here, to);
-                    if (!OwnedString((nint)next)) Memory.Fail("route.nextMap");
-                    else
-                    {
-                        ((delegate* unmanaged<byte*, byte*, byte*, byte*>)_exits)(exits, here, next);
-                        ((delegate* unmanaged<byte*, void>)_destroyString)(next);
-                    }
+                    ((delegate* unmanaged<byte*, byte*, byte*, byte*>)_exits)(exits, here, next);
+                    ((delegate* unmanaged<byte*, void>)_destroyString)(next);
                 }
-                Exits(exits, guide, current, target, into);
             }
+            Exits(exits, guide, current, target, into);
         }
         ((delegate* unmanaged<byte*, void>)_destroyString)(here);
     }
