@@ -83,11 +83,11 @@ internal static class FieldElevators {
         // blocks it, and an unknown flag leaves null, which also blocks. Lifts not listed are
         // never blocked.
         bool? blocked = locator switch {
-            "elv_0001" => GameFlagReader.Check("FLAG_GIMMICK_D01_040") & GameFlagReader.Check("FLAG_MAIN_18_029E"),
-            "elv_0002" => GameFlagReader.Check("FLAG_GIMMICK_D01_020") & GameFlagReader.Check("FLAG_GIMMICK_D01_060"),
-            "elv_0003" => GameFlagReader.Check("FLAG_GIMMICK_D01_050") & GameFlagReader.Check("FLAG_MAIN_18_029E"),
+            "elv_0001" => GameFlagReader.Check("FLAG_GIMMICK_D01_040") | GameFlagReader.Check("FLAG_MAIN_18_029E"),
+            "elv_0002" => GameFlagReader.Check("FLAG_GIMMICK_D01_020") | GameFlagReader.Check("FLAG_GIMMICK_D01_060"),
+            "elv_0003" => GameFlagReader.Check("FLAG_GIMMICK_D01_050") | GameFlagReader.Check("FLAG_MAIN_18_029E"),
             "elv_0004" => GameFlagReader.Check("FLAG_GIMMICK_D01_030"),
-            "elv_0005" => GameFlagReader.Check("FLAG_GIMMICK_D01_100") & GameFlagReader.Check("FLAG_MAIN_18_029E"),
+            "elv_0005" => GameFlagReader.Check("FLAG_GIMMICK_D01_100") | GameFlagReader.Check("FLAG_MAIN_18_029E"),
             _ => false
         };
         return blocked == false;
