@@ -160,8 +160,9 @@ internal sealed class FieldLiftPlatform
             Memory.Fail("body.invalidBasis");
             return null;
         }
-        // Columns are the body basis vectors, so with row-vector transforms a local vertex maps to
-        // x*basisX + y*basisY + z*basisZ + position.
+        // The three vectors read above are the rows of the body's rotation, as FieldTransitions
+        // reads the same layout, so they stand in the columns here: with row-vector transforms a
+        // local vertex maps to (basisX·v, basisY·v, basisZ·v) + position.
         var local = new Matrix4x4(
             basisX.X, basisY.X, basisZ.X, 0,
             basisX.Y, basisY.Y, basisZ.Y, 0,
