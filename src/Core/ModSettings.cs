@@ -230,15 +230,16 @@ internal sealed class ModSettings
                 }
             }
         }
-        catch { }
+        catch (Exception ex) { Logger.Log("Settings", "Load failed: " + ex.Message); }
 
         // Defaults still carry the path so later saves go to the same file.
         var defaults = new ModSettings { _loadedPath = path };
         try
         {
-            // Writing defaults overwrites an unparsable file with defaults; write errors are
-            // ignored and the in-memory defaults are still returned.
-            File.WriteAllText(path, JsonSerializer.Serialize(defaults, s_json));
+            // Defaults are written only when no file exists, so an unparsable file is kept; write
+            // errors are ignored and the in-memory defaults are still returned.
+            if (!File.Exists(path))
+                File.WriteAllText(path, JsonSerializer.Serialize(defaults, s_json));
         }
         catch { }
         return defaults;

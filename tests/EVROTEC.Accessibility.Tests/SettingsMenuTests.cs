@@ -162,7 +162,7 @@ public sealed class SettingsMenuTests : IDisposable
     }
 
     [Fact]
-    public void SettingsLoadFallsBackToSavedDefaultsForAMissingOrBrokenFileAndReadsAnyCasing()
+    public void SettingsLoadFallsBackToDefaultsSavedForAMissingFileKeepsABrokenOneAndReadsAnyCasing()
     {
         string path = Path.Combine(_folder, "EVROTEC.Config.json");
         Assert.Equal(50, ModSettings.Load(_folder).SpeechRatePercent);
@@ -170,7 +170,7 @@ public sealed class SettingsMenuTests : IDisposable
 
         File.WriteAllText(path, "{ \"speechRatePercent\": ");
         Assert.Equal(100, ModSettings.Load(_folder).SpeechVolumePercent);
-        Assert.Contains("\"speechVolumePercent\": 100", File.ReadAllText(path));
+        Assert.Equal("{ \"speechRatePercent\": ", File.ReadAllText(path));
 
         File.WriteAllText(path, "{ \"SpeechRatePercent\": 70, \"digivolutionmusic\": 12 }");
         var loaded = ModSettings.Load(_folder);
