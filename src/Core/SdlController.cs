@@ -163,22 +163,22 @@ namespace EVROTEC.Accessibility.Core
             // Values inside ±8000 become 0. Outside that band the raw value is scaled without
             // rebasing, so 16000 gives about 0.49, and output jumps from 0 to about 0.24 at the
             // deadzone edge.
-            return Math.Abs(v) < STICK_DEADZONE ? 0f : (float)v / AXIS_MAX;
+            return Math.Abs((int)v) < STICK_DEADZONE ? 0f : (float)v / AXIS_MAX;
         }
         public static float GetLeftStickY()
         {
             short v = _axisState[AXIS_LEFTY];
-            return Math.Abs(v) < STICK_DEADZONE ? 0f : (float)v / AXIS_MAX;
+            return Math.Abs((int)v) < STICK_DEADZONE ? 0f : (float)v / AXIS_MAX;
         }
         public static float GetRightStickX()
         {
             short v = _axisState[AXIS_RIGHTX];
-            return Math.Abs(v) < STICK_DEADZONE ? 0f : (float)v / AXIS_MAX;
+            return Math.Abs((int)v) < STICK_DEADZONE ? 0f : (float)v / AXIS_MAX;
         }
         public static float GetRightStickY()
         {
             short v = _axisState[AXIS_RIGHTY];
-            return Math.Abs(v) < STICK_DEADZONE ? 0f : (float)v / AXIS_MAX;
+            return Math.Abs((int)v) < STICK_DEADZONE ? 0f : (float)v / AXIS_MAX;
         }
         public static float GetLeftTrigger()
         {
