@@ -83,15 +83,13 @@ internal sealed class InputInjection : IDisposable
     /// </summary>
     public static InputInjection? Initialize(IReloadedHooks hooks)
     {
-        var module = NativeLibrary.Load("XINPUT1_4.dll");
-        if (module == nint.Zero)
+        if (!NativeLibrary.TryLoad("XINPUT1_4.dll", out var module))
         {
             Logger.Log(Tag, "FAILED: Could not load XINPUT1_4.dll");
             return null;
         }
 
-        var target = NativeLibrary.GetExport(module, "XInputGetState");
-        if (target == nint.Zero)
+        if (!NativeLibrary.TryGetExport(module, "XInputGetState", out var target))
         {
             Logger.Log(Tag, "FAILED: XInputGetState not found in XINPUT1_4.dll");
             return null;

@@ -91,8 +91,7 @@ internal sealed class SpeechManager : IDisposable
         }
 
         // Pre-load by absolute path so the P/Invoke calls resolve to the mod's copy.
-        var h = NativeLibrary.Load(dll);
-        if (h == 0)
+        if (!NativeLibrary.TryLoad(dll, out _))
         {
             Logger.Log("Speech", "Failed to load prism.dll");
             return;

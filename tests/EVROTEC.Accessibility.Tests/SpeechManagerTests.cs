@@ -77,6 +77,18 @@ public sealed class SpeechManagerTests : IDisposable
     }
 
     [Fact]
+    public void APrismLibraryThatCannotLoadLeavesSpeechOffInsteadOfFailingTheStart()
+    {
+        string folder = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            File.WriteAllText(Path.Combine(folder, "prism.dll"), "not a library");
+            Assert.False(SpeechManager.Initialize(folder).IsInitialized);
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+
+    [Fact]
     public void EngineSwitchAppliesSavedVoiceRateAndVolumeToTheNewBackend()
     {
         _speech.Speak("before", interrupt: true);
