@@ -105,8 +105,8 @@ internal static class WallSonar
 
             // The bin is chosen by the larger of the hit's offsets from the
             // player on each axis.
-            var relX = px - hx;
-            var relZ = pz - hz;
+            var relX = hx - px;
+            var relZ = hz - pz;
             var d2 = MathF.Abs(relX) > MathF.Abs(relZ)
                 ? (relX > 0 ? 1 : 3)
                 : (relZ > 0 ? 0 : 2);

@@ -229,6 +229,21 @@ public sealed unsafe class PathFinderTests : IDisposable
     }
 
     [Fact]
+    public void WallSonarBinsEachHitByTheSideOfThePlayerItLiesOn()
+    {
+        // Every ray of the fan, from west through north to east, meets a wall a quarter of its range away.
+        _rayT = 0.25f;
+        WallSonar.Initialize(_finder);
+        try
+        {
+            WallSonar.Scan(0, 0, 0, 0);
+            Assert.True(WallSonar.Get(0).Z > 1 && WallSonar.Get(1).X > 1 && WallSonar.Get(3).X < -1);
+            Assert.False(WallSonar.Get(2).Active);
+        }
+        finally { WallSonar.Initialize(null!); }
+    }
+
+    [Fact]
     public void AThreadWithoutAQueryAsksTheCreatorOncePerRetryInterval()
     {
         _queryExists = false;
