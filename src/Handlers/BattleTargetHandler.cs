@@ -304,7 +304,7 @@ internal sealed class BattleTargetHandler : IFrameHandler, IDisposable
         // Only positive values are cached; -1 means unknown, and 0 would never pass the 1..999
         // range check later.
         if (captured > 0)
-            _multByWidget[widget] = captured;
+            lock (_multByWidget) _multByWidget[widget] = captured;
 
         long n = Interlocked.Increment(ref _renderEntryFireCount);
         // The low six bits are zero on every 64th fire, so logging is throttled unless the widget
@@ -603,7 +603,7 @@ internal sealed class BattleTargetHandler : IFrameHandler, IDisposable
             {
                 // Widget pointers are only meaningful within one battle, so the cache is dropped
                 // on leaving.
-                _multByWidget.Clear();
+                lock (_multByWidget) _multByWidget.Clear();
                 Logger.Debug(HandlerName, "cleared per-widget multiplier cache (left battle)");
             }
             _wasInBattle = inBattle;
@@ -679,10 +679,13 @@ internal sealed class BattleTargetHandler : IFrameHandler, IDisposable
                 nint cursorWidget = GetCursorWidget(idx);
                 // The per-widget value is preferred because LatestMultiplier may come from
                 // whichever widget mounted last, not the one under the cursor.
-                if (cursorWidget != nint.Zero && _multByWidget.TryGetValue(cursorWidget, out int wm))
-                    mulForRender = wm;
-                else if (LatestMultiplier > 0)
-                    mulForRender = LatestMultiplier;
+                lock (_multByWidget)
+                {
+                    if (cursorWidget != nint.Zero && _multByWidget.TryGetValue(cursorWidget, out int wm))
+                        mulForRender = wm;
+                    else if (LatestMultiplier > 0)
+                        mulForRender = LatestMultiplier;
+                }
             }
 
             if (!string.IsNullOrEmpty(effectivenessText))
