@@ -46,7 +46,7 @@ internal sealed class DigilineHandler : NativeMenuHandler
         string header = NativeMenuText.Part(Memory, window, "textTitle", 0x28, false);
         // During a swap the list is read even when mode is 1, so the new reply can be announced.
         if (mode == 1 && !swap) return Backlog(menu, header);
-        if (mode != 0)
+        if (mode is not (0 or 1))
         {
             Memory.Fail("digiline.modeBounds");
             return null;

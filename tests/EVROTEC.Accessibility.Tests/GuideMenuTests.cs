@@ -112,7 +112,11 @@ public sealed class GuideMenuTests : IDisposable
         companion.Frame(menu);
         var (player, sent) = Messaging(6, 4, 1);
         player.Frame(sent);
-        Assert.Equal(["Tai, See you there"], _heard.Lines());
+        // The backlog (mode 1) reads the list during a swap too.
+        var (backlog, swapped) = Messaging(6, 4, 0);
+        Set(swapped, 0xa0, 1);
+        backlog.Frame(swapped);
+        Assert.Equal(["Tai, See you there", "Tai, See you there"], _heard.Lines());
     }
 
     [Fact]
