@@ -21,8 +21,8 @@ internal abstract class NativeMenuHandler : IFrameHandler
     /// </summary>
     public void RequestReannounce() => _spoken = null;
 
-    private readonly Dictionary<nint, long> _lifetimes = [];
-    private readonly Dictionary<(nint Owner, string Screen), ScreenState> _screens = [];
+    private readonly ConcurrentDictionary<nint, long> _lifetimes = new();
+    private readonly ConcurrentDictionary<(nint Owner, string Screen), ScreenState> _screens = new();
     private readonly Dictionary<(nint Owner, long Lifetime, string Screen), Announcement> _announcements = [];
     /// <summary>
     /// Filled by Retire inside the native hooks and drained in OnFrame, so it is the only
@@ -101,7 +101,7 @@ internal abstract class NativeMenuHandler : IFrameHandler
         {
             // Each open gets a new lifetime number, even at a reused address, so announcement
             // state from an earlier instance at the same pointer is never reused.
-            _lifetimes[menu] = ++_nextLifetime;
+            _lifetimes[menu] = Interlocked.Increment(ref _nextLifetime);
             // An explicit menu-open never trusts an update which belonged
             // to a prior native instance, even if the destructor was absent.
             Retire(menu);
@@ -141,7 +141,7 @@ internal abstract class NativeMenuHandler : IFrameHandler
         try
         {
             // Clear before NativeMenuHolder is reset and UTF-16 buffers free.
-            _lifetimes.Remove(menu);
+            _lifetimes.TryRemove(menu, out _);
             Retire(menu);
             if (Volatile.Read(ref _snapshot)?.Owner == menu)
                 Volatile.Write(ref _snapshot, null);
@@ -154,7 +154,7 @@ internal abstract class NativeMenuHandler : IFrameHandler
     private void Retire(nint menu)
     {
         foreach (var key in _screens.Keys.Where(k => k.Owner == menu).ToArray())
-            _screens.Remove(key);
+            _screens.TryRemove(key, out _);
         _retired.Enqueue(menu);
     }
     /// <summary>Starts one screen's fade after an explicit native close or user dismissal.</summary>
@@ -209,7 +209,7 @@ internal abstract class NativeMenuHandler : IFrameHandler
         var screenKey = (menu, reading.Screen);
         // The screen's Opening is copied into the reading only after Capture succeeds, so a failed
         // read never creates or reopens screen state.
-        if (!_screens.TryGetValue(screenKey, out var screen)) _screens[screenKey] = screen = new();
+        var screen = _screens.GetOrAdd(screenKey, _ => new ScreenState());
         screen.Closed = false;
         return reading with { Opening = screen.Opening };
     }
