@@ -31,8 +31,8 @@ internal sealed class TitleMenuHandler : IFrameHandler, IDisposable
     // State
     private nint _structPtr;
     /// <summary>
-    /// Once set, this is never cleared and is preferred over walking from the struct, so it may
-    /// point at a controller from an earlier menu.
+    /// Cleared when the menu is set up again and preferred over walking from the struct once the
+    /// StateUpdate callback has supplied it.
     /// </summary>
     private nint _posController; // position controller from StateUpdate callback
     private volatile bool _setupFired;
@@ -92,6 +92,7 @@ internal sealed class TitleMenuHandler : IFrameHandler, IDisposable
     private void SetupDetour(nint structPtr, int mode, byte flag)
     {
         _structPtr = structPtr;
+        _posController = IntPtr.Zero;
         _setupHook!.OriginalFunction(structPtr, mode, flag);
         _setupFired = true;
     }
