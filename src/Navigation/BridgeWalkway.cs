@@ -163,9 +163,9 @@ internal sealed class BridgeWalkway
         foreach (var index in edges)
         {
             var (a, b) = _edges[index];
-            // Here an edge is skipped when either endpoint is outside the height band.
-            // EdgeDistance skips it only when both are.
-            if (MathF.Abs(a.Y - point.Y) > HeightTolerance || MathF.Abs(b.Y - point.Y) > HeightTolerance) continue;
+            // Here an edge is skipped only when both endpoints are outside the height band,
+            // as in EdgeDistance.
+            if (MathF.Abs(a.Y - point.Y) > HeightTolerance && MathF.Abs(b.Y - point.Y) > HeightTolerance) continue;
             if (point.X < MathF.Min(a.X, b.X) - clearance || point.X > MathF.Max(a.X, b.X) + clearance
                 || point.Z < MathF.Min(a.Z, b.Z) - clearance || point.Z > MathF.Max(a.Z, b.Z) + clearance) continue;
             var p = new Vector2(a.X, a.Z);
