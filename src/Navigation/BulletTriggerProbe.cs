@@ -104,9 +104,9 @@ internal static class BulletTriggerProbe
     private static unsafe bool TryRead(nint obj, out Trigger t)
     {
         t = default;
-        // 0xEC covers the farthest field read here, the four bytes at 0xE8; all object reads
-        // happen only after this check passes.
-        if (!IsReadable(obj, 0xEC)) return false;
+        // 0x110 covers the farthest field read here, the eight-byte back pointer at 0x108; all
+        // object reads happen only after this check passes.
+        if (!IsReadable(obj, ObjBackPointerOffset + 8)) return false;
         try
         {
             long v0 = *(long*)obj;
