@@ -411,7 +411,7 @@ internal static class DamageWriterProbe
                 // The thread snapshot covers every process, so entries are filtered to this
                 // process's id.
                 if (te.th32OwnerProcessID == pid)
-                    visit((uint)te.th32ThreadID);
+                    visit(te.th32ThreadID);
                 // dwSize is reset before each Thread32Next call because the API requires it set to
                 // the structure size.
                 te.dwSize = (uint)Marshal.SizeOf<THREADENTRY32>();
