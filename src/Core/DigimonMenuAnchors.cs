@@ -9,8 +9,7 @@ internal static class DigimonMenuAnchors
     /// </summary>
     public static nuint WheelLabelSetter()
     {
-        nuint builder = WheelSubmenuBuilder();
-        return Resolver.CalleeUsing("UIMenuSelectParts.SetLabel", builder, "textCellName");
+        return Resolver.CalleeUsing("UIMenuSelectParts.SetLabel", WheelSubmenuBuilder(), "textCellName");
     }
 
     /// <summary>
