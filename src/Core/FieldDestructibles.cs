@@ -212,8 +212,7 @@ internal static class FieldDestructibles
             // listed.
             if (radius <= 0 || !Memory.Pointer(wrapper, 0, out nint record, kind + ".record")) continue;
             if (enabled == 0 && !FieldRoomAccess.PendingEntry(record, locator)) continue;
-            var captured = ReadObject(record, locator, kind);
-            if (captured is not { } snapshot) continue;
+            if (ReadObject(record, locator, kind) is not { } snapshot) continue;
             var character = (nint)snapshot.Character;
             ExaminationZone? geometry = null;
             // Attack geometry covers the full 360 degrees with no facing. Examination geometry
