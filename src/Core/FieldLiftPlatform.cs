@@ -127,15 +127,15 @@ internal sealed class FieldLiftPlatform
             !Memory.Pointer(mesh, 0x30, out var part, "mesh.part") ||
             !Memory.Read<int>(part, 0x0, out var triangleCount, "part.triangles") ||
             !Valid(triangleCount is >= 1 and <= 16384, "part.triangleBounds") ||
-            !Memory.Pointer(part, 0x8, out var attribute, "part.indices") ||
-            !Memory.Read<int>(part, 0x10, out var attributeStride, "part.indexStride") ||
-            !Valid(attributeStride == 12, "part.indexStrideUnsupported") ||
+            !Memory.Pointer(part, 0x8, out var indexBase, "part.indices") ||
+            !Memory.Read<int>(part, 0x10, out var indexStride, "part.indexStride") ||
+            !Valid(indexStride == 12, "part.indexStrideUnsupported") ||
             !Memory.Read<int>(part, 0x14, out var vertexCount, "part.vertexCount") ||
             !Valid(vertexCount is >= 3 and <= 65535, "part.vertexBounds") ||
             !Memory.Pointer(part, 0x18, out var vertexes, "part.vertices") ||
             !Memory.Read<int>(part, 0x20, out var vertexStride, "part.vertexStride") ||
             !Valid(vertexStride == 12, "part.vertexStrideUnsupported") ||
-            !Valid(SafeMemory.IsReadable(attribute, triangleCount * 12), "part.indexStorage") ||
+            !Valid(SafeMemory.IsReadable(indexBase, triangleCount * 12), "part.indexStorage") ||
             !Valid(SafeMemory.IsReadable(vertexes, vertexCount * 12), "part.vertexStorage") ||
             !Memory.Read<Vector3>(body, 0x10, out var basisX, "body.basisX") ||
             !Memory.Read<Vector3>(body, 0x20, out var basisY, "body.basisY") ||
@@ -168,7 +168,7 @@ internal sealed class FieldLiftPlatform
             basisX.Y, basisY.Y, basisZ.Y, 0,
             basisX.Z, basisY.Z, basisZ.Z, 0,
             position.X, position.Y, position.Z, 1);
-        var key = (FieldReady.ReadyEpoch, shape, vertexes, attribute, vertexCount, triangleCount, local);
+        var key = (FieldReady.ReadyEpoch, shape, vertexes, indexBase, vertexCount, triangleCount, local);
         if (Cache.TryGetValue(key, out var cached))
         {
             return cached;
@@ -188,7 +188,7 @@ internal sealed class FieldLiftPlatform
         {
             // The unsigned cast rejects negative indices and indices past the vertex count in one
             // comparison, so later lookups never leave the array.
-            if (!Memory.Read<int>(attribute, i * 4, out copied[i], "triangle.index") ||
+            if (!Memory.Read<int>(indexBase, i * 4, out copied[i], "triangle.index") ||
                 (uint)copied[i] >= world.Length)
             {
                 Memory.Fail("triangle.indexBounds");
