@@ -454,7 +454,7 @@ internal static class FieldMapMarkers
         // The root of the condition tree is at head+8, and head is marked by byte 25 being 1; any
         // other value means the structure is not recognized.
         if (!Memory.Pointer(owner, 0x878, out var head, "conditions.head") ||
-            !Memory.Read<byte>(head, 25, out var root, "conditions.sentinel") || root != 1 ||
+            !Memory.Read<byte>(head, 25, out var sentinel, "conditions.sentinel") || sentinel != 1 ||
             !Memory.Pointer(head, 8, out var node, "conditions.root"))
         {
             return false;
