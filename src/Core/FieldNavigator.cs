@@ -549,14 +549,14 @@ internal sealed class FieldNavigator
             // Corners with their own radius (the 0.25 walkway corners) are tested flat, within 0.5
             // vertically and the radius horizontally; other corners use a full 3D distance against
             // 1.5.
-            bool plusNear(Vector3 point) => wp.ArrivalRadius > 0
+            bool IsNear(Vector3 point) => wp.ArrivalRadius > 0
                 ? (MathF.Abs(player.Y - point.Y) <= 0.5f &&
                    Vector2.DistanceSquared(new Vector2(player.X, player.Z),
                        new Vector2(point.X, point.Z)) <
                    tolerance * tolerance)
                 : Vector3.DistanceSquared(player, point) <
                     tolerance * tolerance;
-            if (plusNear(waypoint))
+            if (IsNear(waypoint))
             {
                 _wpIndex++;
                 Logger.Debug(Tag, $"corner {_wpIndex}/{path.Count}: reached");
@@ -577,7 +577,7 @@ internal sealed class FieldNavigator
             var projected = waypoint + segment * Math.Clamp(projection / segLen, 0f, 1f);
             // The player has passed only when more than 0.3 units past the corner along the next
             // segment and also within the corner's tolerance of the nearest point on that segment.
-            if (projection <= 0.3f || !plusNear(projected)) break;
+            if (projection <= 0.3f || !IsNear(projected)) break;
 
             _wpIndex++;
             Logger.Debug(Tag, $"corner {_wpIndex}/{path.Count}: passed");
@@ -689,8 +689,8 @@ internal sealed class FieldNavigator
 
         // The interval grows linearly with distance and stops at 200 units. Example: 100 units
         // gives 0.15 + 0.5 * 1.35 = 0.825 s between beeps.
-        float dirNorm = MathF.Min(1f, distToTarget / BeepMaxDistance);
-        _beepInterval = BeepMinInterval + dirNorm * (BeepMaxInterval - BeepMinInterval);
+        float distanceFraction = MathF.Min(1f, distToTarget / BeepMaxDistance);
+        _beepInterval = BeepMinInterval + distanceFraction * (BeepMaxInterval - BeepMinInterval);
         _beepActive = true;
     }
 
@@ -1065,13 +1065,13 @@ internal sealed class FieldNavigator
         if (!scope.Contains((nuint)map, 0x110)) return RejectQueryContext("body.storage");
         // The map must point back to this context, or the context is rejected.
         if (*(nint*)(map + 0x108) != ctx) return RejectQueryContext("body.wrapper");
-        nint flags = *(nint*)(ctx + 16);
-        if (flags != nint.Zero)
+        nint metadata = *(nint*)(ctx + 16);
+        if (metadata != nint.Zero)
         {
-            if (!scope.Contains((nuint)flags, 0x18)) return RejectQueryContext("metadata.storage");
-            if (*(nint*)(flags + 8) != 0)
+            if (!scope.Contains((nuint)metadata, 0x18)) return RejectQueryContext("metadata.storage");
+            if (*(nint*)(metadata + 8) != 0)
             {
-                nint head = *(nint*)flags;
+                nint head = *(nint*)metadata;
                 if (!scope.Contains((nuint)head, 0x28) || *(byte*)(head + 25) == 0)
                     return RejectQueryContext("metadata.head");
                 if (!scope.Contains((nuint)(*(nint*)(head + 8)), 0x28))
