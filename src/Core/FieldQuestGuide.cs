@@ -101,8 +101,8 @@ internal static class FieldQuestGuide
         found = 0;
         // The head node's byte at 25 must be 1 before its root pointer is followed.
         if (id < 0 || !Memory.Pointer(manager, offset, out nint tree, "tree.head") ||
-            !Memory.Read(tree, 25, out byte root, "tree.sentinel") ||
-            root != 1 || !Memory.Pointer(tree, 8, out nint node, "tree.root")) return false;
+            !Memory.Read(tree, 25, out byte sentinel, "tree.sentinel") ||
+            sentinel != 1 || !Memory.Pointer(tree, 8, out nint node, "tree.root")) return false;
         // The search gives up after 64 levels so a damaged or cyclic tree cannot loop forever.
         for (int depth = 0; depth < 64; depth++)
         {
