@@ -52,13 +52,13 @@ internal static class FieldWallTraversal
         {
             nint record = entries + k * 0xF0;
             if (!Memory.Read(record, 0x50, out byte enabled, "endpoint.enabled") || enabled == 0) continue;
-            if (!Memory.Pointer(record, 0, out nint survey, "endpoint.record") ||
-                !Memory.Pointer(survey, 8, out nint character, "endpoint.character") ||
+            if (!Memory.Pointer(record, 0, out nint endpointRecord, "endpoint.record") ||
+                !Memory.Pointer(endpointRecord, 8, out nint character, "endpoint.character") ||
                 !Memory.Read(character, 0x5C1, out byte visible, "endpoint.visible") || visible == 0) continue;
-            if (!Memory.Pointer(survey, 0x18, out nint controlReference, "endpoint.controlReference") ||
+            if (!Memory.Pointer(endpointRecord, 0x18, out nint controlReference, "endpoint.controlReference") ||
                 !Memory.Pointer(controlReference, 0, out nint control, "endpoint.control") ||
                 !FieldDestructibles.ControlAvailable(control, "wallTraversal")) continue;
-            if (!Memory.Pointer(survey, 0x48, out nint definition, "endpoint.definition") ||
+            if (!Memory.Pointer(endpointRecord, 0x48, out nint definition, "endpoint.definition") ||
                 !Memory.Read(definition, 0x10, out float radius, "endpoint.radius")) continue;
             // A non-finite radius means unreadable data and is logged; a zero or negative radius
             // is simply an inactive endpoint.
