@@ -617,9 +617,9 @@ internal static class GameImage
 
                     // Accept only when the walk stopped at a terminator or the
                     // section start, not at the length cap.
-                    bool upward = start < encoding || data[start - encoding] == 0
+                    bool atStringStart = start < encoding || data[start - encoding] == 0
                         && (encoding != 2 || data[start - 1] == 0);
-                    if (!upward) continue;
+                    if (!atStringStart) continue;
 
                     uint rva = s.Rva + start;
                     if (!hits.Contains(rva)) hits.Add(rva);
