@@ -138,7 +138,7 @@ internal sealed class NativeArrival : IDisposable
 		// Each kind has its own system offset in the field data, entry vector offset, entry stride
 		// and character offset; an unknown kind never gets here because the types lookup fails
 		// first.
-		var (offset, vector, size, momentOffset) = kind switch
+		var (offset, vector, size, characterOffset) = kind switch
 		{
 			(ushort)Kinds.Npc => (0x1330, 0x138, 8, 0x28),
 			(ushort)Kinds.Gimmick => (0x18e0, 0x160, 8, 0x10),
@@ -165,9 +165,9 @@ internal sealed class NativeArrival : IDisposable
 			!memory.Pointer(current, 0, out current, "handle.wrapper")) return 0;
 		if (!memory.Pointer(current, 0, out var record, "handle.record")) return 0;
 		// Enemy collisions yield the character at a fixed 0x20 offset inside the record rather
-		// than through a pointer at momentOffset.
+		// than through a pointer at characterOffset.
 		if (kind == (ushort)Kinds.EnemyCollision) return (nuint)record + 0x20;
-		if (!memory.Pointer(record, momentOffset, out var character, "handle.character")) return 0;
+		if (!memory.Pointer(record, characterOffset, out var character, "handle.character")) return 0;
 		return (nuint)character;
 	}
 
