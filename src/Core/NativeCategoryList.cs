@@ -240,10 +240,10 @@ internal sealed class NativeCategoryList
         var captions = new (nint Cell, nint Layout, string Text)[6];
         for (var slot = 0; slot < 6; slot++)
         {
-            var pointer = first + slot;
+            var entryIndex = first + slot;
             // Entries are 16 bytes apart with the payload pointer at offset 8; an entry of another
             // payload type stops the whole redraw.
-            if (!_memory.Pointer(entries, pointer * 16 + 8,
+            if (!_memory.Pointer(entries, entryIndex * 16 + 8,
                     out var payload, "category.payload") ||
                 !_memory.Read<nuint>(payload, 0, out var type, "category.payloadType") ||
                 type != _native.PayloadVtable ||
