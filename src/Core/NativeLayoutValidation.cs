@@ -33,18 +33,18 @@ internal static class NativeLayoutValidation
             // than its definition.
             for (int index = 0; index < definitionAnimations; ++index)
                 if (!memory.Pointer(groups, index * 8, out nint definitionGroup, "layout.write.groupDefinition") ||
-                    !memory.Read(definitionGroup, 0, out uint origin, "layout.write.groupId") || !memory.Pointer(animations, index * 8, out nint animation, "layout.write.animation") ||
+                    !memory.Read(definitionGroup, 0, out uint groupId, "layout.write.groupId") || !memory.Pointer(animations, index * 8, out nint animation, "layout.write.animation") ||
                     !memory.Read(animation, 8, out nint actualGroup, "layout.write.actualGroup") || actualGroup != definitionGroup ||
                     !Block(memory, animation, 0x60, "layout.write.animationExtent")) return memory.Fail("layout.write.animationMismatch");
             if (!memory.Vector(instance, 0x90, 16, 4096, out nint runtimeText, out int textWidgets, "layout.write.texts") ||
                 !memory.Vector(instance, 96, 40, 1024, out nint modelGroups, out int runtimeModelNames, "layout.write.models")) return false;
             for (int index = 0; index < textWidgets; ++index)
             {
-                if (!memory.Read(runtimeText, index * 16, out uint origin, "layout.write.textId") ||
+                if (!memory.Read(runtimeText, index * 16, out uint textId, "layout.write.textId") ||
                     !memory.Pointer(runtimeText, index * 16 + 8, out nint widget, "layout.write.textWidget") || !Block(memory, widget, 0xc8, "layout.write.textExtent")) return false;
                 // Only widgets with the required node id are checked deeply; others only need a
                 // readable block.
-                if (origin != NativeMenuText.NodeId(requiredText)) continue;
+                if (textId != NativeMenuText.NodeId(requiredText)) continue;
                 textFound = true;
                 if (!memory.Pointer(widget, 24, out nint resourceText, "layout.write.textResource") ||
                     !memory.Pointer(widget, 32, out resourceText, "layout.write.textRenderer") ||
