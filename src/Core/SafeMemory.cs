@@ -133,7 +133,7 @@ namespace EVROTEC.Accessibility.Core
 
         // Overload retained for callers that don't have the exports cached.
         public static bool IsLiveObject(nint p)
-            => IsLiveObject(p, (long)0x140000000L, (long)0x14C000000L);
+            => IsLiveObject(p, 0x140000000L, 0x14C000000L);
 
         /// <summary>
         /// Reads an MSVC std::string from memory.
