@@ -107,23 +107,23 @@ internal static class WallSonar
             // player on each axis.
             var relX = hx - px;
             var relZ = hz - pz;
-            var d2 = MathF.Abs(relX) > MathF.Abs(relZ)
+            var bin = MathF.Abs(relX) > MathF.Abs(relZ)
                 ? (relX > 0 ? 1 : 3)
                 : (relZ > 0 ? 0 : 2);
 
             // The nearest wall in a direction is the hearable one: when two
             // rays land in the same bin, the closer stands in front of the
             // farther.
-            if (t >= Distances[d2])
+            if (t >= Distances[bin])
             {
                 continue;
             }
 
-            Distances[d2] = t;
+            Distances[bin] = t;
             // Volume falls off quadratically: t = 5 gives v = 0.5 and a volume of 0.25; t = 0
             // gives 1.
             var v = 1f - t / Range;
-            Walls[d2] = new Wall { Active = true, X = hx, Z = hz, Volume = v * v };
+            Walls[bin] = new Wall { Active = true, X = hx, Z = hz, Volume = v * v };
         }
     }
 
