@@ -55,11 +55,11 @@ internal static class GameInputGate
             if (_holdCount > 1) return;   // already suppressed — keep the first saved value
             try
             {
-                nint deriver = *(nint*)_player1Buttons;
+                nint buttons = *(nint*)_player1Buttons;
                 // Dropping the hold here means a later Suppress retries the read instead of
                 // counting a hold that changed nothing.
-                if (deriver == 0) { _holdCount--; return; }
-                nint inputManager = *(nint*)deriver;
+                if (buttons == 0) { _holdCount--; return; }
+                nint inputManager = *(nint*)buttons;
                 if (inputManager == 0) { _holdCount--; return; }
 
                 byte* flag = (byte*)inputManager + InputEnabledFlagOffset;
@@ -93,11 +93,11 @@ internal static class GameInputGate
             if (!_saved) return;
             try
             {
-                nint deriver = *(nint*)_player1Buttons;
+                nint buttons = *(nint*)_player1Buttons;
                 // If the InputManager cannot be reached, the count still ends at zero and _saved
                 // stays true, so the flag is never written here.
-                if (deriver == 0) return;
-                nint inputManager = *(nint*)deriver;
+                if (buttons == 0) return;
+                nint inputManager = *(nint*)buttons;
                 if (inputManager == 0) return;
                 byte* flag = (byte*)inputManager + InputEnabledFlagOffset;
                 *flag = _savedFlag;
