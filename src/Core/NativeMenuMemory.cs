@@ -112,12 +112,12 @@ namespace EVROTEC.Accessibility.Core
         {
             index = -1; count = 0; payload = IntPtr.Zero;
             if (!Pointer(component, 0x18, out var controller, field + ".controller") ||
-                !Vector(controller, 0x8, 0x10, 8192, out var entries, out int entrySize, field + ".entries") ||
+                !Vector(controller, 0x8, 0x10, 8192, out var entries, out int entryCount, field + ".entries") ||
                 !Read(controller, 0x20, out index, field + ".index") ||
                 !Read(component, 0x6c, out count, field + ".count")) return false;
             // A count of zero is a valid empty list and returns true with payload unset; any other
             // out-of-range index or count fails.
-            if (count < 0 || count > entrySize || index < 0 || index >= count) return count == 0 || Fail(field + ".bounds");
+            if (count < 0 || count > entryCount || index < 0 || index >= count) return count == 0 || Fail(field + ".bounds");
             // Entries are 0x10 bytes each, with the payload pointer in the second half.
             return Read(entries, index * 0x10 + 8, out payload, field + ".payload");
         }
