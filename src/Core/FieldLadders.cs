@@ -131,7 +131,7 @@ internal static partial class FieldLadders
         if (handle is < 1 or > 16384) return Memory.Fail("selection.indexBounds") ? null : null;
         // Each ladder takes two handles: odd ones climb up, even ones climb down. Handle 7 gives
         // index 3 and up, handle 8 gives index 3 and down.
-        int encoded = (int)((handle - 1) / 2), index = encoded;
+        int index = (int)((handle - 1) / 2);
         bool down = (handle & 1) == 0;
         int source = 0;
         if (!Entries(system, 0, out var entries, out int count)) return null;
