@@ -130,8 +130,8 @@ internal sealed class InputInjection : IDisposable
             ushort mask = 0;
             // 0x0080 is XBTN_RIGHT_THUMB (R3), 0x0040 is XBTN_LEFT_THUMB (L3); both together clear
             // 0x00C0.
-            if (StripR3) mask |= 0x0080;
-            if (StripL3) mask |= 0x0040;
+            if (StripR3) mask |= XBTN_RIGHT_THUMB;
+            if (StripL3) mask |= XBTN_LEFT_THUMB;
             if (mask != 0)
                 *(ushort*)(state + 4) &= (ushort)~mask;
 
