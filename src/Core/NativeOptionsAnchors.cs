@@ -87,22 +87,22 @@ internal static class NativeOptionsAnchors
         var renderer = Unique(prefix + ".Render", builderFunctions.Intersect(selectFrame));
         // The deselect handler is the only builder-referenced function other than the renderer; if
         // there are more, Unique gives 0 and the result is null.
-        var mouse = Unique(prefix + ".Deselect", builderFunctions.Where(fn => GameImage.ToVa(fn) != renderer));
+        var deselect = Unique(prefix + ".Deselect", builderFunctions.Where(fn => GameImage.ToVa(fn) != renderer));
         var rows = Resolver.FunctionsUsing("cell_pos%02d");
         if (rows is null) return null;
         // Setup must both call the builder and use the row position format string.
         var setup = Unique(prefix + ".Setup", GameImage.FunctionsCalling(buildRva).Intersect(rows));
         if (setup == 0 || !GameImage.TryToRva(setup, out var setupRva)) return null;
         var setupFunctions = GameImage.ReferencedFunctions(setupRva);
-        var cursor = Unique(prefix + ".Mouse", setupFunctions);
-        return renderer == 0 || mouse == 0 || cursor == 0 ? null : new(component.Vftable, payload.Vftable, builder, renderer, mouse, cursor);
+        var mouse = Unique(prefix + ".Mouse", setupFunctions);
+        return renderer == 0 || deselect == 0 || mouse == 0 ? null : new(component.Vftable, payload.Vftable, builder, renderer, deselect, mouse);
     }
 
-    internal static Drawing? ResolveDrawing(Category music)
+    internal static Drawing? ResolveDrawing(Category category)
     {
-        var builder = Calls(music.Builder, 13, "category.builderCalls");
-        var renderer = Calls(music.Renderer, 23, "category.rendererCalls");
-        var mouse = Calls(music.Mouse, 7, "category.mouseCalls");
+        var builder = Calls(category.Builder, 13, "category.builderCalls");
+        var renderer = Calls(category.Renderer, 23, "category.rendererCalls");
+        var mouse = Calls(category.Mouse, 7, "category.mouseCalls");
         if (builder is null || renderer is null || mouse is null) return null;
         // Builder callee 5 installs the list; its seventh callee is used as the append function.
         var install = Calls(builder[5], 8, "category.installCalls");
