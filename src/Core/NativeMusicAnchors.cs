@@ -10,11 +10,11 @@ internal static class NativeMusicAnchors
     internal static Menu? Resolve()
     {
         var music=Resolver.Class(Resolver.Ui("UIBGMSettingMenu"));
-        var options=NativeOptionsAnchors.ResolveCategory(true);var drawing=options==null?null:NativeOptionsAnchors.ResolveDrawing(options);
+        var categories=NativeOptionsAnchors.ResolveCategory(true);var drawing=categories==null?null:NativeOptionsAnchors.ResolveDrawing(categories);
         var componentList=Resolver.Class(".?AV?$CUIComponentList@VUIBGMListParts@ui@@@ui@@");var payload=Resolver.Class(".?AUListData@UIBGMListParts@ui@@");
         // Slot 2 of the menu's virtual table is treated as its constructor; every vftable must map
         // to an RVA inside the game image or resolution stops.
-        if(music==null||options==null||drawing==null||componentList==null||payload==null||!GameImage.TryToRva(music.Virtual(2),out var constructor)||!GameImage.TryToRva(componentList.Vftable,out var componentListRva)||!GameImage.TryToRva(payload.Vftable,out var payloadRva))return null;
+        if(music==null||categories==null||drawing==null||componentList==null||payload==null||!GameImage.TryToRva(music.Virtual(2),out var constructor)||!GameImage.TryToRva(componentList.Vftable,out var componentListRva)||!GameImage.TryToRva(payload.Vftable,out var payloadRva))return null;
         var setup=Resolver.FunctionsUsing("bgm_setting_list");if(setup==null)return null;
         // The builder is the one function that uses the "bgm_setting_list" string and also
         // references both the component-list and payload vftables.
@@ -26,13 +26,13 @@ internal static class NativeMusicAnchors
         // builder step.
         var categoryState=NativeOptionsAnchors.Unique("music.categoryState",menuFunctions.Where(fn=>{var calls=NativeOptionsAnchors.CallSequence(GameImage.ToVa(fn));return calls.Length==14&&calls.Contains(buildCalls[3]);}));
         var songState=NativeOptionsAnchors.Unique("music.songState",menuFunctions.Where(fn=>{var calls=NativeOptionsAnchors.CallSequence(GameImage.ToVa(fn));return calls.Length==30&&calls.Contains(buildCalls[3]);}));
-        var stateCalls=NativeOptionsAnchors.Calls(categoryState,14,"music.categoryStateCalls");var songCalls=NativeOptionsAnchors.Calls(songState,30,"music.songStateCalls");var renderCalls=NativeOptionsAnchors.Calls(options.Renderer,23,"music.categoryRenderCalls");var help=Resolver.ByStrings("music.helpFormatter","help_bgm_01","help_bgm_06","help_message");
+        var stateCalls=NativeOptionsAnchors.Calls(categoryState,14,"music.categoryStateCalls");var songCalls=NativeOptionsAnchors.Calls(songState,30,"music.songStateCalls");var renderCalls=NativeOptionsAnchors.Calls(categories.Renderer,23,"music.categoryRenderCalls");var help=Resolver.ByStrings("music.helpFormatter","help_bgm_01","help_bgm_06","help_message");
         var heading=NativeMusicHeading.Resolve(builder);
         // These cross-checks tie the independently found functions together: both state functions
         // must share their leading calls and call the list builder at slot 7, and the category
         // renderer must reach the builder's sixth call; any mismatch rejects the whole menu.
         if(stateCalls==null||songCalls==null||renderCalls==null||help==0||heading==null||stateCalls[0]!=songCalls[0]||stateCalls[1]!=songCalls[1]||stateCalls[4]!=songCalls[4]||stateCalls[7]!=buildCalls[3]||songCalls[7]!=buildCalls[3]||stateCalls[11]!=songCalls[3]||stateCalls[10]!=drawing.Sound||renderCalls[9]!=buildCalls[6])return null;
-        return new Menu(music,options,drawing,componentList.Vftable,payload.Vftable,builder,categoryState,songState,help,buildCalls,stateCalls,songCalls,renderCalls,heading);
+        return new Menu(music,categories,drawing,componentList.Vftable,payload.Vftable,builder,categoryState,songState,help,buildCalls,stateCalls,songCalls,renderCalls,heading);
     }
 
     internal static Evolution? ResolveEvolution(Menu music)
@@ -56,7 +56,7 @@ internal static class NativeMusicAnchors
         if(directionCalls==null||firstCalls==null||secondCalls==null||cleanup.Length==0||firstCalls[3]!=secondCalls[5])return null;
         // The transition's twelfth call must match the direction start's tenth call, which is kept
         // as the play cue.
-        var secondCalls2=NativeOptionsAnchors.Calls(firstCalls[3],20,"music.secondStageTransitionCalls");var cleanupCalls=NativeOptionsAnchors.Calls(cleanup[0],8,"music.directionCleanupCalls");if(secondCalls2==null||cleanupCalls==null||secondCalls2[12]!=directionCalls[10]||cleanupCalls[5]!=secondCalls2[5])return null;
+        var transitionCalls=NativeOptionsAnchors.Calls(firstCalls[3],20,"music.secondStageTransitionCalls");var cleanupCalls=NativeOptionsAnchors.Calls(cleanup[0],8,"music.directionCleanupCalls");if(transitionCalls==null||cleanupCalls==null||transitionCalls[12]!=directionCalls[10]||cleanupCalls[5]!=transitionCalls[5])return null;
         return new Evolution(route,start,finish,startCalls[11],firstCalls[3],cleanup[0],first,second,directionCalls[10],directionCalls);
     }
 
