@@ -40,8 +40,8 @@ internal sealed class NativeOptionsDialogs
         // The window manager getter is the first of the calls made by the info show function. If
         // that call graph can't be resolved, construction fails instead of binding a wrong
         // function.
-        nuint[] manager = NativeOptionsAnchors.Calls(menu.ItemCalls[50], 3, "dialogs.infoShowCalls") ?? throw new InvalidOperationException("Native info window call graph changed");
-        _manager = NativeOptionsAnchors.Function<Getter>(manager[0]);
+        nuint[] infoShowCalls = NativeOptionsAnchors.Calls(menu.ItemCalls[50], 3, "dialogs.infoShowCalls") ?? throw new InvalidOperationException("Native info window call graph changed");
+        _manager = NativeOptionsAnchors.Function<Getter>(infoShowCalls[0]);
     }
 
     /// <summary>
