@@ -124,11 +124,11 @@ internal static class BattleRuntime {
 				if (!memory.Read(roster, offset + member * 8, out nint widget, "battle.widgetMember"))
 					return -1;
 				if (widget == 0) continue;
-				if (!memory.Read(widget, 248, out int memberSide,
+				if (!memory.Read(widget, 248, out int memberCategory,
 						"battle.widgetMemberKind")
 					|| !memory.Read(widget, 252, out int memberIdentity,
 						"battle.widgetMemberIdentity")) return -1;
-				if (memberSide != 0 && memberIdentity == index) return member;
+				if (memberCategory != 0 && memberIdentity == index) return member;
 			}
 			return -1;
 		}
