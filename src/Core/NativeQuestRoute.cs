@@ -239,11 +239,11 @@ internal static class NativeQuestRoute
         // Blocks under 4 KiB carry no header and only need to be readable.
         if (bytes < 0x1000) return true;
         if (pointer < 8 || !SafeMemory.IsReadable((nint)pointer - 8, 8)) return false;
-        nuint size = *(nuint*)(pointer - 8);
+        nuint block = *(nuint*)(pointer - 8);
         // Large blocks keep the original block address 8 bytes before the data; it must lie below
         // the data by at most 0x1F bytes of alignment padding, and be readable.
-        return size <= pointer - 8 && pointer - 8 - size <= 0x1F
-            && SafeMemory.IsReadable((nint)size, 8);
+        return block <= pointer - 8 && pointer - 8 - block <= 0x1F
+            && SafeMemory.IsReadable((nint)block, 8);
     }
 
     private static unsafe bool OwnedString(nint text)
@@ -251,10 +251,10 @@ internal static class NativeQuestRoute
         // A standard string here is 32 bytes: data or inline buffer at 0, length at 0x10, capacity
         // at 0x18.
         if (!SafeMemory.IsReadable(text, 32)) return false;
-        nint data = *(nint*)(text + 0x10);
+        nint length = *(nint*)(text + 0x10);
         nuint capacity = (nuint)(*(nint*)(text + 0x18));
         // The length must not exceed the capacity, and both are capped near 1 MiB.
-        if ((nuint)data > capacity || capacity > 0xFFFFF) return false;
+        if ((nuint)length > capacity || capacity > 0xFFFFF) return false;
         // A capacity above 15 means heap storage of capacity plus one byte for the terminator; 15
         // means the inline buffer.
         if (capacity > 15) return OwnedAllocation(*(nuint*)text, capacity + 1);
