@@ -122,12 +122,12 @@ internal sealed class NativeOptionsItems
                 *(int*)(descriptor + 20) = 7;
                 *(int*)(descriptor + 28) = row.Maximum;
             }
-            nint values = *(nint*)(parts + 528), end = *(nint*)(parts + 544);
+            nint values = *(nint*)(parts + 528), capacity = *(nint*)(parts + 544);
             *(nint*)(parts + 536) = values;
             // The value array has begin, end and capacity pointers at 528, 536 and 544. It is
             // grown only when capacity holds fewer than four bytes per row; for example, 10 rows
             // need 40 bytes.
-            if ((long)end - (long)values < model.Rows.Count * 4)
+            if ((long)capacity - (long)values < model.Rows.Count * 4)
             {
                 int zero = 0;
                 _resize(parts + 528, (nuint)model.Rows.Count, ref zero);
@@ -171,8 +171,8 @@ internal sealed class NativeOptionsItems
             // capacity both point just past the last descriptor, so the storage is exactly full.
             nint* bounds = stackalloc nint[3];
             bounds[0] = (nint)descriptors;
-            nint* reviewedEnd = bounds + 1, storageEnd = bounds + 2;
-            *storageEnd = *reviewedEnd = (nint)(descriptors + model.Rows.Count);
+            nint* end = bounds + 1, storageEnd = bounds + 2;
+            *storageEnd = *end = (nint)(descriptors + model.Rows.Count);
             // Ownership flips just before the install call, so an exception thrown after
             // installation never frees descriptors the native list already holds.
             ownership = true;
