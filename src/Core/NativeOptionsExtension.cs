@@ -267,9 +267,9 @@ internal sealed class NativeOptionsExtension
         // return to the category list (state 4).
         if (IsPressed(4))
         {
-            if (session.Model.Back() is { } message)
+            if (session.Model.Back() is { } previousPage)
             {
-                if (_items.Rebuild(items, session.Model, message))
+                if (_items.Rebuild(items, session.Model, previousPage))
                     _sound(0x186A6);
             }
             else
@@ -286,7 +286,7 @@ internal sealed class NativeOptionsExtension
         if (IsPressed(2) || IsPressed(5))
         {
             // The cursor row must index an existing model row. Otherwise the press is ignored.
-            if (!_memory.Pointer(items, 0x178, out nint category, "options.enterComponent") || !_memory.Cursor(category, out int row, out _, out _, "options.enterCursor") || row < 0 || row >= session.Model.Rows.Count)
+            if (!_memory.Pointer(items, 0x178, out nint component, "options.enterComponent") || !_memory.Cursor(component, out int row, out _, out _, "options.enterCursor") || row < 0 || row >= session.Model.Rows.Count)
                 return;
             if (session.Model.Enter(session.Model.Rows[row].Id) && _items.Rebuild(items, session.Model, null))
                 _sound(0x186A5);
