@@ -56,9 +56,9 @@ namespace EVROTEC.Accessibility.Core
             Marshal.Copy((nint)GameImage.ToVa(function), code, 0, code.Length);
             Decoder decoder = Decoder.Create(64, new ByteArrayCodeReader(code));
             decoder.IP = GameImage.ToVa(function);
-            bool raised = false, clearedEdge = false, raisedEdge = false;
-            Iced.Intel.Register held = Iced.Intel.Register.None;
-            ulong clearedTarget = 0;
+            bool phaseCompared = false, heldFlagStored = false, axisStored = false;
+            Iced.Intel.Register vectorRegister = Iced.Intel.Register.None;
+            ulong exitTarget = 0;
             const uint Phase = 0x178, Held = 0x180, AxisSign = 0x190;
             // Every one of up to 12 instructions must match one of the expected shapes; any other
             // instruction rejects the function immediately.
@@ -68,32 +68,32 @@ namespace EVROTEC.Accessibility.Core
                 // A match needs the phase compare, the held flag store and the vector store, and
                 // the ret must be the target of the first je after the compare, so the early-exit
                 // path ends the function.
-                if (instruction.Mnemonic == Mnemonic.Ret) return raised && clearedEdge && raisedEdge && instruction.IP == clearedTarget;
+                if (instruction.Mnemonic == Mnemonic.Ret) return phaseCompared && heldFlagStored && axisStored && instruction.IP == exitTarget;
                 if (instruction.Mnemonic == Mnemonic.Cmp && instruction.Op0Kind == OpKind.Memory
                     && instruction.MemoryBase == Iced.Intel.Register.RCX
                     && instruction.MemoryIndex == Iced.Intel.Register.None
                     && instruction.MemoryDisplacement64 == Phase && instruction.MemorySize == MemorySize.UInt32
                     && instruction.Op1Kind is OpKind.Immediate32 or OpKind.Immediate8to32 && instruction.Immediate32 == 0)
-                    raised = true;
-                else if (instruction.Mnemonic == Mnemonic.Je && raised && !clearedEdge)
-                    clearedTarget = instruction.NearBranchTarget;
+                    phaseCompared = true;
+                else if (instruction.Mnemonic == Mnemonic.Je && phaseCompared && !heldFlagStored)
+                    exitTarget = instruction.NearBranchTarget;
                 else if (instruction.Mnemonic == Mnemonic.Mov && instruction.Op0Kind == OpKind.Memory
                     && instruction.MemoryBase == Iced.Intel.Register.RCX
                     && instruction.MemoryIndex == Iced.Intel.Register.None
                     && instruction.MemoryDisplacement64 == Held && instruction.Op1Kind == OpKind.Immediate8 && instruction.Immediate8 == 1)
-                    clearedEdge = true;
+                    heldFlagStored = true;
                 else if (instruction.Mnemonic == Mnemonic.Movups
                     && instruction.Op1Kind == OpKind.Memory
                     && instruction.MemoryBase == Iced.Intel.Register.RDX
                     && instruction.MemoryIndex == Iced.Intel.Register.None
                     && instruction.MemoryDisplacement64 == 0)
-                    held = instruction.Op0Register;
+                    vectorRegister = instruction.Op0Register;
                 else if (instruction.Mnemonic == Mnemonic.Movups && instruction.Op0Kind == OpKind.Memory
                     && instruction.MemoryBase == Iced.Intel.Register.RCX
                     && instruction.MemoryIndex == Iced.Intel.Register.None
                     && instruction.MemoryDisplacement64 == AxisSign
-                    && held != Iced.Intel.Register.None && instruction.Op1Register == held)
-                    raisedEdge = true;
+                    && vectorRegister != Iced.Intel.Register.None && instruction.Op1Register == vectorRegister)
+                    axisStored = true;
                 else return false;
             }
             return false;
