@@ -110,14 +110,14 @@ namespace EVROTEC.Accessibility.Core
 
             // The vftable is preceded by an 8-byte absolute pointer to its locator. That is why
             // the search uses the VA and adds 8 afterwards.
-            List<uint> thunkRefs = GameImage.FindU64(GameImage.ToVa(primary[0]));
-            if (thunkRefs.Count != 1)
+            List<uint> locatorPointers = GameImage.FindU64(GameImage.ToVa(primary[0]));
+            if (locatorPointers.Count != 1)
             {
-                Logger.Log("Resolver", "MISS " + mangledName + ": " + thunkRefs.Count + " vftable meta pointers");
+                Logger.Log("Resolver", "MISS " + mangledName + ": " + locatorPointers.Count + " vftable meta pointers");
                 return null;
             }
 
-            uint vftRva = thunkRefs[0] + 8u;
+            uint vftRva = locatorPointers[0] + 8u;
             int slotCount = CountSlots(vftRva);
             if (slotCount == 0)
             {
