@@ -214,14 +214,14 @@ public sealed class SpatialAudioEngine : IDisposable
             string filePath = Path.Combine(soundPath, SoundFiles[i]);
             _sounds[i] = LoadWavMono(filePath);
             if (_sounds[i] != null)
-                Logger.Log("SpatialAudio", $"Loaded {SoundFiles[i]}: {_sounds[i].Length} samples ({_sounds[i].Length / 44100.0f:F2}s)");
+                Logger.Log("SpatialAudio", $"Loaded {SoundFiles[i]}: {_sounds[i].Length} samples ({_sounds[i].Length / (float)SampleRate:F2}s)");
             else
                 Logger.Log("SpatialAudio", $"Warning: Could not load {filePath}");
         }
 
         // -1 marks every slot as having no current sound, so the first SetSource on a slot
         // triggers a reset.
-        Array.Fill(_prevSoundId, -1);
+        Array.Fill(_prevSoundId, SoundNone);
 
         Output = new MixerProvider(this);
     }
@@ -487,7 +487,7 @@ public sealed class SpatialAudioEngine : IDisposable
             int customInterval = src.IntervalSamples;
             // Wall sounds (IDs 2-5) use the seamless loop so they sound continuous.
             // All other sounds use the timed loop with gap support.
-            bool seamlessLoop = src.SoundId >= 2 && src.SoundId <= 5;
+            bool seamlessLoop = src.SoundId >= SoundWallNorth && src.SoundId <= SoundWallWest;
             FillMonoFrame(s, sound, seamlessLoop, customInterval);
 
             // Listener-relative direction
@@ -564,7 +564,7 @@ public sealed class SpatialAudioEngine : IDisposable
         _playbackPos[slot] = 0;
         _gapCounter[slot] = 0;
         // -1 matches no valid sound id, so the next active frame is treated as a change.
-        _prevSoundId[slot] = -1;
+        _prevSoundId[slot] = SoundNone;
         _prevVoiceId[slot] = 0;
         _envelope[slot] = 0f;
         _mixGain[slot] = 0f;
@@ -794,7 +794,7 @@ public sealed class SpatialAudioEngine : IDisposable
     private sealed class MixerProvider : ISampleProvider
     {
         private readonly SpatialAudioEngine _engine;
-        public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(44100, 2);
+        public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(SampleRate, 2);
         public MixerProvider(SpatialAudioEngine engine) { _engine = engine; }
         public int Read(float[] buffer, int offset, int count)
         {
