@@ -28,7 +28,7 @@ internal sealed class InventoryHandler : NativeMenuHandler
         if (!Memory.State(menu, 152, out int state)
             || state != 4
             || MenuHandler.IsBackgroundCovered
-            || !Memory.Pointer(menu, 176, out nint items, "items.header")
+            || !Memory.Pointer(menu, 176, out nint header, "items.header")
             || !Memory.Pointer(menu, 192, out nint list, "items.list")
             || !Memory.Read<int>(list, 464, out int tab, "items.tab")
             || tab < 0 || tab > 7
@@ -41,16 +41,16 @@ internal sealed class InventoryHandler : NativeMenuHandler
             return null;
         }
 
-        string title = NativeMenuText.Part(Memory, items, "textTitle", 40, false);
-        string sort = NativeMenuText.Part(Memory, tabs, "textTabName", 24, false);
+        string title = NativeMenuText.Part(Memory, header, "textTitle", 40, false);
+        string tabName = NativeMenuText.Part(Memory, tabs, "textTabName", 24, false);
         // Tab 7 has no sort label, so none is read.
-        string order = tab == 7
+        string sortLabel = tab == 7
             ? "" : NativeMenuText.Part(Memory, list, "textSort", 32, false);
         if (shown == 0)
         {
             // An empty tab keeps its own identity per tab so switching between empty tabs is still
             // announced.
-            return new("items", $"empty:{tab}", title, "", tab.ToString(), sort, order);
+            return new("items", $"empty:{tab}", title, "", tab.ToString(), tabName, sortLabel);
         }
         if (!Memory.Read<int>(row, 8, out int id, "items.id")
             || id <= 0
@@ -80,6 +80,6 @@ internal sealed class InventoryHandler : NativeMenuHandler
         // The key combines tab and id so the same item in another tab counts as a new reading.
         return new("items", $"{tab}:{id}", title,
             Join(MenuText.QuantityName(quantity, name), description, MenuText.Position(position, shown)),
-            tab.ToString(), sort, order);
+            tab.ToString(), tabName, sortLabel);
     }
 }
