@@ -32,18 +32,18 @@ internal sealed class StarterSelectionHandler : NativeMenuHandler
     protected override void ObserveScreens(nint menu)
     {
         // States 6 and 7 close the screen.
-        if (Memory.Read<int>(menu, 0x50, out var kind, "starter.state") && kind is 6 or 7) CloseScreen(menu, "");
+        if (Memory.Read<int>(menu, 0x50, out var state, "starter.state") && state is 6 or 7) CloseScreen(menu, "");
     }
 
     protected override Reading? Capture(nint menu)
     {
         if (!Memory.State(menu, 0x50, out var state) || state != 3 ||
             !Memory.Pointer(menu, 0x68, out var parts, "starter.parts") ||
-            !Memory.Pointer(parts, 0x140, out var row, "starter.jagged") ||
-            !Memory.Jagged(row, 2, out var count, out var sections, "starter.sections") ||
-            !Memory.Cursor(sections, out var column, out var columns, out var begin, "starter.cursor") ||
+            !Memory.Pointer(parts, 0x140, out var jagged, "starter.jagged") ||
+            !Memory.Jagged(jagged, 2, out var section, out var component, "starter.sections") ||
+            !Memory.Cursor(component, out var column, out var columns, out var begin, "starter.cursor") ||
             column is < 0 or >= 4 ||
-            !Memory.Pointer(parts, (count == 0 ? 0xE8 : 0x108) + column * 8, out var cell, "starter.cell") ||
+            !Memory.Pointer(parts, (section == 0 ? 0xE8 : 0x108) + column * 8, out var cell, "starter.cell") ||
             !Memory.Pointer(parts, 0x128, out var detail, "starter.detail") ||
             !Memory.Pointer(parts, 0xE0, out var stats, "starter.stats"))
             return null;
@@ -69,11 +69,11 @@ internal sealed class StarterSelectionHandler : NativeMenuHandler
         // The key includes the name, so switching partners gives a new reading and a new
         // introduction.
         return new("starter:" + name,
-            $"{count}:{column}",
+            $"{section}:{column}",
             "",
             Join(number, NativeStatusText.DescriptionPart(Memory, detail), MenuText.Position(column, columns)),
-            count.ToString(),
-            NativeMenuText.Part(Memory, parts, "textIndex0" + count, 0x40),
+            section.ToString(),
+            NativeMenuText.Part(Memory, parts, "textIndex0" + section, 0x40),
             "")
         { Introduction = Join(introduction.ToArray()), IntroductionKey = name };
     }
