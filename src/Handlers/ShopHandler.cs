@@ -52,7 +52,7 @@ internal sealed class ShopHandler : NativeMenuHandler
     protected override void ObserveScreens(nint menu)
     {
         // Next states 8 and 9 close any open screens.
-        if (Memory.Read<int>(menu, 0x64, out var kind, "shop.nextState") && kind is 8 or 9) CloseScreens(menu);
+        if (Memory.Read<int>(menu, 0x64, out var nextState, "shop.nextState") && nextState is 8 or 9) CloseScreens(menu);
     }
 
     private const int OFF_MONEY_POINT = 0x28;
