@@ -30,8 +30,8 @@ internal sealed class DigimonSetupHandler : NativeMenuHandler
             || !Memory.Pointer(menu, 0xb0, out nint roster, "bank.roster")
             || !Memory.Pointer(menu, 0xb8, out nint bank_status, "bank.status")
             || !Memory.Pointer(roster, 0x390, out nint jagged, "bank.jagged")
-            || !Memory.Jagged(jagged, 2, out int sections, out nint groups, "bank.sections")
-            || !Memory.Cursor(groups, out int row, out int count, out _, "bank.rows")
+            || !Memory.Jagged(jagged, 2, out int section, out nint component, "bank.sections")
+            || !Memory.Cursor(component, out int row, out int count, out _, "bank.rows")
             || !Memory.Pointer(menu, 0xc8, out nint sorter, "bank.sorter")) return null;
 
         // An empty sort label means the sorter is not ready yet, so no reading is made.
@@ -46,16 +46,16 @@ internal sealed class DigimonSetupHandler : NativeMenuHandler
         }
 
         DigimonStatusCapture bank = DigimonStatusCapture.Instance;
-        DigimonStatusCapture.Status pair = bank?.Get(bank_status);
+        DigimonStatusCapture.Status status = bank?.Get(bank_status);
         string item = "";
-        if (pair != null)
+        if (status != null)
         {
-            item = pair.Summary(false);
+            item = status.Summary(false);
             // In party mode the first two stats are added. A value is shown only when its flag bit
             // is set (bit 2 for current, bit 1 for maximum) and is capped at 9999.
             if (mode == 3) for (int i = 0; i < 2; i++)
             {
-                DigimonStatusCapture.Stat stat = pair.Stats[i];
+                DigimonStatusCapture.Stat stat = status.Stats[i];
                 if (stat == null) return null;
                 string current_value = (stat.Flags & 2) == 0 ? "" :
                     Math.Min(stat.Current, 9999).ToString();
@@ -68,13 +68,13 @@ internal sealed class DigimonSetupHandler : NativeMenuHandler
         else return null;
 
         string title = MenuText.Common(mode switch { 0 or 3 => "100000", 1 => "100002", 2 => "ui_title_0103", 4 => "100400", _ => "" });
-        // With one section the column is 104. Otherwise rows 0 to 2, 3 to 5 and 6 and up map to
+        // In section 1 the column is 104. Otherwise rows 0 to 2, 3 to 5 and 6 and up map to
         // 153, 154 and 130; for example, row 4 gives 154.
-        int column = sections == 1 ? 104 : row < 3 ? 153 : row < 6 ? 154 : 130;
+        int column = section == 1 ? 104 : row < 3 ? 153 : row < 6 ? 154 : 130;
         string columns = MenuText.Common(column);
         // The identity includes the section, the row and the creature, so a change in any of them
         // produces a new reading.
-        return new Reading($"bank:{mode}:{current}", $"{sections}:{row}:{pair?.Identity}", title,
+        return new Reading($"bank:{mode}:{current}", $"{section}:{row}:{status?.Identity}", title,
             Join(item, MenuText.Position(row, count)), column.ToString(), columns, sort);
     }
 
