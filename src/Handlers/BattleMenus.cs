@@ -29,7 +29,7 @@ internal sealed class BattleItemsMenu : BattleListMenu
         }
         // Rows are 0x10 bytes apart with the item pointer at +8, so row 2 is read at 2 * 0x10 + 8
         // = 0x28.
-        if (!Memory.Pointer(rows, rowRaw * 0x10 + 8, out var cursor, "items.row") || !Memory.Read<int>(cursor, 8, out var id, "items.id") || !Memory.Read<int>(cursor, 12, out var quantity, "items.quantity") || !Memory.Pointer(menu, 0x128, out var pool, "items.pool") || !Memory.PooledCell(pool, id, 0x20, out var cell, "items.cell"))
+        if (!Memory.Pointer(rows, rowRaw * 0x10 + 8, out var item, "items.row") || !Memory.Read<int>(item, 8, out var id, "items.id") || !Memory.Read<int>(item, 12, out var quantity, "items.quantity") || !Memory.Pointer(menu, 0x128, out var pool, "items.pool") || !Memory.PooledCell(pool, id, 0x20, out var cell, "items.cell"))
             return null;
         if (quantity < 0)
         {
@@ -112,13 +112,13 @@ internal sealed class BattleReserveMenu : BattleListMenu
             Memory.Fail("reserve.missingSlot");
             return null;
         }
-        if (!Memory.Read<int>(cell, 0x8c, out var specimen, "reserve.species")) return null;
+        if (!Memory.Read<int>(cell, 0x8c, out var species, "reserve.species")) return null;
         // Reserve mode 2 announces no title.
         var menuTitle = reserveMode == 2 ? "" : Title(menu, 0x110 + (variant * 8));
         // A species of 0 marks an empty slot, which is announced with its position only.
-        if (specimen == 0) return new("reserve", cursor.ToString(), menuTitle, Join([ModText.Get("BattleEmptySlot"), MenuText.Position(cursor, last + 1)]), "", "", "");
+        if (species == 0) return new("reserve", cursor.ToString(), menuTitle, Join([ModText.Get("BattleEmptySlot"), MenuText.Position(cursor, last + 1)]), "", "", "");
         var name = SafeMemory.ReadStdString(cell + 0x90);
         if (string.IsNullOrWhiteSpace(name) || !Memory.Read<int>(cell, 0xb0, out var level, "reserve.level") || !Memory.Read<int>(cell, 0xc0, out var hp, "reserve.hp") || !Memory.Read<int>(cell, 0xc4, out var maxHp, "reserve.maxHp") || !Memory.Read<int>(cell, 0xcc, out var sp, "reserve.sp") || !Memory.Read<int>(cell, 0xd0, out var maxSp, "reserve.maxSp")) return null;
-        return new("reserve", $"{cursor}:{specimen}", menuTitle, Join([name, MenuText.Common(0x80)+" "+level, ModText.Format("BattleVital", MenuText.Common(0x64), hp, maxHp), ModText.Format("BattleVital", MenuText.Common(0x65), sp, maxSp), MenuText.Position(cursor, last + 1)]),"", "", "");
+        return new("reserve", $"{cursor}:{species}", menuTitle, Join([name, MenuText.Common(0x80)+" "+level, ModText.Format("BattleVital", MenuText.Common(0x64), hp, maxHp), ModText.Format("BattleVital", MenuText.Common(0x65), sp, maxSp), MenuText.Position(cursor, last + 1)]),"", "", "");
     }
 }
