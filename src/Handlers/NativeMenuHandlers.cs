@@ -237,7 +237,7 @@ internal sealed class BattleSkillsMenu : BattleListMenu
             !Memory.Read<byte>(menu, 120, out byte input, "skills.input") ||
             input == 0 ||
             !Memory.Read<int>(menu, 1972, out int cursor, "skills.cursor") ||
-            !Memory.Vector(menu, 1632, 20, 8, out nint modes, out int count, "skills.rows"))
+            !Memory.Vector(menu, 1632, 20, 8, out nint rows, out int count, "skills.rows"))
             return null;
         // Only 8 cell slots exist, so cursors outside 0 to 7 are rejected before any cell address
         // is formed.
@@ -253,7 +253,7 @@ internal sealed class BattleSkillsMenu : BattleListMenu
         // match the cursor, or the reading fails.
         for (int i = 0; i < count; i++)
         {
-            if (!Memory.Read<int>(modes, i * 20 + 16, out int cellIndex,
+            if (!Memory.Read<int>(rows, i * 20 + 16, out int cellIndex,
                     "skills.cellIndex"))
                 return null;
             if (cellIndex != cursor)
@@ -263,7 +263,7 @@ internal sealed class BattleSkillsMenu : BattleListMenu
                 Memory.Fail("skills.ambiguousCursor");
                 return null;
             }
-            if (!Memory.Read<int>(modes, i * 20, out value, "skills.id"))
+            if (!Memory.Read<int>(rows, i * 20, out value, "skills.id"))
                 return null;
             row = i;
         }
