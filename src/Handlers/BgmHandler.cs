@@ -59,7 +59,7 @@ namespace EVROTEC.Accessibility.Handlers
                 categoryIndex is (< 0 or >= 6) and not 7)
                 return null;
 
-            int absoluteIndex = localIndex;
+            int cellSlot = localIndex;
             // With 7 entries the list scrolls. The first visible row (0 or 1) is subtracted to get
             // the cell slot, so local index 3 with first visible 1 maps to cell 2.
             if (count == 7)
@@ -68,10 +68,10 @@ namespace EVROTEC.Accessibility.Handlers
                     !Memory.Read(scroll, 40, out int firstVisible, "music.firstCategory") ||
                     firstVisible is < 0 or > 1 || localIndex < firstVisible || localIndex >= firstVisible + 6)
                     return null;
-                absoluteIndex = localIndex - firstVisible;
+                cellSlot = localIndex - firstVisible;
             }
-            if (absoluteIndex is < 0 or >= 6 ||
-                !Memory.Pointer(categories, 32 + absoluteIndex * 8, out nint categoryCell,
+            if (cellSlot is < 0 or >= 6 ||
+                !Memory.Pointer(categories, 32 + cellSlot * 8, out nint categoryCell,
                     "music.categoryCell"))
                 return null;
 
@@ -95,9 +95,9 @@ namespace EVROTEC.Accessibility.Handlers
             if (!Memory.Pointer(menu, 160, out nint songs, "music.songs") ||
                 !Memory.Read(songs, 296, out int songCategory, "music.songCategory") ||
                 songCategory != categoryIndex ||
-                !Memory.Pointer(songs, 216, out categoryComponent,
+                !Memory.Pointer(songs, 216, out nint songComponent,
                     "music.songComponent") ||
-                !Memory.Cursor(categoryComponent, out localIndex, out count, out nint songCursor,
+                !Memory.Cursor(songComponent, out localIndex, out count, out nint songCursor,
                     "music.songCursor") ||
                 !Memory.Read(songCursor, 12, out int songIndex, "music.songIndex") ||
                 !Memory.Read(songCursor, 8, out int cellId, "music.cellId") ||
@@ -108,10 +108,10 @@ namespace EVROTEC.Accessibility.Handlers
                 !Memory.Read(songData, songIndex * 280 + 4, out int soundId, "music.soundId") ||
                 !Memory.Read(songs, 300, out int applied, "music.applied") ||
                 !Memory.Pointer(songs, 224, out nint songPool, "music.pool") ||
-                !Memory.PooledCell(songPool, cellId, 14, out categoryCell, "music.cell"))
+                !Memory.PooledCell(songPool, cellId, 14, out nint songCell, "music.cell"))
                 return null;
 
-            string title = NativeMenuText.Part(Memory, categoryCell, "textName", 24);
+            string title = NativeMenuText.Part(Memory, songCell, "textName", 24);
             if (title.Length == 0)
             {
                 Memory.Fail("music.songName");
