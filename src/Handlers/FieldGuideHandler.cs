@@ -169,16 +169,16 @@ internal sealed class FieldGuideHandler : NativeMenuHandler
         else if (page is 1 or 2)
         {
             // The evolution pane's direction has to match the page (page 1 → 0, page 2 → 1).
-            if (!Memory.Pointer(pages, 64, out var profile, "guide.evolution")
-                || !Memory.Read(profile, 248, out int direction, "guide.direction")
+            if (!Memory.Pointer(pages, 64, out var evolution, "guide.evolution")
+                || !Memory.Read(evolution, 248, out int direction, "guide.direction")
                 || direction != page - 1
-                || !Memory.Pointer(profile, 168, out var list, "guide.evolutionList")
+                || !Memory.Pointer(evolution, 168, out var list, "guide.evolutionList")
                 || !Memory.Cursor(list, out int lineIndex, out int lines, out var metrics, "guide.evolutionCursor")) return null;
             // With no evolution lines, detail stays empty but the key still changes with the
             // index.
             if (lines != 0)
             {
-                if (!Memory.Pointer(profile, 144, out var requirements, "guide.requirements")
+                if (!Memory.Pointer(evolution, 144, out var requirements, "guide.requirements")
                     || !Memory.Read(requirements, 104, out byte reqPopulated, "guide.requirementsPopulated") || reqPopulated == 0
                     || !Memory.Read(requirements, 100, out int rows, "guide.requirementCount") || rows is < 0 or > 8) return null;
                 var lineParts = new List<string>
