@@ -30,7 +30,7 @@ internal sealed class MissionHandler : NativeMenuHandler
             tab is not (0 or 1) ||
             !Memory.Pointer(list, 40, out nint tabs, "mission.tabs") ||
             !Memory.Pointer(list, 296 + tab * 8, out nint components, "mission.component") ||
-            !Memory.Cursor(components, out int selected, out int entries, out nint byCursor, "mission.cursor"))
+            !Memory.Cursor(components, out int selected, out int entries, out nint item, "mission.cursor"))
             return null;
 
         string title = NativeMenuText.Part(Memory, header, "textTitle", 40, false);
@@ -40,7 +40,7 @@ internal sealed class MissionHandler : NativeMenuHandler
         if (entries == 0)
             return new Reading("mission", "empty:" + tab, title, "", tab.ToString(), type, "");
 
-        if (!Memory.Read<int>(byCursor, 8, out int mission, "mission.id") ||
+        if (!Memory.Read<int>(item, 8, out int mission, "mission.id") ||
             !Memory.Pointer(list, 384, out nint pool, "mission.pool") ||
             !Memory.PooledCell(pool, mission, 32, out nint cell, "mission.cell") ||
             !Memory.Pointer(menu, tab == 0 ? 120 : 128, out nint detail, "mission.detail") ||
