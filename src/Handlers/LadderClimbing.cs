@@ -126,22 +126,22 @@ internal sealed class LadderClimbing : IDisposable
     {
         // Any missing reading, a different climb before the update, or a field reload ends
         // tracking silently.
-        if (_active is not { } active || before is not { } observed || after is not { } observation
-            || !SameClimb(active, observed) || observed.Phase is < 1 or > 14
-            || observation.System != active.System || observation.Epoch != active.Epoch)
+        if (_active is not { } active || before is not { } beforeState || after is not { } afterState
+            || !SameClimb(active, beforeState) || beforeState.Phase is < 1 or > 14
+            || afterState.System != active.System || afterState.Epoch != active.Epoch)
         {
             _active = null;
             return;
         }
         // The return to the idle state right after an active phase marks a completed climb.
-        if (observation.Phase == 0 && observation.Kind == -1
-            && observation.Index == -1)
+        if (afterState.Phase == 0 && afterState.Kind == -1
+            && afterState.Index == -1)
         {
             _active = null;
             NativeAnnouncements.Post(ModText.Get("ClimbingFinished"), false);
             Logger.Log(nameof(LadderClimbing), "finished");
         }
-        else if (!SameClimb(active, observation)) _active = null;
+        else if (!SameClimb(active, afterState)) _active = null;
     }
 
     /// <summary>
