@@ -968,7 +968,7 @@ internal sealed class FieldNavMenuHandler : IFrameHandler
         }
         // A vanished treasure, enemy or destructible stops navigation; so does
         // a quest marker that was replaced by others.
-        if (category is 3 or 4 or 5
+        if (category is 3 or 4 or DestructibleCategory
             || category == ObjectiveCategory && entries.Length > 0)
         {
             navigator.RequestStop(silent: true);
@@ -1277,21 +1277,21 @@ internal sealed class FieldNavMenuHandler : IFrameHandler
             {
                 // Scripted and return locators must resolve to a catalogued destination; otherwise
                 // they are skipped below.
-                bool resolvedDestructible = scripts is not null || returns.Contains(locator);
+                bool mustResolve = scripts is not null || returns.Contains(locator);
                 var e = new NavEntry(ModText.Get("NavObjective"), 0, "", marker.X, marker.Y, marker.Z,
                     marker.Radius > 0 ? marker.Radius : 1.5f, marker.Character, null, locator);
                 // A plain marker with its own character keeps its own position even when matched
                 // to a catalogue entry.
-                bool stored = !resolvedDestructible && marker.Character > 0;
-                if (!resolvedDestructible && marker.Examination is { } zone)
+                bool stored = !mustResolve && marker.Character > 0;
+                if (!mustResolve && marker.Examination is { } zone)
                 {
                     e = e with { Range = zone.Radius, Examination = zone };
                 }
-                else if (!resolvedDestructible && marker.Transition is { } transition)
+                else if (!mustResolve && marker.Transition is { } transition)
                 {
                     e = e with { Range = transition.Range, Transition = transition };
                 }
-                else if ((marker.Radius == 0 || resolvedDestructible)
+                else if ((marker.Radius == 0 || mustResolve)
                     && ObjectiveApproach.TryMatch(locator, scriptTargets!, out var stage))
                 {
                     // A marker with its own character keeps its position.
@@ -1315,7 +1315,7 @@ internal sealed class FieldNavMenuHandler : IFrameHandler
                     e = e with { X = objectiveExit.X, Y = objectiveExit.Y, Z = objectiveExit.Z,
                                  Range = objectiveExit.Zone!.Value.Range, Transition = objectiveExit.Zone };
                 }
-                else if (resolvedDestructible)
+                else if (mustResolve)
                 {
                     continue;
                 }
@@ -1692,9 +1692,9 @@ internal sealed class FieldNavMenuHandler : IFrameHandler
         FieldNavigator? navigator = FieldNavigator.Instance;
         navigator?.PrepareCatalogReachability(px, py, pz, canContinue,
             _preparationBudget.Get(_catalogHasDestination).Item2, _traversalLinks);
-        // talkLimit is the number of reachability queries allowed this pass. A decrease marks a
+        // queryBudget is the number of reachability queries allowed this pass. A decrease marks a
         // target as attempted.
-        int talkLimit = navigator?.UsesSharedReachability == true ? 128 : 2;
+        int queryBudget = navigator?.UsesSharedReachability == true ? 128 : 2;
         bool pending = false;
         int priority = PreparationCategory;
         var targets = new List<(int Category, NavEntry Entry)>();
@@ -1719,18 +1719,18 @@ internal sealed class FieldNavMenuHandler : IFrameHandler
             NavEntry item = entry;
             // Past the deadline, queries get no allowance and can only return already-known
             // results.
-            if (!canContinue()) { talkLimit = 0; }
+            if (!canContinue()) { queryBudget = 0; }
             NavigationTarget target = Target(item);
-            int before = talkLimit;
+            int before = queryBudget;
             // Objectives with a physical walkway route count as reachable without a network query.
             bool? reachable = category == ObjectiveCategory && navigator is not null
                 && navigator.HasPhysicalWalkwayRoute(new Vector3(px, py, pz), target)
-                ? true : navigator?.GetReachability(px, py, pz, target, ref talkLimit);
+                ? true : navigator?.GetReachability(px, py, pz, target, ref queryBudget);
             if (!reachable.GetValueOrDefault() && navigator is not null && _traversalLinks.Count > 0)
             {
                 // Try a route through a traversal link (ladder, lift, beam).
                 bool? viaLink = navigator.GetTraversalReachability(
-                    new Vector3(px, py, pz), target, _traversalLinks, ref talkLimit,
+                    new Vector3(px, py, pz), target, _traversalLinks, ref queryBudget,
                     canContinue, out TraversalLink? link);
                 // A link result replaces the direct one only if the link reaches or the direct
                 // route is known to fail, so a still-pending direct check is not turned into
@@ -1751,7 +1751,7 @@ internal sealed class FieldNavMenuHandler : IFrameHandler
                 if (_reachObserved.Count >= SaneCountCap) { _reachObserved.Clear(); }
                 _reachObserved.Add(target);
             }
-            if (talkLimit < before)
+            if (queryBudget < before)
             {
                 if (_reachAttempts.Count >= SaneCountCap) { _reachAttempts.Clear(); }
                 // An attempt counter, not a time, so recently tried targets sort last on the next
@@ -1838,14 +1838,14 @@ internal sealed class FieldNavMenuHandler : IFrameHandler
         return "";
     }
 
-    private static string ResolveEnemyName(string locator)
+    private static string ResolveEnemyName(string model)
     {
-        if (locator.StartsWith("char_"))
+        if (model.StartsWith("char_"))
         {
-            string? translated = TextCapture.Instance?.LookupText("char_name", locator);
+            string? translated = TextCapture.Instance?.LookupText("char_name", model);
             if (IsRealName(translated)) { return translated!; }
         }
-        string? id = ExtractChrToken(locator);
+        string? id = ExtractChrToken(model);
         if (id != null && ChrToCharKey.Entries.TryGetValue(id, out string? key))
         {
             string? translated = TextCapture.Instance?.LookupText("char_name", key);
