@@ -46,7 +46,7 @@ internal sealed class DialogHandler : IDisposable
             if (obj == nint.Zero || _subtitleVftable == 0) return false;
             // Checks that the object is readable through the 4-byte state field before
             // dereferencing.
-            if (!SafeMemory.IsReadable(obj, 0x48 + 4)) return false;
+            if (!SafeMemory.IsReadable(obj, OffState + 4)) return false;
             // A vtable mismatch means the address was reused by another object.
             if (*(nint*)obj != (nint)_subtitleVftable) return false;
             return *(uint*)((byte*)obj + OffState) != 0;
