@@ -18,7 +18,7 @@ internal sealed partial class PathFinder
     /// The nav container, its navmesh and this thread's navmesh query, or zeros with the reason
     /// logged once.
     /// </summary>
-    unsafe (nint Filter, nint Mesh, nint Query) GetNavPointers()
+    unsafe (nint Container, nint Mesh, nint Query) GetNavPointers()
     {
         nint global = (nint)_fieldSceneGlobal;
         if (!SafeMemory.IsReadable(global, 8)) return Unavailable("field scene global unreadable");

@@ -228,7 +228,7 @@ internal sealed partial class PathFinder
     }
 
     /// <summary>Log only the first occurrence of each unavailable reason per session.</summary>
-    static (nint Filter, nint Mesh, nint Query) Unavailable(string reason)
+    static (nint Container, nint Mesh, nint Query) Unavailable(string reason)
     {
         // Only a change of reason is logged, so the same reason on every retry writes one line
         // until a different reason or ResetCache clears it.
@@ -965,7 +965,7 @@ internal sealed partial class PathFinder
         if (read == null) return false;
 
         var passable = NativeDestructibleCollisions.Capture(
-            field, GetNavPointers().Filter);
+            field, GetNavPointers().Container);
         FieldTransitions.ReadAutomaticDoorBarriers(field, passable);
         read.PassableWrappers = passable;
         // The return value reports whether the passable wrapper set differs from the last capture.
