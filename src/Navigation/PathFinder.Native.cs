@@ -273,13 +273,13 @@ internal sealed partial class PathFinder
         if (area.Complete) return false;
 
         // The search runs under the player's collision view the catalogue observed.
-        var (filter, mesh, query) = GetNavPointers();
+        var (container, mesh, query) = GetNavPointers();
         var (_, context, valid) = _catalogCollisionIdentity;
         if (query == nint.Zero || mesh != _catalogMesh || context == nint.Zero || !valid)
             return null;
         byte* buffer = (byte*)EnsureSlicedFilterBuffer();
         if (buffer == null) return null;
-        BuildFilter(buffer, context, filter);
+        BuildFilter(buffer, context, container);
         using var playerFilter = NativePlayerFilter.Open(buffer, false, true);
         if (playerFilter is { Valid: false }) return null;
 
