@@ -123,7 +123,7 @@ internal sealed partial class PathFinder
     bool _catalogFallback;
     Vector3 _catalogOrigin;
     float _catalogSurfaceAboveFeet;
-    (nint Filter, nint Context, bool Valid) _catalogCollisionIdentity;
+    (nint Container, nint Context, bool Valid) _catalogCollisionIdentity;
     long _catalogProofLogAt;
 
     static long _lastQueryCreateAttemptMs = long.MinValue / 2;
@@ -163,10 +163,10 @@ internal sealed partial class PathFinder
             pathCorridor, ".?AVdtFindNearestPolyQuery@Digi@@");
 
         // ---- 4. The findPath wrapper and the query accessor ----------------
-        nuint wrapperX = Resolver.UniqueCaller("findPath wrapper", findNearest);
-        if (wrapperX != 0 && !Resolver.Calls(wrapperX, findStraight)) {
+        nuint findPathWrapper = Resolver.UniqueCaller("findPath wrapper", findNearest);
+        if (findPathWrapper != 0 && !Resolver.Calls(findPathWrapper, findStraight)) {
             Logger.Log(Tag, "findPath wrapper rejected: it does not call findStraightPath");
-            wrapperX = 0;
+            findPathWrapper = 0;
         }
 
         // The override filter vftable comes from the CollisionQueryFilter class.
@@ -185,7 +185,7 @@ internal sealed partial class PathFinder
             Logger.Log(Tag, "enemy-AI anchor class did not resolve — no query accessor");
         } else {
             nuint getterOwner = Resolver.CalleeReaching("nav accessor owner",
-                enemyAnchor.Virtual(4), wrapperX);
+                enemyAnchor.Virtual(4), findPathWrapper);
             queryGetter = Resolver.CalleeForwardingTo("query accessor",
                 getterOwner, MaxAccessorBytes, TlsMapSlot, TlsInitFlag);
         }
@@ -198,7 +198,7 @@ internal sealed partial class PathFinder
 
         // ---- 6. All-or-nothing gate ---------------------------------------
         if (initSliced == 0 || updateSliced == 0 || finalizeSld == 0 ||
-            findStraight == 0 || findNearestPoly == 0 || wrapperX == 0 ||
+            findStraight == 0 || findNearestPoly == 0 || findPathWrapper == 0 ||
             overrideFilter == 0 || queryGetter == 0 ||
             !NativePlayerFilter.Resolve() || !NativeNavigationCoverage.Resolve()) {
             Logger.Log(Tag, "unavailable: one or more required Detour anchors did not resolve");
@@ -453,13 +453,12 @@ internal sealed partial class PathFinder
                 destination.X - landing.X,
                 destination.Z - landing.Z)
         });
-        var stampedRoute = new PathResult(prelanding)
+        return new PathResult(prelanding)
         {
             RouteStamp = landingRoute.RouteStamp is { } landed
                 ? landed with { LiftLanding = landing }
                 : null
         };
-        return stampedRoute;
     }
 
     PathResult? FindRoute(
@@ -480,13 +479,13 @@ internal sealed partial class PathFinder
                                route.Waypoints[^1].Z)));
         // Only routes that start on a lift get a recovery record; it carries excluded polygons
         // from one attempt to the next.
-        var end = elevatorStart
+        var recovery = elevatorStart
                       ? new LandingRecovery()
                       : null;
         var path = FindPathSliced(startX, startY, startZ,
                                   endX, endY, endZ,
                                   playerCtx, approach,
-                                  diagnostics, end,
+                                  diagnostics, recovery,
                                   null, out var recovered,
                                   allowDestructibles, landingEnd);
         if (Usable(path)) return path;
@@ -496,7 +495,7 @@ internal sealed partial class PathFinder
             var retry = FindPathSliced(startX, startY, startZ,
                                        endX, endY, endZ,
                                        playerCtx, approach,
-                                       diagnostics, end,
+                                       diagnostics, recovery,
                                        recovered, out recovered,
                                        allowDestructibles, landingEnd);
             if (Usable(retry)) return retry;
@@ -687,9 +686,9 @@ internal sealed partial class PathFinder
         // The outputs default to the input point so a failed snap leaves the caller's coordinates
         // unchanged.
         sx = x; sy = y; sz = z;
-        var (filter, _, query) = GetNavPointers();
+        var (container, _, query) = GetNavPointers();
         if (query == nint.Zero) return false;
-        return ResolvePolyRef(query, filter, x, y, z, halfXZ, halfY, out _, out sx, out sy, out sz) != 0;
+        return ResolvePolyRef(query, container, x, y, z, halfXZ, halfY, out _, out sx, out sy, out sz) != 0;
     }
 
     // ================================================================
@@ -726,9 +725,9 @@ internal sealed partial class PathFinder
         if (_fieldFloors.IsPreparing) return true;
         if (!_fieldFloors.IsOnWalkway(origin)) return false;
         if (_fieldFloors.Route(origin, target) != null) return false;
-        var (filter, _, query) = GetNavPointers();
-        if (filter == nint.Zero || query == nint.Zero) return true;
-        return ResolveStartPolyRef(query, filter, origin.X, origin.Y, origin.Z,
+        var (container, _, query) = GetNavPointers();
+        if (container == nint.Zero || query == nint.Zero) return true;
+        return ResolveStartPolyRef(query, container, origin.X, origin.Y, origin.Z,
                                    out _, out _, out _, out _) == 0
                && !_coverage.RequireComplete(target.Position);
     }
@@ -757,16 +756,16 @@ internal sealed partial class PathFinder
     internal PathFinder.PathResult? FindTraversalPath(
         Vector3 origin, NavigationTarget target, nint context, bool lift)
     {
-        var (filter, _, query) = GetNavPointers();
+        var (container, _, query) = GetNavPointers();
 
         // Future-lift planning needs the player filter, so a missing filter, query or context
         // gives no route.
-        if (filter == nint.Zero || query == nint.Zero || context == nint.Zero) return null;
+        if (container == nint.Zero || query == nint.Zero || context == nint.Zero) return null;
 
         // An origin is on the mesh only when a polygon lies within 4 m horizontally (16 = 4²) and
         // its surface is within 0.5 m vertically; otherwise the player is taken to be on the lift
         // and only a future-landing route is tried.
-        if (ResolvePolyRef(query, filter, origin.X, origin.Y, origin.Z,
+        if (ResolvePolyRef(query, container, origin.X, origin.Y, origin.Z,
                            4f, 0.5f, out _, out var lx, out var ly,
                            out var lz) == 0
             || MathF.Abs(ly - origin.Y) > 0.5f
@@ -789,7 +788,7 @@ internal sealed partial class PathFinder
         if (!FieldElevators.TryFuturePlatform(MovementGate.FieldSceneGlobal,
                                               origin, out var elevator, out var platform))
             return null;
-        var (filter, mesh, query) = GetNavPointers();
+        var (container, mesh, query) = GetNavPointers();
         var current = new Vector3(elevator.X, elevator.Y, elevator.Z);
         // TryFuturePlatform succeeding is taken to mean a ride rotation is present; the cast
         // throws if it is null.
@@ -801,17 +800,17 @@ internal sealed partial class PathFinder
                                         Vector3.Abs(displayedFoot.Maximum - origin));
         naturalRadius.Y = 0.5f;
         byte* buf = stackalloc byte[FilterAllocSize];
-        BuildFilter(buf, context, filter);
+        BuildFilter(buf, context, container);
         var excluded = new LandingRecovery { CaptureOnly = true };
         // At most 256 candidate landings are tried, and the shared iteration budget can end the
         // loop sooner; every rejected candidate is added to the exclusion set so the next Nearest
         // call returns a different polygon.
-        for (int exposed = 0; exposed < 256
-                           && excluded.RemainingIterations > 0; exposed++) {
+        for (int attempt = 0; attempt < 256
+                           && excluded.RemainingIterations > 0; attempt++) {
             ulong futureRef;
             Vector3 landing;
-            using (var keepWalkwaysEnabled = NativePlayerFilter.Open(buf, false, true)) {
-                if (keepWalkwaysEnabled is { Valid: false })
+            using (var playerFilter = NativePlayerFilter.Open(buf, false, true)) {
+                if (playerFilter is { Valid: false })
                     { Invalid("player filter unavailable");
                     return null; }
                 // The exclusion list is passed sorted, apparently as the search expects ordered
@@ -841,10 +840,10 @@ internal sealed partial class PathFinder
             // When the plain route fails, the wall-opening search runs from the same landing and
             // shares this search's budget.
             if (!Reaches(coveredPlatformRoute, target)) {
-                var instructed = FindStepRoute(
+                var stepRoute = FindStepRoute(
                     origin, target, context,
                     new LandingStart(mesh, futureRef, landing), excluded);
-                coveredPlatformRoute = instructed ?? coveredPlatformRoute;
+                coveredPlatformRoute = stepRoute ?? coveredPlatformRoute;
             }
             // For a stationary target, a lift approach from the landing is tried as a last resort.
             if (!Reaches(coveredPlatformRoute, target)
@@ -870,17 +869,17 @@ internal sealed partial class PathFinder
 
             // The boarding probe point sits half a metre inside the lift's rim along that outward
             // direction, and never behind the centre when the radius is under 0.5 m.
-            var understandingsBoundary = current + Vector3.Normalize(outward) * System.Math.Max(
+            var boardingProbe = current + Vector3.Normalize(outward) * System.Math.Max(
                 0f, elevator.Radius - 0.5f);
             Vector3 boarding;
-            using (var searchGeometry = NativePlayerFilter.Open(
+            using (var playerFilter = NativePlayerFilter.Open(
                     buf, false, true)) {
-                if (searchGeometry is { Valid: false }) {
+                if (playerFilter is { Valid: false }) {
                     return null;
                 }
                 if (!NativeReachableGoal.Nearest(
                         [], true, _findNearestPolyAddr, query,
-                        buf, understandingsBoundary,
+                        buf, boardingProbe,
                         new Vector3(elevator.Radius, 0.5f, elevator.Radius),
                         out _, out boarding)
                     || elevator.Examination?.Contains(boarding, current)
@@ -917,12 +916,11 @@ internal sealed partial class PathFinder
                 $"{elevator.Locator}, boarding={boarding}, landing={landing}, rotation={rotation}");
             // The boarding leg is attached to the innermost first walking leg so a stamp replay
             // starts with the lift ride.
-            var stampedResult = new PathResult(
+            return new PathResult(
                 coveredPlatformRoute.Waypoints, coveredPlatformRoute.IsPartial)
             {
                 RouteStamp = PrependBoardingApproach(coveredStamp)
             };
-            return stampedResult;
 
             FieldNavigationTopology.RouteStamp PrependBoardingApproach(
                 FieldNavigationTopology.RouteStamp stamp)
@@ -980,14 +978,14 @@ internal sealed partial class PathFinder
     /// <summary>Observe the player-search state that the catalogue captures.</summary>
     internal unsafe bool ObserveCatalogCollisions(nint context)
     {
-        var (filter, _, _) = GetNavPointers();
-        byte* playerGeometry = stackalloc byte[FilterAllocSize];
-        BuildFilter(playerGeometry, context, filter);
-        using var keepWalkwaysEnabled = NativePlayerFilter.Open(
-            playerGeometry, false, true);
-        var valid = keepWalkwaysEnabled is { Valid: true };
-        var identity = (filter, context, valid);
-        var blocking = valid ? keepWalkwaysEnabled!.BlockingIds : [];
+        var (container, _, _) = GetNavPointers();
+        byte* buffer = stackalloc byte[FilterAllocSize];
+        BuildFilter(buffer, context, container);
+        using var playerFilter = NativePlayerFilter.Open(
+            buffer, false, true);
+        var valid = playerFilter is { Valid: true };
+        var identity = (container, context, valid);
+        var blocking = valid ? playerFilter!.BlockingIds : [];
         // Nothing changes when filter, context, validity and the blocking-id sequence all match
         // the last observation; any difference notifies the topology.
         if (identity == _catalogCollisionIdentity
@@ -1008,19 +1006,19 @@ internal sealed partial class PathFinder
         bool originMoved, bool certifiedLiftOrigin = false)
     {
         var refreshed = new Dictionary<NavigationTarget, FieldNavigationTopology.RouteStamp>();
-        var (filter, mesh, query) = GetNavPointers();
-        if (filter == nint.Zero || mesh == nint.Zero || query == nint.Zero
+        var (container, mesh, query) = GetNavPointers();
+        if (container == nint.Zero || mesh == nint.Zero || query == nint.Zero
             || context == nint.Zero) return refreshed;
 
         byte* buf = stackalloc byte[FilterAllocSize];
-        BuildFilter(buf, context, filter);
+        BuildFilter(buf, context, container);
         using var playerFilter = NativePlayerFilter.Open(buf, false, true);
         if (playerFilter is { Valid: false }) return refreshed;
-        var start = ResolveStartPolyRef(query, filter, origin.X, origin.Y, origin.Z,
+        var start = ResolveStartPolyRef(query, container, origin.X, origin.Y, origin.Z,
                                         out _, out _, out _, out _);
         var proof = new NativeRouteProof(mesh, buf);
         byte* cleanSearch = stackalloc byte[FilterAllocSize];
-        BuildFilter(cleanSearch, nint.Zero, filter);
+        BuildFilter(cleanSearch, nint.Zero, container);
         foreach (var (target, stamp) in routes) {
             // Stamps from another mesh or an older barrier epoch are not refreshed and drop out of
             // the result.
@@ -1051,8 +1049,8 @@ internal sealed partial class PathFinder
             if (walkingLegs is { Length: > 0 }) {
                 // More than eight walking legs are not refreshed.
                 if (walkingLegs.Length > 8) continue;
-                using var oldGate = NativeStep.Open();
-                if (oldGate == null) continue;
+                using var step = NativeStep.Open();
+                if (step == null) continue;
                 var refreshedLegs = new List<FieldNavigationTopology.WalkingLeg>();
                 var previous = origin;
                 foreach (var leg in walkingLegs) {
@@ -1060,8 +1058,8 @@ internal sealed partial class PathFinder
                     // below then drops the stamp.
                     if (leg.Route.Steps != null) break;
                     if (!(leg.Passage
-                                      ? oldGate.CanCrossPassage(leg.Target.Position, leg.Exit)
-                                      : oldGate.CanCross(leg.Target.Position, leg.Exit)))
+                                      ? step.CanCrossPassage(leg.Target.Position, leg.Exit)
+                                      : step.CanCross(leg.Target.Position, leg.Exit)))
                         break;
                     // Each leg is refreshed from the previous leg's exit; the certified lift
                     // origin carries only to the first leg.
@@ -1206,21 +1204,21 @@ internal sealed partial class PathFinder
             || _capturedCatalogs >= 4) return;
         long started = Stopwatch.GetTimestamp();
 
-        var (filter, mesh, _) = GetNavPointers();
-        if (filter == nint.Zero || mesh == nint.Zero) return;
+        var (container, mesh, _) = GetNavPointers();
+        if (container == nint.Zero || mesh == nint.Zero) return;
         byte* buffer = stackalloc byte[FilterAllocSize];
-        BuildFilter(buffer, context, filter);
-        using var keepWalkwaysEnabled = NativePlayerFilter.Open(buffer, false, true);
-        if (keepWalkwaysEnabled is not { Valid: true }) {
+        BuildFilter(buffer, context, container);
+        using var playerFilter = NativePlayerFilter.Open(buffer, false, true);
+        if (playerFilter is not { Valid: true }) {
             Logger.Debug("NavSnapshot", "capture rejected: player filter");
             return;
         }
         var capture = NativeNavigationSnapshot.Read(
-            mesh, origin, target, keepWalkwaysEnabled.BlockingIds);
+            mesh, origin, target, playerFilter.BlockingIds);
         if (capture == null) return;
-        using (var passedThroughGeometry = NativeStep.Open()) {
+        using (var step = NativeStep.Open()) {
             capture = capture with {
-                Player = passedThroughGeometry?.Describe(),
+                Player = step?.Describe(),
                 Platforms = FieldElevators.CapturePlatforms(MovementGate.FieldSceneGlobal)
             };
         }
@@ -1261,13 +1259,13 @@ internal sealed partial class PathFinder
     Vector3 origin, Func<bool> canContinue, double budgetMs,
     IReadOnlyList<TraversalLink>? links = null)
     {
-        var (filter, mesh, _) = GetNavPointers();
-        if (filter != nint.Zero && mesh != nint.Zero)
-            _fieldFloors.Update(filter);
+        var (container, mesh, _) = GetNavPointers();
+        if (container != nint.Zero && mesh != nint.Zero)
+            _fieldFloors.Update(container);
         // The coverage is first updated with a callback that always stops, so it records the
         // current field before any work; the second update at the end uses the real budget.
-        _coverage.Update(filter, mesh, origin, () => false);
-        if (filter == nint.Zero || mesh == nint.Zero) return;
+        _coverage.Update(container, mesh, origin, () => false);
+        if (container == nint.Zero || mesh == nint.Zero) return;
 
         _coverage.Advance(canContinue, budgetMs);
         // Lift coverage is remembered per ready epoch and mesh.
@@ -1297,20 +1295,20 @@ internal sealed partial class PathFinder
             if (_liftCoverage.Count >= 256) _liftCoverage.Clear();
             _liftCoverage[link.Entry.Character] = (lift, link.Exit);
         }
-        _coverage.Update(filter, mesh, origin, canContinue);
+        _coverage.Update(container, mesh, origin, canContinue);
     }
 
     internal unsafe void PrepareCatalogReachability(
         Vector3 origin, nint context, bool elevator,
         Func<bool> canContinue)
     {
-        var (filter, mesh, query) = GetNavPointers();
+        var (container, mesh, query) = GetNavPointers();
         _catalogPrepared = true;
         // A start on a lift marks the catalogue as a fallback, which turns off shared reachability
         // until reset.
         if (elevator) { _catalogFallback = true; return; }
         if (_catalogFallback || context == nint.Zero || !canContinue()) return;
-        if (filter == nint.Zero || mesh == nint.Zero || query == nint.Zero) return;
+        if (container == nint.Zero || mesh == nint.Zero || query == nint.Zero) return;
         // A new mesh discards the catalogue built for the old one.
         if (_catalogMesh != nint.Zero && _catalogMesh != mesh)
             ResetCatalogReachability();
@@ -1318,7 +1316,7 @@ internal sealed partial class PathFinder
         _catalogMesh = mesh;
         if (_catalogArea != null) return;
 
-        var start = ResolveStartPolyRef(query, filter, origin.X, origin.Y, origin.Z,
+        var start = ResolveStartPolyRef(query, container, origin.X, origin.Y, origin.Z,
                                         out _, out var x, out var y, out var z);
         if (start == 0) { _catalogFallback = true; return; }
         _catalogArea = new NativeReachability(start);
@@ -1343,31 +1341,31 @@ internal sealed partial class PathFinder
         if (!UsesSharedReachability) return false;
         if (_catalogArea == null || context == nint.Zero) return true;
 
-        var (filter, mesh, query) = GetNavPointers();
+        var (container, mesh, query) = GetNavPointers();
         if (query == nint.Zero || mesh == nint.Zero || mesh != _catalogMesh)
             return true;
         byte* buffer = stackalloc byte[FilterAllocSize];
-        BuildFilter(buffer, context, filter);
+        BuildFilter(buffer, context, container);
         using var playerFilter = NativePlayerFilter.Open(buffer, false, true);
         if (playerFilter is { Valid: false }) return true;
         var point = target.Position;
         // The target is snapped with a 2 m by 4 m box first, then a wider 8 m by 10 m box.
-        var start = ResolvePolyRef(query, filter, point.X, point.Y, point.Z,
+        var targetRef = ResolvePolyRef(query, container, point.X, point.Y, point.Z,
                                    2f, 4f, out _, out var x, out var y, out var z);
-        if (start == 0)
-            start = ResolvePolyRef(query, filter, point.X, point.Y, point.Z,
+        if (targetRef == 0)
+            targetRef = ResolvePolyRef(query, container, point.X, point.Y, point.Z,
                                    8f, 10f, out _, out x, out y, out z);
         var landing = NativeReachableGoal.Extents(target);
         if (target.Examination != null) landing.Y += _catalogSurfaceAboveFeet;
 
-        if (start != 0) {
+        if (targetRef != 0) {
             var snapped = new Vector3(x, y, z);
-            var known = Reaches(start, snapped);
+            var known = Reaches(targetRef, snapped);
             // A null from the reachability survey means it cannot decide yet, so the caller
             // searches normally.
             if (known == null) return false;
             if (known.Value && PointReaches(snapped)) {
-                MemoizeGoal(start);
+                MemoizeGoal(targetRef);
                 answer = true; return true;
             }
         }
@@ -1503,9 +1501,9 @@ internal sealed partial class PathFinder
                 }
             }
         }
-        var (filter, mesh, query) = GetNavPointers();
+        var (container, mesh, query) = GetNavPointers();
         byte* buffer = stackalloc byte[FilterAllocSize];
-        BuildFilter(buffer, context, filter);
+        BuildFilter(buffer, context, container);
         using var playerFilter = NativePlayerFilter.Open(buffer, false,
                                                                         allowDestructibles);
         if (playerFilter is not { Valid: true }) return null;
@@ -1577,7 +1575,7 @@ internal sealed partial class PathFinder
     {
         var near = prefix.RouteStamp!;
         var far = onward.RouteStamp!;
-        var passingTargetBody = end.Position;
+        var nearSide = end.Position;
         // Lift origin and landing are cleared from the continuing route because it no longer
         // starts at this walk's origin.
         if (far.Steps is { Length:>0 }) {
@@ -1593,12 +1591,12 @@ internal sealed partial class PathFinder
         if (clearance > 0 && waypoints.Count > 0)
             waypoints[^1] = waypoints[^1] with { ArrivalRadius = clearance };
         waypoints.Add(new PathWaypoint { X = to.X, Y = to.Y, Z = to.Z,
-            DistanceFromPrevious = Vector3.Distance(passingTargetBody, to),
-            Direction = Compass.Direction(to.X - passingTargetBody.X,
-                                          to.Z - passingTargetBody.Z),
+            DistanceFromPrevious = Vector3.Distance(nearSide, to),
+            Direction = Compass.Direction(to.X - nearSide.X,
+                                          to.Z - nearSide.Z),
             ArrivalRadius = clearance });
         waypoints.AddRange(onward.Waypoints);
-        Logger.Debug("NavStep", $"verified native capsule connection: {passingTargetBody} -> {to}");
+        Logger.Debug("NavStep", $"verified native capsule connection: {nearSide} -> {to}");
         return new PathResult(waypoints, onward.IsPartial)
         {
             RouteStamp = far with {
