@@ -178,16 +178,14 @@ namespace EVROTEC.Accessibility.Navigation
 				// The layout is a 208-byte header followed by 12 bytes per vertex and 4 bytes per
 				// index. For example, 3 vertices and 3 indices need 208 + 36 + 12 = 256 bytes.
 				byte* memory = (byte*)NativeMemory.AllocZeroed((nuint)(208 + positions.Length * 12 + triangles.Length * 4));
-				Key = (nint)memory; byte* shape = memory + 96, collection = memory + 160, index = memory + 208, vector = index + positions.Length * 12;
+				Key = (nint)memory; byte* shape = memory + 96, collection = memory + 160, vertexBlock = memory + 208, indexBlock = vertexBlock + positions.Length * 12;
 				// Build the native header: row count, row array, and the shape's vertex/triangle block.
 				*(int*)(memory + 8) = 5; *(nint*)(memory + 56) = (nint)shape;
 				*(int*)(shape + 36) = 1; *(nint*)(shape + 48) = (nint)collection;
-				*(int*)collection = triangles.Length / 3; *(nint*)(collection + 8) = (nint)vector;
-				*(int*)(collection + 16) = 12; *(int*)(collection + 20) = positions.Length; *(nint*)(collection + 24) = (nint)index; *(int*)(collection + 32) = 12;
-				// Vertices go at +208 and triangle indices directly after them. Despite their
-				// names, `index` holds positions and `vector` holds indices, matching the header
-				// pointers set above.
-				positions.CopyTo(new Span<Vector3>(index, positions.Length)); triangles.CopyTo(new Span<int>(vector, triangles.Length));
+				*(int*)collection = triangles.Length / 3; *(nint*)(collection + 8) = (nint)indexBlock;
+				*(int*)(collection + 16) = 12; *(int*)(collection + 20) = positions.Length; *(nint*)(collection + 24) = (nint)vertexBlock; *(int*)(collection + 32) = 12;
+				// Vertices go at +208 and triangle indices directly after them.
+				positions.CopyTo(new Span<Vector3>(vertexBlock, positions.Length)); triangles.CopyTo(new Span<int>(indexBlock, triangles.Length));
 			}
 			/// <summary>
 			/// Key is the allocation base, so this frees the whole block; zeroing it makes a
