@@ -84,8 +84,8 @@ internal sealed class NativeNavigationCoverage
         // false without recording a failure.
         if (_bounds is not { } b || _size.X <= 0 || _size.Y <= 0) return false;
         // The box is padded by one cell size on each side in X and Z. Y is left unchanged.
-        var half = new Vector3(_size.X, 0, _size.Y);
-        if (!TryBounds(minimum - half, maximum + half, _grid, _size, out var region)) return Memory.Fail("platform.bounds");
+        var padding = new Vector3(_size.X, 0, _size.Y);
+        if (!TryBounds(minimum - padding, maximum + padding, _grid, _size, out var region)) return Memory.Fail("platform.bounds");
         // Intersect with the known bounds.
         region = (Math.Max(region.MinX, b.MinX), Math.Max(region.MinZ, b.MinZ), Math.Min(region.MaxX, b.MaxX),
             Math.Min(region.MaxZ, b.MaxZ));
