@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using EVROTEC.Accessibility.Core;
 using EVROTEC.Accessibility.Handlers;
-using BulletProbeNative = EVROTEC.Accessibility.Core.SafeMemory;
 
 namespace EVROTEC.Accessibility.Navigation;
 
@@ -182,7 +181,7 @@ internal static class BulletTriggerProbe
     private static bool IsReadable(nint p, int size)
     {
         if (p == IntPtr.Zero) return false;
-        if (BulletProbeNative.VirtualQuery(p, out var info, (nuint)Marshal.SizeOf<BulletProbeNative.MEMORY_BASIC_INFORMATION>()) == UIntPtr.Zero) return false;
+        if (SafeMemory.VirtualQuery(p, out var info, (nuint)Marshal.SizeOf<SafeMemory.MEMORY_BASIC_INFORMATION>()) == UIntPtr.Zero) return false;
         if (info.State != MEM_COMMIT) return false;
         if ((info.Protect & PAGE_READABLE_MASK) == 0) return false;
         long regionEnd = info.BaseAddress.ToInt64() + info.RegionSize.ToInt64();

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using EVROTEC.Accessibility.Core;
 using EVROTEC.Accessibility.Handlers;
-using BulletProbeNative = EVROTEC.Accessibility.Core.SafeMemory;
 
 namespace EVROTEC.Accessibility.Navigation
 {
@@ -136,9 +135,9 @@ namespace EVROTEC.Accessibility.Navigation
             if (p == IntPtr.Zero) { return false; }
             try
             {
-                BulletProbeNative.MEMORY_BASIC_INFORMATION mbi;
-                uint len = (uint)Marshal.SizeOf<BulletProbeNative.MEMORY_BASIC_INFORMATION>();
-                if (BulletProbeNative.VirtualQuery(p, out mbi, len) == UIntPtr.Zero) { return false; }
+                SafeMemory.MEMORY_BASIC_INFORMATION mbi;
+                uint len = (uint)Marshal.SizeOf<SafeMemory.MEMORY_BASIC_INFORMATION>();
+                if (SafeMemory.VirtualQuery(p, out mbi, len) == UIntPtr.Zero) { return false; }
                 // 0x1000 is MEM_COMMIT; reserved or free pages fault when read.
                 if (mbi.State != 0x1000) { return false; }
                 uint prot = mbi.Protect & 0xFF;

@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using EVROTEC.Accessibility.Core;
 using EVROTEC.Accessibility.Handlers;
-using PhysicsRaycastNative = EVROTEC.Accessibility.Core.SafeMemory;
 
 namespace EVROTEC.Accessibility.Navigation;
 
@@ -355,7 +354,7 @@ internal sealed partial class PhysicsRaycast
     {
         // VirtualQuery returns zero when the address is outside the process's address space, and
         // this is treated as unreadable.
-        var result = PhysicsRaycastNative.VirtualQuery(addr, out var mbi, (nuint)sizeof(PhysicsRaycastNative.MEMORY_BASIC_INFORMATION));
+        var result = SafeMemory.VirtualQuery(addr, out var mbi, (nuint)sizeof(SafeMemory.MEMORY_BASIC_INFORMATION));
         if (result == UIntPtr.Zero) return false;
         if (mbi.State != MEM_COMMIT) return false;
         if ((mbi.Protect & PAGE_READABLE_MASK) == 0) return false;
