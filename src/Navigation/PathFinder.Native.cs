@@ -18,7 +18,7 @@ internal sealed partial class PathFinder
     /// The nav container, its navmesh and this thread's navmesh query, or zeros with the reason
     /// logged once.
     /// </summary>
-    unsafe (nint Filter, nint Mesh, nint Query) GetNavPointers()
+    unsafe (nint Container, nint Mesh, nint Query) GetNavPointers()
     {
         nint global = (nint)_fieldSceneGlobal;
         if (!SafeMemory.IsReadable(global, 8)) return Unavailable("field scene global unreadable");
@@ -273,13 +273,13 @@ internal sealed partial class PathFinder
         if (area.Complete) return false;
 
         // The search runs under the player's collision view the catalogue observed.
-        var (filter, mesh, query) = GetNavPointers();
+        var (container, mesh, query) = GetNavPointers();
         var (_, context, valid) = _catalogCollisionIdentity;
         if (query == nint.Zero || mesh != _catalogMesh || context == nint.Zero || !valid)
             return null;
         byte* buffer = (byte*)EnsureSlicedFilterBuffer();
         if (buffer == null) return null;
-        BuildFilter(buffer, context, filter);
+        BuildFilter(buffer, context, container);
         using var playerFilter = NativePlayerFilter.Open(buffer, false, true);
         if (playerFilter is { Valid: false }) return null;
 
