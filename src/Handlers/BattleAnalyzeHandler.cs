@@ -76,10 +76,10 @@ internal sealed class BattleAnalyzeHandler : IFrameHandler, IDisposable
 
     // Discovery snapshot — updated under the data-refresh hook, read when
     // the announcement is built.
-    private readonly int[] _attrStates = new int[7];
-    private readonly bool[] _attrDiscovered = new bool[7];
-    private readonly int[] _elemStates = new int[11];
-    private readonly bool[] _elemDiscovered = new bool[11];
+    private readonly int[] _attrStates = new int[DS_ATTR_COUNT];
+    private readonly bool[] _attrDiscovered = new bool[DS_ATTR_COUNT];
+    private readonly int[] _elemStates = new int[DS_ELEM_COUNT];
+    private readonly bool[] _elemDiscovered = new bool[DS_ELEM_COUNT];
     private bool _skillDiscovered;
 
     private volatile bool _announcePending;
@@ -323,26 +323,26 @@ internal sealed class BattleAnalyzeHandler : IFrameHandler, IDisposable
         }
 
         // Keys 1014..1016 mark the attack kind.
-        string? bugreader = null;
+        string? attackKind = null;
         // The first key in 1014..1016 sets the attack kind; it stays null when none is present.
         foreach (var e in tc.FindAllCurrentByTable("skill_auto_explanation"))
         {
             if (!int.TryParse(e.Key, out int n)) continue;
-            bugreader = n switch
+            attackKind = n switch
             {
                 1014 => "physical",
                 1015 => "magic",
                 1016 => "speed",
                 _ => null,
             };
-            if (bugreader != null) break;
+            if (attackKind != null) break;
         }
 
         var skill = BattleSkillData.Get(row.SpecialSkillId);
 
         // An attack with power reads "Performs <element> <kind> attack at
         // power N"; other skills name their element unless it is "None".
-        if (skill != null && bugreader != null && skill.Power > 0)
+        if (skill != null && attackKind != null && skill.Power > 0)
         {
             string elemWord = "";
             if (skill.Element >= 0)
@@ -350,7 +350,7 @@ internal sealed class BattleAnalyzeHandler : IFrameHandler, IDisposable
                 string? elemName = tc.LookupTextById("element", skill.Element);
                 if (!string.IsNullOrWhiteSpace(elemName)) elemWord = elemName + " ";
             }
-            sb.Append(". Performs ").Append(elemWord).Append(bugreader)
+            sb.Append(". Performs ").Append(elemWord).Append(attackKind)
               .Append(" attack at power ").Append(skill.Power);
         }
         else if (skill != null && skill.Element >= 0)
@@ -388,15 +388,15 @@ internal sealed class BattleAnalyzeHandler : IFrameHandler, IDisposable
             int state = _attrStates[i];
             // States 0 or below, and any value other than 1..4, add nothing.
             if (state <= 0) continue;
-            string? key = tc.LookupTextById("digimon_type", i);
-            if (string.IsNullOrWhiteSpace(key)) continue;
+            string? name = tc.LookupTextById("digimon_type", i);
+            if (string.IsNullOrWhiteSpace(name)) continue;
 
             switch (state)
             {
-                case 1: weak.Add(key); break;
-                case 2: veryWeak.Add(key); break;
-                case 3: resist.Add(key); break;
-                case 4: immune.Add(key); break;
+                case 1: weak.Add(name); break;
+                case 2: veryWeak.Add(name); break;
+                case 3: resist.Add(name); break;
+                case 4: immune.Add(name); break;
             }
         }
 
@@ -431,15 +431,15 @@ internal sealed class BattleAnalyzeHandler : IFrameHandler, IDisposable
             if (!_elemDiscovered[i]) continue;
             int state = _elemStates[i];
             if (state <= 0) continue;
-            string? key = tc.LookupTextById("element", i);
-            if (string.IsNullOrWhiteSpace(key)) continue;
+            string? name = tc.LookupTextById("element", i);
+            if (string.IsNullOrWhiteSpace(name)) continue;
 
             switch (state)
             {
-                case 1: weak.Add(key); break;
-                case 2: veryWeak.Add(key); break;
-                case 3: resist.Add(key); break;
-                case 4: immune.Add(key); break;
+                case 1: weak.Add(name); break;
+                case 2: veryWeak.Add(name); break;
+                case 3: resist.Add(name); break;
+                case 4: immune.Add(name); break;
             }
         }
 
@@ -516,8 +516,8 @@ internal sealed class BattleAnalyzeHandler : IFrameHandler, IDisposable
         var tc = TextCapture.Instance;
         if (tc == null) return null;
         // The family text is keyed by the id as a decimal string, not by a row field.
-        string? key = tc.LookupText("belong", digimonId.ToString());
-        return string.IsNullOrWhiteSpace(key) ? null : key.Trim();
+        string? family = tc.LookupText("belong", digimonId.ToString());
+        return string.IsNullOrWhiteSpace(family) ? null : family.Trim();
     }
 
     private static string? ResolveTraits(List<int> traitIndices)
