@@ -704,11 +704,11 @@ internal sealed class BattleTargetHandler : IFrameHandler, IDisposable
             var (curIdx, totalSide) = CountSideAlive(ts, idx, side);
 
             // Prefix friendly speech with "ally ".
-            string effLabel = (side == SIDE_ALLY_PARTY || side == SIDE_GUEST_ALLY) ? "ally " : "";
+            string allyPrefix = (side == SIDE_ALLY_PARTY || side == SIDE_GUEST_ALLY) ? "ally " : "";
             bool hasGetStatus = (_getStatus != null);
 
             var sb = new StringBuilder();
-            sb.Append("Target, ").Append(effLabel).Append(name);
+            sb.Append("Target, ").Append(allyPrefix).Append(name);
 
             if (hasGetStatus)
             {
