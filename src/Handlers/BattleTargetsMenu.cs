@@ -24,9 +24,9 @@ namespace EVROTEC.Accessibility.Handlers
             // Tracks when the target cursor goes inactive so speech for a closed cursor is cut off
             // once, not every frame.
             if (!BattleRuntime.Context(Memory, out nint processor) ||
-                !Memory.Read(processor, 126088, out byte target, "target.active"))
+                !Memory.Read(processor, 126088, out byte active, "target.active"))
                 return;
-            if (target != 0)
+            if (active != 0)
                 _active.Add(menu);
             else if (_active.Remove(menu))
                 StopSpeech();
