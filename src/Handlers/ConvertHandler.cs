@@ -57,13 +57,13 @@ internal sealed class ConvertHandler : NativeMenuHandler
     {
         // A reading is made only when the menu's callback is the browse handler and no transition
         // is pending.
-        if (!Memory.Read(menu, 0x18, out nuint detail, "convert.callback") || detail != _browse
+        if (!Memory.Read(menu, 0x18, out nuint callback, "convert.callback") || callback != _browse
             || !Memory.Read(menu, 0x28, out nuint transitions, "convert.pending")
-            || (nint)transitions != 0 || !Memory.Pointer(menu, 0x50, out nint subject, "convert.list")
-            || !Memory.Pointer(subject, 0x390, out nint component, "convert.component")
+            || (nint)transitions != 0 || !Memory.Pointer(menu, 0x50, out nint list, "convert.list")
+            || !Memory.Pointer(list, 0x390, out nint component, "convert.component")
             || !Memory.Cursor(component, out int index, out int count, out nint item, "convert.cursor")
-            || !Memory.Pointer(menu, 0x88, out nint started, "convert.sorter")) return null;
-        string button = NativeDigimon.Sort(Memory, started, out int direction);
+            || !Memory.Pointer(menu, 0x88, out nint sorter, "convert.sorter")) return null;
+        string button = NativeDigimon.Sort(Memory, sorter, out int direction);
         if (button.Length == 0) return null;
         // An empty list still speaks the sort button with the empty-list text.
         if (count == 0) return new Reading("convert", "empty",
