@@ -58,13 +58,13 @@ internal sealed class ConvertDetailHandler : NativeMenuHandler
                 MenuText.Common(10025), text) { Screen = "personality" };
         }
         if (mode != 0 || !Memory.Pointer(parts, 0x130, out nint jagged, "convertDetail.jagged")
-            || !Memory.Read(jagged, 0x8, out byte skillTalk, "convertDetail.skillInput")) return null;
+            || !Memory.Read(jagged, 0x8, out byte skillsDisabled, "convertDetail.skillInput")) return null;
         string title = MenuText.Common(772);
         string introduction = Join(MenuText.Position(itemIndex, count),
             NativeStatusText.Header(Memory, parts, 48), NativeStatusText.Stats(Memory, status.StatsPanel),
             status.ResistanceSummary());
-        // While skillTalk is nonzero only the introduction and title are spoken, with no row.
-        if (skillTalk != 0)
+        // While skillsDisabled is nonzero only the introduction and title are spoken, with no row.
+        if (skillsDisabled != 0)
         {
             return new Reading(status.Identity, "convert", title, MenuText.Common(772), "", "", "") {
                 Introduction = introduction,
@@ -84,12 +84,12 @@ internal sealed class ConvertDetailHandler : NativeMenuHandler
         // section 1 reads 0xF0 + 16 = 0x100.
         if ((uint)position >= 4 || !Memory.Pointer(parts, (section == 0 ? 0xD0 : 0xF0) + position * 8,
             out nint cell, "convertDetail.cell")) return null;
-        string text2 = Join(NativeStatusText.Cell(Memory, cell),
+        string rowText = Join(NativeStatusText.Cell(Memory, cell),
             NativeStatusText.Description(Memory, parts, 0x120), MenuText.Position(position, rowCount));
-        // The key holds section, position and skillTalk, so a change in any of them gives a new
+        // The key holds section, position and skillsDisabled, so a change in any of them gives a new
         // reading.
-        return new Reading(status.Identity, section + ":" + position + ":" + skillTalk,
-            title, text2, section.ToString(), MenuText.Common(section == 0 ? 150122 : 10036), "") {
+        return new Reading(status.Identity, section + ":" + position + ":" + skillsDisabled,
+            title, rowText, section.ToString(), MenuText.Common(section == 0 ? 150122 : 10036), "") {
             Introduction = introduction,
             IntroductionKey = status.Identity
         };
