@@ -125,14 +125,14 @@ internal sealed class DigifarmScene : IFrameHandler
 
         internal bool Install(IReloadedHooks hooks)
         {
-            var vftable = Resolver.Class(".?AV" + className + "@HexDigistar@@");
-            if (vftable is null) return false;
-            var update = Resolver.HookTarget(vftable.Virtual(25));
-            var destroy = Resolver.HookTarget(vftable.Virtual(0));
+            var sceneClass = Resolver.Class(".?AV" + className + "@HexDigistar@@");
+            if (sceneClass is null) return false;
+            var update = Resolver.HookTarget(sceneClass.Virtual(25));
+            var destroy = Resolver.HookTarget(sceneClass.Virtual(0));
             if (update == 0 || destroy == 0) return false;
             try
             {
-                _vtable = vftable.Vftable;
+                _vtable = sceneClass.Vftable;
                 _update = hooks.CreateHook<UpdateDelegate>(Update, (long)update);
                 _destroy = hooks.CreateHook<DestroyDelegate>(Destroy, (long)destroy);
                 _destroy.Activate();
@@ -179,8 +179,8 @@ internal sealed class DigifarmScene : IFrameHandler
         {
             if (!_memory.Read(scene, 0, out nuint vft, "scene.vtable")) return null;
             if (vft != _vtable) { _memory.Fail("scene.vtableMismatch"); return null; }
-            var leave = mode switch { Mode.Top => 44, Mode.Contact => 168, Mode.Editor or Mode.Goods => 32, Mode.Immigration => 40, _ => 0 };
-            if (leave != 0 && (!_memory.Read(scene, leave, out byte leaving, "scene.leaving") || leaving != 0)) return null;
+            var leavingOffset = mode switch { Mode.Top => 44, Mode.Contact => 168, Mode.Editor or Mode.Goods => 32, Mode.Immigration => 40, _ => 0 };
+            if (leavingOffset != 0 && (!_memory.Read(scene, leavingOffset, out byte leaving, "scene.leaving") || leaving != 0)) return null;
             if (mode == Mode.Top && (!_memory.Read(scene, 40, out int next, "scene.next") || next != -1)) return null;
 
             var stateOffset = mode switch
@@ -262,10 +262,10 @@ internal sealed class DigifarmScene : IFrameHandler
     internal static TileData? ReadTileData(NativeMenuMemory memory, nint grid, int index)
     {
         if (index is < 0 or >= 812) return null;
-        var item = grid + 15632 + index * 4192;
-        if (!memory.Read(item, 4064, out int terrain, "tile.terrain") || terrain is < 0 or > 5
-            || !memory.Read(item, 4080, out nint digimon, "tile.digimon")
-            || !memory.Read(item, 4112, out nint gameItem, "tile.item")) return null;
+        var tilePointer = grid + 15632 + index * 4192;
+        if (!memory.Read(tilePointer, 4064, out int terrain, "tile.terrain") || terrain is < 0 or > 5
+            || !memory.Read(tilePointer, 4080, out nint digimon, "tile.digimon")
+            || !memory.Read(tilePointer, 4112, out nint gameItem, "tile.item")) return null;
         return new(terrain, digimon, gameItem);
     }
 
