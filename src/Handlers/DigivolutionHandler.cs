@@ -152,7 +152,7 @@ internal sealed class DigivolutionHandler : NativeMenuHandler
             return null;
         }
         // Example: for the base form, section 1 at index 2 reads the cell at 0xe0 + 16 = 0xf0.
-        int row = after
+        int cellBase = after
             ? section == 0 ? 0xb8 : 0xd8
             : section switch
             {
@@ -160,21 +160,21 @@ internal sealed class DigivolutionHandler : NativeMenuHandler
                 1 => 0xe0,
                 _ => 0x100
             };
-        if (!Memory.Pointer(parts, row + index * 8, out nint current, "evolution.skillCell")) return null;
+        if (!Memory.Pointer(parts, cellBase + index * 8, out nint cell, "evolution.skillCell")) return null;
         string description = "";
         // The after-form description is read only while its hidden flag is clear; the base form's
         // description is always read.
         if (!after || Memory.Read(parts, 0x19a, out byte hidden, "evolution.hidden") && hidden == 0)
             description = NativeStatusText.Description(Memory, parts, after ? 0x100 : 0x118);
-        string column = MenuText.Common(section switch
+        string sectionLabel = MenuText.Common(section switch
         {
             0 => 150122,
             1 => 10036,
             _ => 10052
         });
         return new Reading(identity, $"{section}:{index}", title,
-            Join(NativeStatusText.Cell(Memory, current), description, MenuText.Position(index, count)),
-            section.ToString(), column, "")
+            Join(NativeStatusText.Cell(Memory, cell), description, MenuText.Position(index, count)),
+            section.ToString(), sectionLabel, "")
         {
             Introduction = FullStatus(parts)
         };
