@@ -67,10 +67,10 @@ internal sealed class EnhanceHandler : NativeMenuHandler
             return new("enhanceSkills", $"{section}:{colN}", title, Join(NativeStatusText.Cell(Memory, cell), NativeStatusText.Description(Memory, parts, 304), MenuText.Position(colN, rowN)), section.ToString(), MenuText.Common(section == 0 ? 150122 : 10036), "") { Introduction = status };
         }
         // A zero input flag on the list means it is not taking input yet, so nothing is read.
-        if (!Memory.Pointer(menu, 344, out nint list, "enhance.list") || !Memory.Read(list, 1060, out byte listInput, "enhance.listInput") || listInput == 0 || !NativeDigimon.WideSelection(Memory, list, out int row, out int column, out nint selected) || !NativeDigimon.SelectedCount(Memory, list, out int count) || !Memory.Pointer(menu, 352, out nint sorter, "enhance.sorter")) return null;
+        if (!Memory.Pointer(menu, 344, out nint list, "enhance.list") || !Memory.Read(list, 1060, out byte listInput, "enhance.listInput") || listInput == 0 || !NativeDigimon.WideSelection(Memory, list, out int cursor, out int total, out nint selected) || !NativeDigimon.SelectedCount(Memory, list, out int count) || !Memory.Pointer(menu, 352, out nint sorter, "enhance.sorter")) return null;
         string sort = NativeDigimon.Sort(Memory, sorter, out int sortValue);
         string requirement = Join(MenuText.Common(10010), NativeMenuText.Part(Memory, parts, "textCrtLvNum", 48) + " → " + NativeMenuText.Part(Memory, parts, "textNxtLvNum", 48), NativeMenuText.Part(Memory, stats, "textNextLevel", 24));
-        // Column 0 is read as a fixed common text rather than the selected entry.
-        return new("enhance", $"{row}:{count}", title, Join(column == 0 ? MenuText.Common(1213) : NativeDigimon.Selection(Memory, selected), MenuText.Common(152) + " " + count, requirement, MenuText.Position(row, column)), "", "", sort);
+        // A total of 0 is read as a fixed common text rather than the selected entry.
+        return new("enhance", $"{cursor}:{count}", title, Join(total == 0 ? MenuText.Common(1213) : NativeDigimon.Selection(Memory, selected), MenuText.Common(152) + " " + count, requirement, MenuText.Position(cursor, total)), "", "", sort);
     }
 }
