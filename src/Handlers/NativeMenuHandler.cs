@@ -265,8 +265,7 @@ internal abstract class NativeMenuHandler : IFrameHandler
             if (!string.IsNullOrWhiteSpace(header)) announcement.HeaderSpoken = true;
             _queueNextItem = true;
         }
-        var introduction = automatic;
-        if (introduction)
+        if (automatic)
         {
             // Only the first utterance of a frame interrupts. Later ones queue behind it, so a
             // header is not cut off by the introduction that follows.
@@ -274,8 +273,7 @@ internal abstract class NativeMenuHandler : IFrameHandler
             announcement.IntroductionKey = r.IntroductionKey;
             _queueNextItem = true;
         }
-        var headerAfterCondition = introductionBeforeSection && sectionChanged;
-        if (headerAfterCondition && !string.IsNullOrWhiteSpace(r.Subheader))
+        if (introductionBeforeSection && sectionChanged && !string.IsNullOrWhiteSpace(r.Subheader))
         {
             Announce(r.Subheader, interrupt: false);
             _queueNextItem = true;
