@@ -140,18 +140,17 @@ internal sealed class OptionsMenuHandler : NativeMenuHandler
         }
 
         IntPtr items, itemComponent, pools;
-        int itemRow, itemColumn, itemCells, cellId, renderKind, modifiedPool;
+        int itemRow, valueCount, itemCells, cellId, renderKind, poolOffset;
         IntPtr itemCursor;
         // The item list must belong to the category under the cursor; a mismatch, seen while the
-        // list is switching, yields nothing rather than stale items. itemColumn is reused here as
-        // the number of values and bounds itemRow.
+        // list is switching, yields nothing rather than stale items. valueCount bounds itemRow.
         if (!Memory.Pointer(menu, 272, out items, "options.items") ||
             !Memory.Read<int>(items, 552, out int itemCategory, "options.itemCategory") ||
             itemCategory != category ||
             !Memory.Pointer(items, 376, out itemComponent, "options.itemComponent") ||
             !Memory.Cursor(itemComponent, out itemRow, out itemCells, out itemCursor, "options.itemCursor") ||
-            !Memory.Vector(items, 528, 4, 256, out pools, out itemColumn, "options.values") ||
-            itemRow < 0 || itemRow >= itemColumn ||
+            !Memory.Vector(items, 528, 4, 256, out pools, out valueCount, "options.values") ||
+            itemRow < 0 || itemRow >= valueCount ||
             !Memory.Read<int>(itemCursor, 8, out cellId, "options.cellId") ||
             !Memory.Read<int>(itemCursor, 12, out renderKind, "options.renderKind"))
         {
@@ -160,9 +159,9 @@ internal sealed class OptionsMenuHandler : NativeMenuHandler
 
         // Categories 3 and 4 use the pool at 400; elsewhere render kind 2 uses 392 and everything
         // else 384.
-        modifiedPool = category == 3 || category == 4 ? 400 :
+        poolOffset = category == 3 || category == 4 ? 400 :
             renderKind == 2 ? 392 : 384;
-        if (!Memory.Pointer(items, modifiedPool, out pools, "options.pool") ||
+        if (!Memory.Pointer(items, poolOffset, out pools, "options.pool") ||
             !Memory.PooledCell(pools, cellId, 14, out cell, "options.itemCell"))
             return null;
 
@@ -180,7 +179,7 @@ internal sealed class OptionsMenuHandler : NativeMenuHandler
         // a new reading.
         return new Reading(
             "optionsItems", category + ":" + detail + ":" + cellId, heading,
-            Join(item, adjustment, MenuText.Position(itemRow, itemColumn)),
+            Join(item, adjustment, MenuText.Position(itemRow, valueCount)),
             category + ":" + detail, detail, "") { Adjustment = adjustment };
     }
 }
