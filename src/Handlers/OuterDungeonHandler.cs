@@ -48,22 +48,22 @@ internal sealed class OuterDungeonHandler : NativeMenuHandler
             return null;
         }
 
-        string white = "";
+        string title = "";
         IntPtr titlePart;
         IntPtr titleLayout;
         if (Memory.Pointer(menu, 112, out titlePart, "dungeon.titlePart") &&
             Memory.Pointer(titlePart, 32, out titleLayout, "dungeon.titleLayout"))
         {
-            white = NativeMenuText.Read(Memory, titleLayout, "textTitleFront", false);
+            title = NativeMenuText.Read(Memory, titleLayout, "textTitleFront", false);
         }
 
         string hazama = NativeMenuText.Read(Memory, layout, "textHazamaQuestName", false);
         // Column 0 is reported as an empty list, with only the title and list name.
         if (column == 0)
-            return new Reading("dungeon", "empty", white, "", "missions", hazama, "");
+            return new Reading("dungeon", "empty", title, "", "missions", hazama, "");
 
         int questId;
-        IntPtr rows, cell, detail;
+        IntPtr pool, cell, detail;
         byte cellShown, detailShown;
         int cellState, detailId;
 
@@ -71,8 +71,8 @@ internal sealed class OuterDungeonHandler : NativeMenuHandler
         // is read so old details are not spoken.
         if (cursor == IntPtr.Zero ||
             !Memory.Read<int>(cursor, 8, out questId, "dungeon.questId") ||
-            !Memory.Pointer(list, 128, out rows, "dungeon.pool") ||
-            !Memory.PooledCell(rows, questId, 10, out cell, "dungeon.cell") ||
+            !Memory.Pointer(list, 128, out pool, "dungeon.pool") ||
+            !Memory.PooledCell(pool, questId, 10, out cell, "dungeon.cell") ||
             !Memory.Read<byte>(cell, 151, out cellShown, "dungeon.cellShown") ||
             cellShown == 0 ||
             !Memory.Read<int>(cell, 164, out cellState, "dungeon.cellState") ||
@@ -115,7 +115,7 @@ internal sealed class OuterDungeonHandler : NativeMenuHandler
 
         parts.Add(MenuText.Position(row, column));
         return new Reading(
-            "dungeon", questId + ":" + row, white, Join(parts.ToArray()),
+            "dungeon", questId + ":" + row, title, Join(parts.ToArray()),
             "missions", hazama, "");
     }
 
