@@ -139,8 +139,7 @@ internal sealed class RenameMenuHandler : MenuHandler
             var label = TextCapture.Instance?.LookupText("info_message", "info_message_playername");
             if (!string.IsNullOrWhiteSpace(label)) AnnounceHeader(label);
 
-            var display = name.Length == 0 ? EmptyField : name;
-            AnnounceItem(display + ". " + Buttons());
+            AnnounceItem((name.Length == 0 ? EmptyField : name) + ". " + Buttons());
             return;
         }
 
@@ -154,23 +153,23 @@ internal sealed class RenameMenuHandler : MenuHandler
     {
         var manager = _manager;
         if (manager == nint.Zero) return;
-        var count = SafeMemory.ReadStdString(manager + OFF_MANAGER_TEXT);
-        if (count == null) return;
+        var typed = SafeMemory.ReadStdString(manager + OFF_MANAGER_TEXT);
+        if (typed == null) return;
 
         // The first read is only a baseline, so whatever text is already there is not spoken as if
         // typed.
         if (_lastTyped == null)
         {
-            _lastTyped = count;
+            _lastTyped = typed;
             return;
         }
-        if (count == _lastTyped) return;
+        if (typed == _lastTyped) return;
 
         var previous = _lastTyped;
-        _lastTyped   = count;
+        _lastTyped   = typed;
 
         // Clearing the whole field, for example by restoring the default, is spoken as "no text".
-        if (count.Length == 0 && previous.Length != 0)
+        if (typed.Length == 0 && previous.Length != 0)
         {
             Speak(EmptyField);
             return;
@@ -178,13 +177,13 @@ internal sealed class RenameMenuHandler : MenuHandler
 
         // Only a one-character append or removal at the end is spoken, as that character; "ab" to
         // "abc" speaks "c". Other edits stay silent but still update the baseline.
-        if (count.Length == previous.Length + 1 && count.StartsWith(previous, StringComparison.Ordinal))
+        if (typed.Length == previous.Length + 1 && typed.StartsWith(previous, StringComparison.Ordinal))
         {
-            Speak(count[previous.Length..]);
+            Speak(typed[previous.Length..]);
             return;
         }
-        if (count.Length == previous.Length - 1 && previous.StartsWith(count, StringComparison.Ordinal))
-            Speak(previous[count.Length..]);
+        if (typed.Length == previous.Length - 1 && previous.StartsWith(typed, StringComparison.Ordinal))
+            Speak(previous[typed.Length..]);
     }
 
     protected override void OnClose()
