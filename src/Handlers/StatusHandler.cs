@@ -67,8 +67,8 @@ internal sealed class StatusHandler : NativeMenuHandler
         if (!Memory.Read(parts, 480, out int mode, "status.mode")) return null;
         if (mode == 1) return Personality(parts, status);
         if (mode != 0) return null;
-        if (!Memory.Pointer(parts, 344, out var gallery, "status.jagged")
-            || !Memory.Jagged(gallery, 3, out int section, out var rows, "status.sections")
+        if (!Memory.Pointer(parts, 344, out var jagged, "status.jagged")
+            || !Memory.Jagged(jagged, 3, out int section, out var rows, "status.sections")
             || !Memory.Cursor(rows, out int index, out int total, out var first, "status.rows")) return null;
         // offsets and labels are indexed by section, so both need one entry per section (0..2).
         int[] offsets = [504, 552, 576], labels = [150122, 10036, 10052];
@@ -93,19 +93,19 @@ internal sealed class StatusHandler : NativeMenuHandler
     {
         // State 9 picks items and state 8 picks skills; this chooses the sort field, the title
         // list and the name table.
-        var decision = state == 9;
+        var itemPicker = state == 9;
         if (!Memory.Pointer(menu, 200, out var parts, "picker.parts")
             || !Memory.Read(parts, 464, out int tab, "picker.tab") || tab is < 0 or > 10
             || !Memory.Read(parts, 468, out int tabs, "picker.tabs") || tab >= tabs
             || !Memory.Pointer(parts, 232 + tab * 8, out var component, "picker.component")
             || !Memory.Cursor(component, out int index, out int total, out var first, "picker.rows")
-            || !Memory.Read(menu, decision ? 272 : 268, out int mode, "picker.sort")
+            || !Memory.Read(menu, itemPicker ? 272 : 268, out int mode, "picker.sort")
             || !Memory.Pointer(menu, 208, out var description, "picker.description")
             || !Memory.Read(parts, 472, out nint tabNames, "picker.tabNames")
             || !Memory.Read(parts, 483, out byte showLabels, "picker.showLabels")) return null;
         // The sort mode indexes this array, so the item picker accepts modes 0..2 and the skill
         // picker 0..3.
-        int[] titles = decision ? [1415, 1401, 1402] : [1415, 10092, 10093, 1402];
+        int[] titles = itemPicker ? [1415, 1401, 1402] : [1415, 10092, 10093, 1402];
         if (mode < 0 || mode >= titles.Length) return null;
         var current = showLabels != 0 && tabNames == 0 ? NativeMenuText.Part(Memory, parts, "textListName", 32, false) : "";
         var currentTab = "";
@@ -127,7 +127,7 @@ internal sealed class StatusHandler : NativeMenuHandler
         else
         {
             if (!Memory.Read(first, 8, out int id, "picker.id")) return null;
-            item = Join([id == 0 ? MenuText.Common(1213) : MenuText.Table(decision ? "item_name" : "skill_name", id),
+            item = Join([id == 0 ? MenuText.Common(1213) : MenuText.Table(itemPicker ? "item_name" : "skill_name", id),
                 id == 0 ? "" : NativeStatusText.DescriptionPart(Memory, description), MenuText.Position(index, total)]);
         }
         return new Reading($"{status.Identity}:picker:{state}", $"{index}",
