@@ -104,8 +104,7 @@ internal sealed class BattleSkillHandler : TickHandler {
             if (cellIndex == targetCell) { skillId = id; foundCurrent = true; }
             else if (cellIndex < targetCell) position++;
         }
-        int pos = foundCurrent ? position + 1 : 0;
-        return (skillId, pos, count);
+        return (skillId, foundCurrent ? position + 1 : 0, count);
     }
 
     private void AnnounceSkill(nint thisPtr, int cursor, bool withHeader) {
