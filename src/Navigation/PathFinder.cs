@@ -758,7 +758,7 @@ internal sealed partial class PathFinder
     {
         var (container, _, query) = GetNavPointers();
 
-        // Future-lift planning needs the player filter, so a missing filter, query or context
+        // Future-lift planning needs the player filter, so a missing container, query or context
         // gives no route.
         if (container == nint.Zero || query == nint.Zero || context == nint.Zero) return null;
 
@@ -986,7 +986,7 @@ internal sealed partial class PathFinder
         var valid = playerFilter is { Valid: true };
         var identity = (container, context, valid);
         var blocking = valid ? playerFilter!.BlockingIds : [];
-        // Nothing changes when filter, context, validity and the blocking-id sequence all match
+        // Nothing changes when container, context, validity and the blocking-id sequence all match
         // the last observation; any difference notifies the topology.
         if (identity == _catalogCollisionIdentity
             && _catalogBlockingIds.AsSpan().SequenceEqual(blocking)) return false;
