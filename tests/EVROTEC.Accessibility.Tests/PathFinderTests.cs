@@ -231,7 +231,8 @@ public sealed unsafe class PathFinderTests : IDisposable
     [Fact]
     public void WallSonarBinsEachHitByTheSideOfThePlayerItLiesOn()
     {
-        // Every ray of the fan, from west through north to east, meets a wall a quarter of its range away.
+        // Every ray of the fan, from west through north to east, meets a wall a quarter of its
+        // range away.
         _rayT = 0.25f;
         WallSonar.Initialize(_finder);
         try
