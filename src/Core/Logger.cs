@@ -32,13 +32,13 @@ internal static class Logger
         {
             AutoFlush = false
         };
-        // Settings load after the writer exists but the queue does not yet, so any Log call made
-        // during loading is dropped.
-        Settings = ModSettings.Load(modDirectory);
-        _debugEnabled = Settings.Debug;
         _queue = new BlockingCollection<string>();
         _writerThread = new Thread(WriterLoop) { Name = "EVROTEC.Logger", IsBackground = true };
         _writerThread.Start();
+        // Settings load after the queue and its writer exist, so a Log call made during loading
+        // reaches the file.
+        Settings = ModSettings.Load(modDirectory);
+        _debugEnabled = Settings.Debug;
         Log("Logger", $"=== EVROTEC Accessibility Log Started (debug={_debugEnabled}) ===");
     }
 

@@ -179,6 +179,15 @@ public sealed class SettingsMenuTests : IDisposable
     }
 
     [Fact]
+    public void ASettingsFileThatFailsToLoadAtTheLoggersStartReachesTheLog()
+    {
+        File.WriteAllText(Path.Combine(_folder, "EVROTEC.Config.json"), "{ \"speechRatePercent\": ");
+        Logger.Initialize(_folder);
+        Logger.Shutdown();
+        Assert.Contains("[Settings] Load failed: ", File.ReadAllText(Path.Combine(_folder, "EVROTEC.Accessibility.log")));
+    }
+
+    [Fact]
     public void EvolutionCategoryReadsTheModsHelpAndTheSongListMarksTheDefaultTrackApplied()
     {
         Native.Text("common_message", "ui_title_0133", "Music settings");
