@@ -106,20 +106,19 @@ public class Program : IMod
         // rest of start-up still leaves a flushed log.
         InstallCrashTimeFlushHandlers();
 
+        // Speech needs only the mod folder and the logger, so it exists before the resolver check
+        // and can speak its failure. From here on _speechManager is used without null checks,
+        // both in the Hooks failure path and in Unload through ?.
+        _speechManager = SpeechManager.Initialize(modDirectory);
+
         SigScanHelper.Initialize();
         if (!Resolver.Initialize())
         {
             Logger.Log("Mod", "FATAL: resolver could not parse the game image");
-            // _speechManager is still null at this point because it is only assigned further down,
-            // so the null-conditional makes this call do nothing. Start-up still goes on after a
-            // resolver failure.
-            _speechManager?.Speak("Error: could not read the game program", true, null);
+            // Start-up still goes on after a resolver failure.
+            _speechManager.Speak("Error: could not read the game program", true, null);
         }
         QuestFlagReader.Initialize();
-
-        // From here on _speechManager is used without null checks, both in the Hooks failure path
-        // and in Unload through ?.
-        _speechManager = SpeechManager.Initialize(modDirectory);
 
         var hooksController = _modLoader.GetController<IReloadedHooks>();
         if (hooksController == null || !hooksController.TryGetTarget(out IReloadedHooks hooks))
