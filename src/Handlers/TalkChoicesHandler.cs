@@ -33,7 +33,7 @@ internal sealed class TalkChoicesHandler : MenuHandler
     /// <summary>
     /// Ids at or above this value are rejected before any slot address is computed.
     /// </summary>
-    private const int MAX_CHOICE_ID = 11;    // valid indices: 0..10
+    private const int MAX_CHOICE_ID = 10;    // valid indices: 0..9
     private const uint STATE_INTERACTIVE = 4;
 
     private int _lastCursor = -1;

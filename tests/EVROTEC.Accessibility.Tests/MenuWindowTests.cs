@@ -201,21 +201,25 @@ public sealed class MenuWindowTests : IDisposable
     public void TalkChoicesReadTheFocusedChoiceWithTheButtonsOnOpeningThenEachMove()
     {
         var handler = new TalkChoicesHandler();
-        nint menu = Open(handler, 0x2A8 + 11 * 520), yes = _native.Block(12), no = _native.Block(12);
+        nint menu = Open(handler, 0x2A8 + 11 * 520), yes = _native.Block(12), no = _native.Block(12), past = _native.Block(12);
         Native.Set(menu, 0x68, 4);
         Native.Set(yes, 8, 2u);
         Native.Set(no, 8, 5u);
+        Native.Set(past, 8, 10u); // one past the ten slots: the bytes after the last slot are no choice
         Marshal.Copy(Encoding.UTF8.GetBytes("Let's go"), 0, menu + 0x2A8 + 2 * 520, 8);
         Marshal.Copy(Encoding.UTF8.GetBytes("Not yet"), 0, menu + 0x2A8 + 5 * 520, 7);
-        nint list = List(0, yes, no);
+        Marshal.Copy(Encoding.UTF8.GetBytes("Beyond"), 0, menu + 0x2A8 + 10 * 520, 6);
+        nint list = List(0, yes, no, past);
         Native.Set(menu, 0xC0, list);
 
         handler.OnFrame();
         Native.Set(Native.Get<nint>(list, 0x18), 0x20, 1);
         handler.OnFrame();
         handler.OnFrame();
+        Native.Set(Native.Get<nint>(list, 0x18), 0x20, 2);
+        handler.OnFrame();
 
-        Assert.Equal(["Let's go, 1 of 2. D-pad Right Log, A button Confirm", "[stop]", "Not yet, 2 of 2"], _heard.Lines());
+        Assert.Equal(["Let's go, 1 of 3. D-pad Right Log, A button Confirm", "[stop]", "Not yet, 2 of 3", "[stop]", "3 of 3"], _heard.Lines());
     }
 
     [Fact]
