@@ -64,12 +64,12 @@ namespace EVROTEC.Accessibility.Core
 
             var basePtr = (byte*)_baseAddress;
             // The scan end leaves room for the full pattern. For a 0x1000-byte module and a 9-byte
-            // pattern, the last offset tried is 0xFF6.
+            // pattern, the last offset tried is 0xFF7.
             int scanEnd = _moduleSize - bytes.Length;
 
             // The scan reads raw image bytes with no readability check. Only the first match from
             // startOffset is returned.
-            for (int offset = startOffset; offset < scanEnd; offset++)
+            for (int offset = startOffset; offset <= scanEnd; offset++)
             {
                 bool match = true;
                 for (int j = 0; j < bytes.Length; j++)
