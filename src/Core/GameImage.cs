@@ -126,10 +126,9 @@ internal static class GameImage
         {
             if (!s.Exec) continue;
             byte* code = p + s.Rva;
-            // Leaves room to read the full 7-byte instruction at every position; sections shorter
+            // Reads every position with room for the full 7-byte instruction; sections shorter
             // than 7 bytes are skipped entirely.
-            uint limit = s.Size >= 7 ? s.Size - 7 : 0;
-            for (uint i = 0; i < limit; i++)
+            for (uint i = 0; i + 7 <= s.Size; i++)
             {
                 byte op = code[i];
                 if (op != 0x48 && op != 0x4C) continue;          // REX.W / REX.WR
