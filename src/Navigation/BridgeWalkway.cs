@@ -239,7 +239,7 @@ internal sealed class BridgeWalkway
             // Points within Clearance of the start only need to be on the surface, so a walker
             // standing near a railing can still leave. For example, with distance 3 there are 15
             // steps, and samples 0 to 6 (up to 1.2) use clearance 0.
-            var clearance = distance * i / samples < Clearance ? 0f : Clearance;
+            var clearance = distance * i / samples <= Clearance ? 0f : Clearance;
             if (!Safe(p, clearance)) return false;
         }
         return true;
