@@ -355,10 +355,9 @@ internal sealed class NativeNavigationCoverage
                     // also yields (0,1) and (1,0).
                     if (px != cx && pz != cz)
                     {
-                        // Corner cells are not checked against the bounds, unlike the padded cells
-                        // below.
-                        if (emitted.Add((px, cz))) yield return (px, cz);
-                        if (emitted.Add((cx, pz))) yield return (cx, pz);
+                        // Corner cells are checked against the bounds, as the padded cells below.
+                        if (px >= b.MinX && px <= b.MaxX && cz >= b.MinZ && cz <= b.MaxZ && emitted.Add((px, cz))) yield return (px, cz);
+                        if (cx >= b.MinX && cx <= b.MaxX && pz >= b.MinZ && pz <= b.MaxZ && emitted.Add((cx, pz))) yield return (cx, pz);
                     }
                 }
                 for (int dx = -radius; dx <= radius; dx++)

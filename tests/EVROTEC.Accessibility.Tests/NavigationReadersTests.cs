@@ -132,7 +132,8 @@ public sealed unsafe class NavigationReadersTests : IDisposable
         Set(mesh, 48, 10f);
         Set(mesh, 52, 10f);
         var coverage = new NativeNavigationCoverage();
-        Vector3 player = new(5, 0, 5), goal = new(35, 0, 5);
+        // The goal lies past the geometry, two cells east and beyond a diagonal step of the line.
+        Vector3 player = new(5, 0, 5), goal = new(65, 0, 25);
 
         coverage.Update(container, mesh, player, () => false);
         Assert.False(coverage.RequireComplete(goal));
@@ -142,10 +143,13 @@ public sealed unsafe class NavigationReadersTests : IDisposable
 
         var cells = Submitted.Select(key => ((int)key, (int)(key >> 32))).ToArray();
         Assert.Equal(25, cells.Length);
-        Assert.Equal((3, 0), cells[0]);
-        // The corridor is one cell wide either side of the line, within the bounds.
-        Assert.Equal(Enumerable.Range(0, 5).SelectMany(x => new[] { (x, 0), (x, 1) }).Order(), cells[..10].Order());
-        Assert.Equal((0, 2), cells[10]);
+        Assert.Equal((4, 2), cells[0]);
+        // The corridor is one cell wide either side of the line, within the bounds: columns 0 to 4
+        // hold 2, 3, 3, 3 and 4 cells from row 0.
+        int[] rows = [2, 3, 3, 3, 4];
+        Assert.Equal(Enumerable.Range(0, 5).SelectMany(x => Enumerable.Range(0, rows[x]).Select(z => (x, z))).Order(),
+            cells[..15].Order());
+        Assert.Equal((0, 2), cells[15]);
         Assert.True(coverage.RequireComplete(goal));
     }
 
