@@ -92,9 +92,9 @@ internal static class GameFlagReader
         string? currentGroup = Memory.CString(group, 64), targetName = Memory.CString(targetGroup, 64);
         if (currentGroup == null || targetName == null)
         { Memory.Fail("axis.groupString"); return null; }
-        // The target is reached only when both the group name and the step match exactly; other
-        // steps in the same group give false.
-        return currentGroup == targetName && step == targetStep;
+        // The target is a boundary: it is reached in the same group at its step or any later one;
+        // earlier steps and other groups give false.
+        return currentGroup == targetName && step >= targetStep;
     }
 
     private static bool TryRow(nint database, string table, string name, out nint result)

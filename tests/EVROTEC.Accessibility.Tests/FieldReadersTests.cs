@@ -12,7 +12,8 @@ namespace EVROTEC.Accessibility.Tests;
 /// Main-quest objectives as the field map lists them: the quest record and its guide laid out in
 /// unmanaged memory at the offsets FieldQuestGuide reads, routed by NativeQuestRoute and looked up
 /// among the field map's records through NativeFieldReference. The game's route functions and the
-/// references' virtual getters are stood in for by the functions below.
+/// references' virtual getters are stood in for by the functions below. Also the story's time
+/// axis, which the theater return asks about.
 /// </summary>
 public sealed unsafe class FieldReadersTests : IDisposable
 {
@@ -132,6 +133,39 @@ public sealed unsafe class FieldReadersTests : IDisposable
         Assert.Empty(objectives);
     }
 
+    [Fact]
+    public void TheTimeAxisCountsAsReachedAtTheTargetsStepAndPastItInItsGroupOnly()
+    {
+        // The time_axis_define rows, sorted by name: one step short, the target, one step past it,
+        // and a later step of another group.
+        nint story = String("story"), other = String("other");
+        (string Name, nint Group, int Step)[] rows =
+            [("P2028_daft_340", story, 340), ("P2028_daft_350", story, 350), ("P2028_daft_360", story, 360), ("P3000_other_360", other, 360)];
+        nint table = Block(0x60), slot = Block(8), database = Block(0x130), data = Block(0x240);
+        Set(table, 32, String("time_axis_define"));
+        Set(table, 48, 16L);
+        Set(table, 56, 31L);
+        _native.Vector(table, 88, rows.Select(row =>
+        {
+            nint entry = Block(24);
+            Set(entry, 0, String(row.Name));
+            Set(entry, 8, row.Group);
+            Set(entry, 16, row.Step);
+            return entry;
+        }).ToArray());
+        Set(database, 0x128, Head(table));
+        Set(slot, 0, database);
+        Static(typeof(GameFlagReader), "_databaseSlot", (nuint)slot);
+
+        bool? Reached(string current)
+        {
+            Marshal.Copy(Encoding.UTF8.GetBytes(current + "\0"), 0, data + 0x1FC, current.Length + 1);
+            return GameFlagReader.CheckTimeAxis(data, "P2028_daft_350");
+        }
+
+        Assert.Equal([false, true, true, false], rows.Select(row => Reached(row.Name)));
+    }
+
     public void Dispose()
     {
         foreach (var name in (string[])["_axis", "_world", "_formatMap", "_requestTheater", "_allowTheater", "_theater",
@@ -142,6 +176,7 @@ public sealed unsafe class FieldReadersTests : IDisposable
         Static(typeof(FieldMapMarkers), "_expectedVftable", (nuint)0);
         Static(typeof(GameFlagReader), "_gameSlot", (nuint)0);
         Static(typeof(GameFlagReader), "_gameType", (nuint)0);
+        Static(typeof(GameFlagReader), "_databaseSlot", (nuint)0);
         Static(typeof(CurrentMap), "_id", 0);
         var types = Field(typeof(NativeFieldReference), "Types").GetValue(null)!;
         types.GetType().GetMethod("Clear")!.Invoke(types, null);
