@@ -1386,21 +1386,22 @@ internal sealed class FieldNavMenuHandler : IFrameHandler
 
     private string ResolveTransitionName(string? locatorName)
     {
-        // Names, including the fallback, are cached per locator for the handler's lifetime.
+        // Only found names are cached per locator; without one the fallback is returned and the
+        // text is retried while text capture fills in.
         if (_transitionNameCache.TryGetValue(locatorName!, out string? cached))
         {
             return cached;
         }
-        string name = ResolveTransitionNameUncached(locatorName);
+        string? name = ResolveTransitionNameUncached(locatorName);
+        if (name == null) { return ModText.Get("NavExit"); }
         _transitionNameCache[locatorName!] = name;
         return name;
     }
 
-    private string ResolveTransitionNameUncached(string? locatorName)
+    private string? ResolveTransitionNameUncached(string? locatorName)
     {
         // The prefix letter is the fifth character. The number runs from the sixth character up to
         // the next underscore, and that underscore must come after at least one digit.
-        string fallback = ModText.Get("NavExit");
         // The locator's prefix letter and number index the field name table.
         if (locatorName != null && locatorName.Length > 5
             && !FieldTransitions.HasScriptDestination(locatorName)
@@ -1423,7 +1424,7 @@ internal sealed class FieldNavMenuHandler : IFrameHandler
                 }
             }
         }
-        return fallback;
+        return null;
     }
 
     // Examinable doors, named by their destination or icon caption, plus the
@@ -1803,18 +1804,18 @@ internal sealed class FieldNavMenuHandler : IFrameHandler
         return list.ToArray();
     }
 
-    // Names from the character model string. Results, including the fallback,
-    // are cached per model.
+    // Names from the character model string. Only found names are cached per
+    // model, so missing text is retried while text capture fills in.
     private string ResolveName(nuint chr, int category)
     {
         // Category 2 means enemies; anything else uses the NPC fallback.
         string fallback = ModText.Get(category == 2 ? "NavEnemy" : "NavNpc");
         string model = SafeMemory.ReadStdString((nint)chr + CharModelId);
         if (string.IsNullOrEmpty(model)) { return fallback; }
-        // This cache is shared with NPC row keys, and a fallback result is cached as well.
+        // This cache is shared with NPC row keys.
         if (_nameCache.TryGetValue(model, out string? cached)) { return cached; }
         string resolved = category == 2 ? ResolveEnemyName(model) : ResolveNpcName(model);
-        if (string.IsNullOrEmpty(resolved)) { resolved = fallback; }
+        if (string.IsNullOrEmpty(resolved)) { return fallback; }
         _nameCache[model] = resolved;
         return resolved;
     }

@@ -168,4 +168,20 @@ public sealed unsafe class FieldNavMenuTests : IDisposable
             ModText.Format("NavStarted", up, "10"), "[stop]", title, header, nearer, "[stop]", ModText.Get("NavClosed")],
             _heard.Lines());
     }
+
+    [Fact]
+    public void ACreatureOrExitMetBeforeItsNameIsCapturedIsNamedOnceTheCaptureHoldsIt()
+    {
+        // A character whose model id, a short standard string, is held inline at 232.
+        nint enemy = _native.Block(264);
+        Marshal.Copy("char_gabu01"u8.ToArray(), 0, enemy + 232, 11);
+        Set(enemy, 248, 11L);
+        Set(enemy, 256, 15L);
+        string Names() => $"{Call(_menu, "ResolveName", (nuint)enemy, 2)}, {Call(_menu, "ResolveTransitionName", "col_d0917_01")}";
+
+        Assert.Equal($"{ModText.Get("NavEnemy")}, {ModText.Get("NavExit")}", Names());
+        Native.Text("char_name", "char_gabu01", "Gabumon");
+        Native.Text("field_name", "20917", "Lighthouse");
+        Assert.Equal("Gabumon, Lighthouse", Names());
+    }
 }
