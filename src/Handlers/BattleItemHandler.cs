@@ -183,11 +183,9 @@ internal sealed class BattleItemHandler : IFrameHandler, IDisposable
                 int cursorNow = -1;
                 if (lw != nint.Zero)
                 {
-                    int raw = *(int*)(lw + LW_OFF_CURSOR_RAW);
-                    int bas = *(int*)(lw + LW_OFF_CURSOR_BASE);
-                    // The visible cursor is raw minus base; for example, raw 12 and base 10 give
-                    // cursor 2, spoken as "3 of N".
-                    cursorNow = raw - bas;
+                    // The raw cursor indexes the whole list, whatever the scroll base; for
+                    // example, raw 12 and base 10 give cursor 12, spoken as "13 of N".
+                    cursorNow = *(int*)(lw + LW_OFF_CURSOR_RAW);
                 }
                 // The caches are cleared on a cursor change so the previous item's description or
                 // note is not spoken for the new item.
@@ -216,9 +214,7 @@ internal sealed class BattleItemHandler : IFrameHandler, IDisposable
             if (lw2 == nint.Zero) return;
             nint arrStart = *(nint*)(lw2 + LW_OFF_ARR_START);
             nint arrEnd = *(nint*)(lw2 + LW_OFF_ARR_END);
-            int rawC = *(int*)(lw2 + LW_OFF_CURSOR_RAW);
-            int baseC = *(int*)(lw2 + LW_OFF_CURSOR_BASE);
-            int cursor = rawC - baseC;
+            int cursor = *(int*)(lw2 + LW_OFF_CURSOR_RAW);
             long sizeBytes = arrEnd - arrStart;
             // Entries are 16 bytes, so a 160-byte array holds 10 items.
             int total = (int)(sizeBytes / ITEM_ENTRY_STRIDE);
