@@ -124,7 +124,7 @@ internal sealed class CharaSelectHandler : IFrameHandler, IDisposable
             }
         }
 
-        if (result >= 0 && result != _lastSelection)
+        if (result is 0 or 1 && result != _lastSelection)
         {
             _lastSelection = result;
             _pendingSpeech = BuildCharacterSpeech(result);
