@@ -742,9 +742,9 @@ internal sealed class BattleTargetHandler : IFrameHandler, IDisposable
             if (!string.IsNullOrEmpty(speciesText))
                 sb.Append(", ").Append(speciesText);
 
-            // A position is added only if at least one pool entry is on this side; curIdx is
+            // A position is added only when the focused unit was found on this side; curIdx is
             // 0-based, so slot 0 speaks "1 of M".
-            if (totalSide > 0)
+            if (curIdx >= 0)
                 sb.Append(", ").Append(curIdx + 1).Append(" of ").Append(totalSide);
 
             string text = sb.ToString();
@@ -776,7 +776,7 @@ internal sealed class BattleTargetHandler : IFrameHandler, IDisposable
     private unsafe (int curIdx, int total) CountSideAlive(nint targetState, int idx, int currentSide)
     {
         int sideCnt = 0;
-        int curSideIdx = 0;
+        int curSideIdx = -1;
         byte* ts = (byte*)targetState;
         for (int i = 0; i < POOL_SLOTS; i++)
         {
@@ -786,7 +786,7 @@ internal sealed class BattleTargetHandler : IFrameHandler, IDisposable
             if (e == nint.Zero) continue;
             int side = *(int*)((byte*)e + ENTITY_OFF_SIDE);
             if (side != currentSide) continue; // same-side only
-            // If idx is empty or on another side, the position stays 0 and "1 of M" is spoken.
+            // If idx is empty or on another side, the position stays -1 (unknown).
             if (i == idx) curSideIdx = sideCnt;
             sideCnt++;
         }
