@@ -356,8 +356,10 @@ internal sealed class NativeNavigationCoverage
                     if (px != cx && pz != cz)
                     {
                         // Corner cells are checked against the bounds, as the padded cells below.
-                        if (px >= b.MinX && px <= b.MaxX && cz >= b.MinZ && cz <= b.MaxZ && emitted.Add((px, cz))) yield return (px, cz);
-                        if (cx >= b.MinX && cx <= b.MaxX && pz >= b.MinZ && pz <= b.MaxZ && emitted.Add((cx, pz))) yield return (cx, pz);
+                        if (px >= b.MinX && px <= b.MaxX && cz >= b.MinZ && cz <= b.MaxZ &&
+                            emitted.Add((px, cz))) yield return (px, cz);
+                        if (cx >= b.MinX && cx <= b.MaxX && pz >= b.MinZ && pz <= b.MaxZ &&
+                            emitted.Add((cx, pz))) yield return (cx, pz);
                     }
                 }
                 for (int dx = -radius; dx <= radius; dx++)
