@@ -172,11 +172,9 @@ public sealed unsafe class FieldNavMenuTests : IDisposable
     [Fact]
     public void ACreatureOrExitMetBeforeItsNameIsCapturedIsNamedOnceTheCaptureHoldsIt()
     {
-        // A character whose model id, a short standard string, is held inline at 232.
+        // A character whose model id is the standard string at 232.
         nint enemy = _native.Block(264);
-        Marshal.Copy("char_gabu01"u8.ToArray(), 0, enemy + 232, 11);
-        Set(enemy, 248, 11L);
-        Set(enemy, 256, 15L);
+        _native.StdString(enemy + 232, "char_gabu01");
         string Names() => $"{Call(_menu, "ResolveName", (nuint)enemy, 2)}, {Call(_menu, "ResolveTransitionName", "col_d0917_01")}";
 
         Assert.Equal($"{ModText.Get("NavEnemy")}, {ModText.Get("NavExit")}", Names());

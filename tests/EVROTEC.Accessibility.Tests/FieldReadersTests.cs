@@ -142,9 +142,7 @@ public sealed unsafe class FieldReadersTests : IDisposable
         (string Name, nint Group, int Step)[] rows =
             [("P2028_daft_340", story, 340), ("P2028_daft_350", story, 350), ("P2028_daft_360", story, 360), ("P3000_other_360", other, 360)];
         nint table = Block(0x60), slot = Block(8), database = Block(0x130), data = Block(0x240);
-        Set(table, 32, String("time_axis_define"));
-        Set(table, 48, 16L);
-        Set(table, 56, 31L);
+        _native.StdString(table + 32, "time_axis_define");
         _native.Vector(table, 88, rows.Select(row =>
         {
             nint entry = Block(24);
