@@ -66,9 +66,8 @@ internal sealed class NativeCategoryFocus
 	{
 		using var reads = _memory.BeginReadScope();
 		if (!_memory.Pointer(parts, 0x50, out var component, "focus.component") ||
-			!_memory.Read<int>(component, 0x6c, out var count, "focus.count")) return;
-		// Lists whose count is not 7 are drawn unchanged; anything that fails validation below
-		// skips the original draw entirely.
+			!_memory.Read<int>(component, 0x6c, out var count, "focus.count")) { original(parts); return; }
+		// Lists whose count is not 7, and lists that fail validation below, are drawn unchanged.
 		if (count != 7) { original(parts); return; }
 		if (!_memory.Read<nuint>(component, 0, out var type, "focus.type") || type != componentType ||
 			!_memory.Read<nint>(component, 0x98, out var owner, "focus.owner") || owner != parts ||
@@ -78,7 +77,7 @@ internal sealed class NativeCategoryFocus
 			selected < first || selected >= first + 6 ||
 			!_memory.Pointer(parts, 32 + (selected - first) * 8, out var cell, "focus.cell") ||
 			!_memory.Pointer(cell, 24, out var layout, "focus.layout") ||
-			!NativeLayoutValidation.Check(_memory, layout, "textName")) return;
+			!NativeLayoutValidation.Check(_memory, layout, "textName")) { original(parts); return; }
 		// Prior values are restored rather than zeroed so that nested draws on the same thread
 		// keep the outer draw's state.
 		var priorTransition = _drawingTransition;

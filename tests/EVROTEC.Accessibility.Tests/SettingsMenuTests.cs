@@ -90,6 +90,19 @@ public sealed class SettingsMenuTests : IDisposable
     }
 
     [Fact]
+    public void ASevenRowCategoryListThatTheFocusCannotReadIsStillDrawn()
+    {
+        // Seven rows whose focused cell is not built yet, and a list with no component.
+        var (_, categories, _) = Options(6, 6, 0, 7);
+        int drawn = 0;
+        var draw = new NativeCategoryList.Build(_ => drawn++);
+        Native.Call(new NativeCategoryFocus(), "Focus", categories, CategoryComponent, draw);
+        Native.Call(new NativeCategoryFocus(), "Focus", _native.Block(0x58), CategoryComponent, draw);
+
+        Assert.Equal(2, drawn);
+    }
+
+    [Fact]
     public void ConfirmedResetWhoseSaveFailsShowsTheErrorDialogThenReturnsToTheItems()
     {
         // Settings without a file: the reset applies but cannot be saved.
